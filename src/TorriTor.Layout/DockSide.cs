@@ -1,0 +1,3 @@
+namespace TorriTor.Layout;
+
+public enum DockSide { Left, Top, Right, Bottom }

@@ -1,0 +1,3 @@
+namespace ZalvoDor.Capture;
+
+internal enum CaptureMode { Region, Window, Monitor, AllMonitors, Qr }

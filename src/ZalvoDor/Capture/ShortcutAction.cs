@@ -1,0 +1,3 @@
+namespace ZalvoDor.Capture;
+
+internal enum ShortcutAction { LastMode, Window, Monitor, AllMonitors, Video, RepeatRegion, Interval }

@@ -1,0 +1,3 @@
+namespace ZalvoDor.Controls;
+
+public enum FileDialogMode { Open, Save, Folder }

@@ -1,0 +1,3 @@
+namespace ZalvoDor.Editor;
+
+public enum AlbumRecovery { None, Flattened, Original }

@@ -1,0 +1,3 @@
+namespace ZalvoDor.Editor;
+
+public enum ShapeKind { Arrow, Rectangle, Ellipse, Redact, Line }

@@ -1,0 +1,3 @@
+namespace ZalvoDor.Editor;
+
+public enum ToolKind { Select, Pen, Highlighter, Arrow, Line, Rectangle, Ellipse, Text, Step, Callout, Redact, Crop }

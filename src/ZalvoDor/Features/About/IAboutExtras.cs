@@ -1,0 +1,7 @@
+namespace ZalvoDor.Features.About;
+
+/// Optional About surfaces.
+internal interface IAboutExtras
+{
+    void SyncExtraRows();
+}

@@ -1,0 +1,6 @@
+namespace ZalvoDor.Features.About;
+
+internal interface IAboutStartup
+{
+    bool StartWithWindows { set; }
+}

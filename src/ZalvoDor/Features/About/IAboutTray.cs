@@ -1,0 +1,6 @@
+namespace ZalvoDor.Features.About;
+
+internal interface IAboutTray
+{
+    bool CloseToTray { set; }
+}

@@ -1,0 +1,4 @@
+namespace ZalvoDor.Services;
+
+/// GPU rendering mode.
+public enum RenderChoice { Auto, Hardware, Software }
