@@ -1,0 +1,85 @@
+using EvriFen.Qr;
+using QRCoder;
+
+namespace ZalvoDor.Tests;
+
+public sealed class QrDecoderTests
+{
+    // The 29 rows of SelfTestRecognitionPrivacy.Fixture(): a version 2 symbol inside a 2-module quiet zone.
+    private static readonly string[] FixtureRows =
+    [
+        "00000000000000000000000000000", "00000000000000000000000000000",
+        "00111111100001100010111111100", "00100000101010000000100000100",
+        "00101110100101110110101110100", "00101110100010001010101110100",
+        "00101110101001001110101110100", "00100000100110001010100000100",
+        "00111111101010101010111111100", "00000000000101111100000000000",
+        "00101010100111011000001001000", "00101111001101010101000100000",
+        "00000111110010011111011011100", "00010101010110000010011011000",
+        "00010110100011000100100010000", "00000111010111011000011101100",
+        "00101011111100000001011001000", "00011001001111010101011011000",
+        "00101100110000110111111000100", "00000000001001111110001110000",
+        "00111111100111101110101111000", "00100000100000110010001000100",
+        "00101110101111001011111111000", "00101110100001000101100111000",
+        "00101110101110010001000000100", "00100000100001000110000001100",
+        "00111111101000100010111010100", "00000000000000000000000000000",
+        "00000000000000000000000000000",
+    ];
+
+    private static byte[] Render(Func<int, int, bool> dark, int modules, int scale, bool inverted = false)
+    {
+        int size = modules * scale;
+        var gray = new byte[size * size];
+        for (int y = 0; y < size; y++)
+            for (int x = 0; x < size; x++)
+                gray[y * size + x] = dark(x / scale, y / scale) != inverted ? (byte)0 : (byte)255;
+        return gray;
+    }
+
+    [Theory]
+    [InlineData(false)]
+    [InlineData(true)]
+    public void ReadsTheRecognitionPrivacyFixture(bool inverted)
+    {
+        byte[] gray = Render((x, y) => FixtureRows[y][x] == '1', 29, 8, inverted);
+
+        QrResult result = Assert.Single(QrReader.Read(gray, 232, 232));
+
+        Assert.Equal("SYNTHETIC-REDACTION-SECRET-4417", result.Text);
+        Assert.Equal(2, result.Version);
+        QrPoint[] expected = [new(16, 16), new(216, 16), new(216, 216), new(16, 216)];
+        for (int i = 0; i < 4; i++)
+        {
+            Assert.InRange(result.Corners[i].X, expected[i].X - 2, expected[i].X + 2);
+            Assert.InRange(result.Corners[i].Y, expected[i].Y - 2, expected[i].Y + 2);
+        }
+    }
+
+    [Fact]
+    public void BlankAndBlackedOutImagesHoldNoCode()
+    {
+        Assert.Empty(QrReader.Read(Enumerable.Repeat((byte)255, 232 * 232).ToArray(), 232, 232));
+        Assert.Empty(QrReader.Read(new byte[232 * 232], 232, 232));
+    }
+
+    [Theory]
+    [InlineData(1, QRCodeGenerator.ECCLevel.L, 3, "01234567")]
+    [InlineData(2, QRCodeGenerator.ECCLevel.H, 4, "HELLO WORLD")]
+    [InlineData(6, QRCodeGenerator.ECCLevel.Q, 3, "https://zalvodor.example/qr")]
+    [InlineData(7, QRCodeGenerator.ECCLevel.M, 3, "Grüße aus Köln")]
+    [InlineData(10, QRCodeGenerator.ECCLevel.H, 2, "https://qr-fixture.example/qr")]
+    [InlineData(27, QRCodeGenerator.ECCLevel.Q, 2, "version twenty seven")]
+    [InlineData(40, QRCodeGenerator.ECCLevel.L, 2, "the largest version")]
+    public void ReadsGeneratedSymbols(int version, QRCodeGenerator.ECCLevel level, int scale, string text)
+    {
+        using var generator = new QRCodeGenerator();
+        QRCodeData data = generator.CreateQrCode(text, level, true, false, QRCodeGenerator.EciMode.Default, version);
+        int modules = data.ModuleMatrix.Count;
+
+        QrResult result = Assert.Single(QrReader.Read(
+            Render((x, y) => data.ModuleMatrix[y][x], modules, scale), modules * scale, modules * scale));
+
+        Assert.Equal(text, result.Text);
+        Assert.Equal(version, result.Version);
+        Assert.Equal(level.ToString(), result.ErrorCorrection.ToString());
+    }
+}
