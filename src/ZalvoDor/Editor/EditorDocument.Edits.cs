@@ -215,8 +215,7 @@ public sealed partial class EditorDocument
                 }
         }
         if (pixels is null) return picture;
-        ImageAnnotation covered = (ImageAnnotation)picture.WithIdentityOf(picture);
-        covered.Image = Bitmap(pixels, sourceWidth, sourceHeight);
+        ImageAnnotation covered = picture with { Image = Bitmap(pixels, sourceWidth, sourceHeight) };
         return covered;
     }
 
