@@ -170,3 +170,37 @@ internal static class SelfTestPrintScreenKey
         if (!condition) throw new InvalidOperationException(message);
     }
 }
+
+/// <summary>The Print Screen key switch: a low-level keyboard hook (plus the helper program) takes the key
+/// for ZalvoDor's shortcuts. The first version wrote Windows' own keyboard value instead; that is undone once.</summary>
+internal static class PrintScreenKey
+{
+    private const string Setting = "PrintScreenKeyHook";
+    private const string PreviousSetting = "PrintScreenKeyPrevious";
+    private const string SnippingValue = "PrintScreenKeyForSnippingEnabled";
+
+    /// <summary>The saved switch, off by default. Saving may throw an access or IO error.</summary>
+    public static bool Enabled
+    {
+        get => Settings.Get(Setting) == "1";
+        set => Settings.SetRequired(Setting, value ? "1" : "0");
+    }
+
+    /// <summary>Puts back the keyboard value the first version changed, unless the user changed it since,
+    /// and turns the switch on in its place. The record is consumed either way.</summary>
+    public static void RestoreLegacy(string subKey = @"Control Panel\Keyboard")
+    {
+        string? previous = Settings.Get(PreviousSetting);
+        if (previous is null) return;
+        using (RegistryKey? key = Registry.CurrentUser.OpenSubKey(subKey, true))
+        {
+            if (key?.GetValue(SnippingValue) is int current && current == 0)
+            {
+                if (int.TryParse(previous, out int value)) key.SetValue(SnippingValue, value, RegistryValueKind.DWord);
+                else key.DeleteValue(SnippingValue, false);
+            }
+        }
+        Settings.SetRequired(PreviousSetting, null);
+        Enabled = true;
+    }
+}
