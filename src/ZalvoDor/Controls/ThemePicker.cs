@@ -334,7 +334,7 @@ internal sealed class ThemePicker
             var file = accent == default(Accent) ? $"Themes/{family}.xaml" : $"Themes/Accents/{family}/{accent}.xaml";
             try
             {
-                if (new ResourceDictionary { Source = new Uri("pack://application:,,,/" + file) }["SelectionBg"] is Brush tb)
+                if (new ResourceDictionary { Source = new Uri("pack://application:,,,/ZalvoDor/" + file) }["SelectionBg"] is Brush tb)
                 {
                     brush = tb.CloneCurrentValue();
                 }
