@@ -64,9 +64,9 @@ internal static partial class WindowCapture
         return hwnd;
     }
 
-    public static async Task<(BitmapSource? bitmap, bool transparent)> CaptureAsync(
+    public static async Task<(BitmapSource? Image, bool UsedWindowSurface)> CaptureAsync(
         nint hwnd,
-        FrozenDesktop frozen,
+        FrozenDesktop frozenDesktop,
         int timeoutMs = 1500,
         bool? includeCursor = null)
     {
@@ -90,7 +90,7 @@ internal static partial class WindowCapture
             }
         }
 
-        var (desk, deskRect) = frozen.CopyPixels(bounds.Value);
+        var (desk, deskRect) = frozenDesktop.CopyPixels(bounds.Value);
 
         if (windowOnly is not (var px, var width, var height))
             return (deskRect.IsEmpty ? null : FrozenDesktop.ToBitmap(desk, deskRect.Width, deskRect.Height), false);
