@@ -34,7 +34,7 @@ internal static class UpdateImagePublication
     // Each value is passed as base64 so no publish string can be interpreted as PowerShell source.
     internal static string Script(string download, string target, bool elevated, string releasesUrl,
         string displayName, string? version = null, string? hive = null, string? reopen = null,
-        bool showReport = false, string? overrides = null)
+        bool showReport = false, string? overrides = null, bool relaunch = true)
     {
         download = Path.GetFullPath(download); target = Path.GetFullPath(target);
         if (!VerifiedHashes.TryGetValue(download, out var verified))
@@ -70,11 +70,12 @@ internal static class UpdateImagePublication
         Value(script, "Explorer", Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Windows), "explorer.exe"));
         script.AppendLine("Elevated = " + (elevated ? "$true" : "$false"));
         script.AppendLine("ShowReport = " + (showReport ? "$true" : "$false"));
+        script.AppendLine("Relaunch = " + (relaunch ? "$true" : "$false"));
         script.AppendLine("}");
         script.AppendLine(Guard);
         script.AppendLine(Operations);
         if (overrides is not null) script.AppendLine(overrides);
-        script.AppendLine("if (Invoke-UpdateImagePublication $plan $ops) { exit 0 } else { if ($plan.ShowReport) { try { & $ops.ShowReport $plan.Report } catch { } }; if ($plan.Elevated) { try { & $ops.Relaunch $plan } catch { } }; exit 1 }");
+        script.AppendLine("if (Invoke-UpdateImagePublication $plan $ops) { exit 0 } else { if ($plan.ShowReport) { try { & $ops.ShowReport $plan.Report } catch { } }; if ($plan.Elevated -and $plan.Relaunch) { try { & $ops.Relaunch $plan } catch { } }; exit 1 }");
         return script.ToString();
     }
 
@@ -113,7 +114,7 @@ internal static class UpdateImagePublication
 "        if ((& $ops.HashStream $image) -ne $plan.Hash) { throw 'The published image failed SHA-256 verification.' }\r\n" +
 "        if (-not (& $ops.Publisher $plan.Target $plan)) { throw 'The published image is not signed by the publisher.' }\r\n" +
 "        & $ops.Metadata $plan\r\n" +
-"        & $ops.Relaunch $plan\r\n" +
+"        if ($plan.Relaunch) { & $ops.Relaunch $plan }\r\n" +
 "    }\r\n" +
 "    catch {\r\n" +
 "        $failure = $_.Exception.ToString()\r\n" +

@@ -145,8 +145,8 @@ internal static class TrustedUpdate
         string staged, string target, string version, string originalHash,
         int parentId, long parentTicks, int helperId, long helperTicks)
     {
-        string body = UpdateImagePublication.Script(staged, target, machineWide: true,
-            UpdateService.ReleasesUrl, "ZalvoDor", version, msiRoot: "HKLM");
+        string body = UpdateImagePublication.Script(staged, target, elevated: true,
+            UpdateService.ReleasesUrl, "ZalvoDor", version, hive: "HKLM");
         string report = staged + ".recovery.txt";
         string script = "$ErrorActionPreference='Stop';$lease=$null;$owned=$false;try{"
             + Wait(parentId, parentTicks) + Wait(helperId, helperTicks)
