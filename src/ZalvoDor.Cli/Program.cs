@@ -919,7 +919,7 @@ public static class Program
                 ? new GifEncoder(recordingPath, colors: gifColors >= 256 ? 255 : gifColors,
                     scale: gifSize / 100.0, loop: loop)
                 : new Mp4Encoder(recordingPath, bitsPerPixel,
-                    audioBitsPerSecond: sound == SoundSource.None ? 0 : VideoSettings.AudioKbps * 1000);
+                    audioBitrate: sound == SoundSource.None ? 0 : VideoSettings.AudioKbps * 1000);
             recorder = new Recorder(area, sink, fps, cursor, sound, audioSources);
 
             Console.CancelKeyPress += onCancel;

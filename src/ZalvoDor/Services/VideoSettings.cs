@@ -33,7 +33,7 @@ internal static class VideoSettings {
     public static int GifFps { get => GetInt("VideoGifFps", 10, GifFpsChoices); set => SetInt("VideoGifFps", value); }
     public static int GifColors { get => GetInt("VideoGifColors", 256, GifColorChoices); set => SetInt("VideoGifColors", value); }
     public static int GifSize { get => GetInt("VideoGifSize", 100, GifSizeChoices); set => SetInt("VideoGifSize", value); }
-    public static SoundSource Sound { get => Enum.TryParse<SoundSource>(Settings.Get("VideoSound"), out var s) ? s : SoundSource.None; set => Settings.Set("VideoSound", value.ToString()); }
+    public static SoundSource Sound { get => Enum.TryParse<SoundSource>(Settings.Get("VideoSound"), out var s) && Enum.IsDefined(s) ? s : SoundSource.None; set => Settings.Set("VideoSound", value.ToString()); }
     public static int AudioKbps { get => GetInt("VideoAudioKbps", 128, AudioKbpsChoices); set => SetInt("VideoAudioKbps", value); }
     public static bool GifLoop { get => Settings.GetBool("VideoGifLoop", true); set => Settings.SetBool("VideoGifLoop", value); }
     public static bool IncludeCursor { get => Settings.GetBool("VideoCursor", true); set => Settings.SetBool("VideoCursor", value); }
