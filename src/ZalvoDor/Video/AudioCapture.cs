@@ -6,6 +6,8 @@ namespace ZalvoDor.Video;
 internal sealed class AudioCapture : IDisposable
 {
     public const int SampleRate = 48000;
+    /// <summary>A frame count that takes everything buffered, yet stays clear of overflow at 2 floats a frame.</summary>
+    private const int DrainAll = int.MaxValue / 2;
 
     private readonly List<IAudioCaptureSource> _sources;
     private readonly List<IAudioCaptureSource> _owned = [];
@@ -71,7 +73,7 @@ internal sealed class AudioCapture : IDisposable
     {
         lock (Gate)
             foreach (var source in _sources)
-                source.Drain(int.MaxValue, null);
+                source.Drain(DrainAll, null);
     }
 
     /// <summary>Stops the devices first, then emits what is due up to the (frozen) clock and ends the pump.</summary>
@@ -132,7 +134,7 @@ internal sealed class AudioCapture : IDisposable
                 }
             }
             if (_paused() || Volatile.Read(ref _error) is not null)
-                foreach (var source in _sources) source.Drain(int.MaxValue, null);
+                foreach (var source in _sources) source.Drain(DrainAll, null);
         }
     }
 
