@@ -82,4 +82,81 @@ public sealed class QrDecoderTests
         Assert.Equal(version, result.Version);
         Assert.Equal(level.ToString(), result.ErrorCorrection.ToString());
     }
+
+    [Fact]
+    public void RefusesAMalformedBuffer()
+    {
+        Assert.Throws<ArgumentNullException>(() => QrReader.Read(null!, 1, 1));
+        Assert.Throws<ArgumentOutOfRangeException>(() => QrReader.Read([], 0, 1));
+        Assert.Equal("gray", Assert.Throws<ArgumentException>(() => QrReader.Read(new byte[5], 2, 2)).ParamName);
+    }
+
+    [Theory]
+    [InlineData(1, QrErrorCorrection.L, 26, 19)]
+    [InlineData(1, QrErrorCorrection.H, 26, 9)]
+    [InlineData(5, QrErrorCorrection.Q, 134, 62)]
+    [InlineData(40, QrErrorCorrection.L, 3706, 2956)]
+    [InlineData(40, QrErrorCorrection.H, 3706, 1276)]
+    public void VersionTablesMatchTheStandard(int version, QrErrorCorrection level, int total, int data)
+    {
+        QrVersion.Blocks blocks = QrVersion.For(version, level);
+        int d = 17 + 4 * version;
+        int free = d * d - QrVersion.FunctionModules(version).Cast<bool>().Count(reserved => reserved);
+
+        Assert.Equal(data, blocks.DataCodewords);
+        Assert.Equal(total, blocks.DataCodewords + blocks.BlockCount * blocks.EcPerBlock);
+        Assert.Equal(total, free / 8);
+    }
+
+    [Fact]
+    public void ReedSolomonCorrectsUpToItsLimitAndNoFurther()
+    {
+        byte[] clean = Encode(Enumerable.Range(1, 20).Select(i => (byte)(i * 37)).ToArray(), 10);
+        for (int errors = 0; errors <= 6; errors++)
+        {
+            byte[] block = (byte[])clean.Clone();
+            for (int i = 0; i < errors; i++) block[i * 5 + 2] ^= (byte)(0x5A + i);
+
+            bool corrected = ReedSolomon.Correct(block, 10);
+
+            Assert.Equal(errors <= 5, corrected);
+            Assert.Equal(errors <= 5, clean.SequenceEqual(block));
+        }
+    }
+
+    [Fact]
+    public void SegmentsRejectUnknownModesAndTruncation()
+    {
+        Assert.Null(Segments.Decode([0xF0], 1));
+        Assert.Throws<InvalidDataException>(() => Segments.Decode([0x40], 1));
+    }
+
+    // Systematic encoding over GF(256) with generator roots α^0 … α^(ec−1), as QR symbols carry it.
+    private static byte[] Encode(byte[] data, int ec)
+    {
+        var exp = new int[512];
+        var log = new int[256];
+        for (int i = 0, x = 1; i < 255; i++, x = (x << 1) ^ ((x & 0x80) != 0 ? 0x11D : 0))
+        {
+            exp[i] = exp[i + 255] = x;
+            log[x] = i;
+        }
+
+        int Mul(int a, int b) => a == 0 || b == 0 ? 0 : exp[log[a] + log[b]];
+        var generator = new int[ec + 1];
+        generator[0] = 1;
+        for (int root = 0; root < ec; root++)
+            for (int j = root + 1; j >= 1; j--) generator[j] ^= Mul(generator[j - 1], exp[root]);
+
+        var remainder = new int[ec];
+        foreach (byte b in data)
+        {
+            int factor = b ^ remainder[0];
+            Array.Copy(remainder, 1, remainder, 0, ec - 1);
+            remainder[ec - 1] = 0;
+            for (int j = 0; j < ec; j++) remainder[j] ^= Mul(generator[j + 1], factor);
+        }
+
+        return [.. data, .. remainder.Select(r => (byte)r)];
+    }
 }
