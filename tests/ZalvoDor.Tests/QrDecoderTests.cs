@@ -55,6 +55,27 @@ public sealed class QrDecoderTests
     }
 
     [Fact]
+    public void ReadsUnderUnevenLightAndAtAnAngle()
+    {
+        // Light falls from white on the left to dim grey on the right: dark modules there are brighter than the paper
+        // on the left, so only the local threshold separates them.
+        const int size = 300;
+        var gray = new byte[size * size];
+        double turn = 25 * Math.PI / 180;
+        for (int y = 0; y < size; y++)
+            for (int x = 0; x < size; x++)
+            {
+                double u = (Math.Cos(turn) * (x - 150) + Math.Sin(turn) * (y - 150)) / 8 + 14.5;
+                double v = (-Math.Sin(turn) * (x - 150) + Math.Cos(turn) * (y - 150)) / 8 + 14.5;
+                bool dark = u >= 0 && v >= 0 && u < 29 && v < 29 && FixtureRows[(int)v][(int)u] == '1';
+                double light = 255 - 170.0 * x / size;
+                gray[y * size + x] = (byte)(dark ? light * 0.35 : light);
+            }
+
+        Assert.Equal("SYNTHETIC-REDACTION-SECRET-4417", Assert.Single(QrReader.Read(gray, size, size)).Text);
+    }
+
+    [Fact]
     public void BlankAndBlackedOutImagesHoldNoCode()
     {
         Assert.Empty(QrReader.Read(Enumerable.Repeat((byte)255, 232 * 232).ToArray(), 232, 232));
