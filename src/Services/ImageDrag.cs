@@ -68,7 +68,7 @@ internal static class ImageDrag
             {
                 var name = Path.GetFileName(file);
                 bool valid = name.StartsWith("ZalvoDor ", StringComparison.Ordinal) && name.EndsWith(".png", StringComparison.OrdinalIgnoreCase) &&
-                    (Guid.TryParseExact(name[11..^4], "N", out _) || DateTime.TryParseExact(name[11..^4], "yyyy-MM-dd HHmmss", CultureInfo.InvariantCulture, DateTimeStyles.None, out _));
+                    (Guid.TryParseExact(name["ZalvoDor ".Length..^4], "N", out _) || DateTime.TryParseExact(name["ZalvoDor ".Length..^4], "yyyy-MM-dd HHmmss", CultureInfo.InvariantCulture, DateTimeStyles.None, out _));
                 if (name is not ".session.lock" && !valid || IsLink(file) ||
                     File.GetLastWriteTimeUtc(file) > cutoff) return;
                 locks.Add(new(file, FileMode.Open, FileAccess.ReadWrite, FileShare.Delete));
