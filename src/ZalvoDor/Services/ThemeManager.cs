@@ -7,6 +7,8 @@ internal static class ThemeManager
 {
     private const string ThemeSetting = "Theme";
     private static ResourceDictionary? _theme, _accent;
+    /// Accents chosen while running: they hold even when the settings are stubbed out (the theme dump).
+    private static readonly Dictionary<Theme, Accent> Chosen = [];
 
     /// Settings access; the theme dump replaces these so that it leaves the user's settings alone.
     public static Func<string, string?> GetSetting { get; set; } = Settings.Get;
@@ -32,6 +34,7 @@ internal static class ThemeManager
     /// Stores the accent for a theme family and shows it at once when that family is current.
     public static void ApplyAccent(Theme family, Accent accent)
     {
+        Chosen[family] = accent;
         SetSetting(AccentSetting(family), accent.ToString());
         if (family == Current && _theme is not null)
         {
@@ -41,7 +44,8 @@ internal static class ThemeManager
     }
 
     public static Accent AccentChoiceFor(Theme family)
-        => Enum.TryParse(GetSetting(AccentSetting(family)), out Accent accent) && Enum.IsDefined(accent) ? accent : Accent.Green;
+        => Chosen.TryGetValue(family, out Accent chosen) ? chosen
+            : Enum.TryParse(GetSetting(AccentSetting(family)), out Accent accent) && Enum.IsDefined(accent) ? accent : Accent.Green;
 
     private static string AccentSetting(Theme family) => "Accent." + family;
 
