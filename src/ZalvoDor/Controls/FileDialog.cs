@@ -166,7 +166,7 @@ internal sealed class FileDialog : Window
         }
     }
 
-    public string[] FileNames { get; private set; } = [];
+    public string[] FileNames { get; set; } = [];
 
     /// Reads one folder (path, show hidden items, cancellation); runs on a worker thread.
     public Func<string, bool, CancellationToken, DirectoryListing> DirectoryListingReader { get; set; } = DirectoryListing.Read;
