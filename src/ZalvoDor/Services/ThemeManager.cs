@@ -18,16 +18,18 @@ internal static class ThemeManager
 
     public static event Action? ThemeChanged;
 
-    /// Applies the saved theme and its accent.
+    /// Applies the saved theme and its accent, without writing the settings.
     public static void Initialize()
-        => Apply(Enum.TryParse(GetSetting(ThemeSetting), out Theme saved) && Enum.IsDefined(saved) ? saved : Theme.Dark);
+        => Apply(Enum.TryParse(GetSetting(ThemeSetting), out Theme saved) && Enum.IsDefined(saved) ? saved : Theme.Dark, save: false);
 
-    public static void Apply(Theme theme)
+    public static void Apply(Theme theme) => Apply(theme, save: true);
+
+    private static void Apply(Theme theme, bool save)
     {
         Current = theme;
         _theme = Swap(_theme, new ResourceDictionary { Source = Pack($"Themes/{theme}.xaml") });
         ApplyAccentDictionary();
-        SetSetting(ThemeSetting, theme.ToString());
+        if (save) SetSetting(ThemeSetting, theme.ToString());
         ThemeChanged?.Invoke();
     }
 
