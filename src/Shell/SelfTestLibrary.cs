@@ -1430,14 +1430,14 @@ internal static class SelfTestLibrary
             if (loaded is null || !loaded.IsFrozen || loaded.PixelWidth != 1)
                 throw new InvalidOperationException("The visible carousel did not receive its completed thumbnail.");
 
-            ThumbnailCache.Clear(releaseRetained: true);
+            ThumbnailCache.Clear(folders: true);
             var image = BitmapSource.Create(512, 512, 96, 96, System.Windows.Media.PixelFormats.Bgra32, null, new byte[512 * 512 * 4], 512 * 4);
             image.Freeze();
             for (var index = 0; index < 70; index++) ThumbnailCache.Put(0, -10000 - index, image);
             if (Enumerable.Range(0, 6).Any(index => ThumbnailCache.Get(0, -10000 - index) is not null) ||
                 Enumerable.Range(6, 64).Any(index => ThumbnailCache.Get(0, -10000 - index) is null))
                 throw new InvalidOperationException("The completed thumbnail cache exceeded 64 MiB or evicted recent images.");
-            ThumbnailCache.Clear(releaseRetained: true);
+            ThumbnailCache.Clear(folders: true);
             report.Add("visible_thumbnail_completion_and_64MiB_cache_eviction=PASS");
             exit = 0;
         }

@@ -259,6 +259,8 @@ internal static partial class CaptureLibrary
         {
             ApplyKeep();
             _ = RetryPendingAsync();
+            ImportLegacy();
+            Recognize();
         });
     }
 
@@ -281,6 +283,7 @@ internal static partial class CaptureLibrary
         }
         catch (Exception error) when (error is SqliteException or ObjectDisposedException or InvalidOperationException) { return; }
         Changed?.Invoke();
+        Recognize();
     }
 
     private static CaptureStore? Store(out long session)

@@ -38,6 +38,9 @@ internal static partial class CaptureLibrary
         return true;
     }
 
+    public static bool TryAddNowFromCli(BitmapSource image, DateTime taken, string mode, string? window, string? process, out long id) =>
+        TryAddNowFromCli(image, taken, mode, window, process, out id, out _);
+
     /// <summary>The token the command line prints for a capture and `ZalvoDor.exe --open` takes back.</summary>
     public static string CaptureReference(long id) =>
         "library:" + Path.GetFileNameWithoutExtension(FilePath) + ":" + id.ToString(CultureInfo.InvariantCulture);

@@ -123,12 +123,20 @@ internal static partial class CaptureLibrary
         return stream.ToArray();
     }
 
+    /// <summary>Decodes a stored picture, frozen; bytes that are no picture throw <see cref="InvalidDataException"/>.</summary>
     private static BitmapSource Decode(byte[] png)
     {
-        using var stream = new MemoryStream(png);
-        var frame = BitmapDecoder.Create(stream, BitmapCreateOptions.PreservePixelFormat, BitmapCacheOption.OnLoad).Frames[0];
-        frame.Freeze();
-        return frame;
+        try
+        {
+            using var stream = new MemoryStream(png);
+            var frame = BitmapDecoder.Create(stream, BitmapCreateOptions.PreservePixelFormat, BitmapCacheOption.OnLoad).Frames[0];
+            frame.Freeze();
+            return frame;
+        }
+        catch (Exception error) when (error is NotSupportedException or FormatException or ArgumentException or OverflowException)
+        {
+            throw new InvalidDataException("The stored picture cannot be read.", error);
+        }
     }
 
     private static BitmapSource Frozen(BitmapSource image)

@@ -15,16 +15,25 @@ internal static partial class CaptureLibrary
     public static IReadOnlyList<CaptureCollection> Collections() =>
         Store(out var session) is { } store ? store.Collections(session) : [];
 
-    /// <summary>Stores a capture now and returns its id; then stores whatever is still pending.</summary>
+    /// <summary>Stores a capture now and returns its id; mode "qr" reads its codes at once. Then stores whatever is still pending.</summary>
     public static long AddNow(BitmapSource image, DateTime taken, string mode, string? window, string? process = null)
     {
-        var store = Current(null);
+        var store = Store(out var session) ?? throw new InvalidOperationException("The library is not open.");
         var frozen = Frozen(image);
         var id = store.Insert(taken, frozen.PixelWidth, frozen.PixelHeight, mode, window, process, EncodePng(frozen), EncodePng(Scaled(frozen, ThumbEdge)));
         Committed(store);
         CaptureStored?.Invoke(image, id);
+        if (mode == "qr") ReadQr(store, session, id);
+        Recognize();
         _ = RetryPendingAsync();
         return id;
+    }
+
+    /// <summary>Reads new captures in the background: their text, and their codes while QR reading is on.</summary>
+    private static void Recognize()
+    {
+        KickOcr();
+        _ = ScanQrAsync();
     }
 
     public static long CreateCollection(string name, IEnumerable<long>? ids = null, long? expectedSession = null)
@@ -72,7 +81,11 @@ internal static partial class CaptureLibrary
         var list = ids.ToArray();
         var store = Current(expectedSession);
         store.Delete(list);
-        foreach (var id in list) ThumbnailCache.Remove(Session, id);
+        foreach (var id in list)
+        {
+            Edited(id);
+            ThumbnailCache.Remove(Session, id);
+        }
         Committed(store);
     }
 

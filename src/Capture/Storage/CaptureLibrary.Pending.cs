@@ -62,6 +62,7 @@ internal static partial class CaptureLibrary
                     }
                     Committed(store);
                     CaptureStored?.Invoke(next.Image, id);
+                    Recognize();
                 }
                 catch (Exception error) when (error is Microsoft.Data.Sqlite.SqliteException or InvalidOperationException or IOException)
                 {

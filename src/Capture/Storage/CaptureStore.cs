@@ -1,5 +1,6 @@
 using System.Globalization;
 using System.Text;
+using EvriFen.Qr;
 using Microsoft.Data.Sqlite;
 
 namespace ZalvoDor.Services;
@@ -274,29 +275,38 @@ internal sealed class CaptureStore : IDisposable
     public IReadOnlyList<long> WithoutOcr() { lock (Gate) return Ids("SELECT id FROM captures WHERE id NOT IN (SELECT capture_id FROM capture_ocr) ORDER BY id"); }
 
     /// <summary>Stores the codes read from a capture (none = scanned, nothing found); ignored for a deleted capture.</summary>
-    public void StoreQr(long id, IReadOnlyList<(string Text, int Version, string ErrorCorrection, string Corners)> codes) => Write(() =>
+    public void StoreQr(long id, IReadOnlyList<QrResult> codes) => Write(() =>
     {
         if (Scalar("SELECT 1 FROM captures WHERE id = $id", ("$id", id)) == null) return 0;
         Execute("DELETE FROM capture_qr WHERE capture_id = $id", ("$id", id));
         Execute("INSERT OR IGNORE INTO capture_qr_scans(capture_id) VALUES($id)", ("$id", id));
         for (var i = 0; i < codes.Count; i++)
             Execute("INSERT INTO capture_qr(capture_id, ordinal, text, version, ec, corners) VALUES($id, $i, $text, $v, $ec, $corners)",
-                ("$id", id), ("$i", i), ("$text", codes[i].Text), ("$v", codes[i].Version), ("$ec", codes[i].ErrorCorrection),
-                ("$corners", codes[i].Corners));
+                ("$id", id), ("$i", i), ("$text", codes[i].Text), ("$v", codes[i].Version), ("$ec", codes[i].ErrorCorrection.ToString()),
+                ("$corners", string.Join(' ', codes[i].Corners.Select(c => FormattableString.Invariant($"{c.X:R},{c.Y:R}")))));
         Reindex(id);
         return 0;
     });
 
-    public IReadOnlyList<(string Text, int Version, string ErrorCorrection, string Corners)> Qr(long id)
+    public IReadOnlyList<QrResult> Qr(long id)
     {
         lock (Gate)
         {
             using var command = Command("SELECT text, version, ec, corners FROM capture_qr WHERE capture_id = $id ORDER BY ordinal", ("$id", id));
             using var reader = command.ExecuteReader();
-            var list = new List<(string, int, string, string)>();
-            while (reader.Read()) list.Add((reader.GetString(0), reader.GetInt32(1), reader.GetString(2), reader.GetString(3)));
+            var list = new List<QrResult>();
+            while (reader.Read())
+                list.Add(new QrResult(reader.GetString(0), reader.GetInt32(1), Enum.Parse<QrErrorCorrection>(reader.GetString(2)),
+                    reader.GetString(3).Split(' ', StringSplitOptions.RemoveEmptyEntries).Select(Corner).ToArray()));
             return list;
         }
+    }
+
+    private static QrPoint Corner(string pair)
+    {
+        var comma = pair.IndexOf(',');
+        return new QrPoint(double.Parse(pair.AsSpan(0, comma), CultureInfo.InvariantCulture),
+            double.Parse(pair.AsSpan(comma + 1), CultureInfo.InvariantCulture));
     }
 
     /// <summary>Captures never scanned for codes, oldest first.</summary>
