@@ -1,4 +1,5 @@
 using System.Text;
+using EvriFen.Qr;
 using Microsoft.Data.Sqlite;
 using ZalvoDor.Services;
 
@@ -118,6 +119,25 @@ public sealed class LibraryStorageTests : IDisposable
         Assert.Empty(store.Items("hunter2", 1));
         Assert.Equal([9], store.OutputPng(id));
         Assert.False(store.SaveMarks(999, "{}", null, [9], null));
+    }
+
+    [Fact]
+    public void QrCodesKeepTheirCornersAndAreSearchableOnlyWhileFound()
+    {
+        using var store = Open();
+        var id = Add(store, "poster");
+        var empty = Add(store, "plain");
+        QrPoint[] corners = [new(1.5, 2.25), new(30.125, 2), new(30, 31.1), new(1, 31)];
+        store.StoreQr(id, [new QrResult("https://zalvodor.net/a", 3, QrErrorCorrection.Q, corners)]);
+        store.StoreQr(empty, []);
+        store.StoreQr(999, [new QrResult("https://stale.example", 1, QrErrorCorrection.L, [])]);
+        var read = store.Qr(id).Single();
+        Assert.Equal(("https://zalvodor.net/a", 3, QrErrorCorrection.Q), (read.Text, read.Version, read.ErrorCorrection));
+        Assert.Equal(corners, read.Corners);
+        Assert.Equal(id, store.Items("zalvodor.net", 1).Single().Id);
+        Assert.Equal([true, false], store.Items(null, 1).OrderBy(i => i.Id).Select(i => i.HasQr));
+        Assert.Empty(store.WithoutQrScan());
+        Assert.Empty(store.Items("stale", 1));
     }
 
     [Fact]
