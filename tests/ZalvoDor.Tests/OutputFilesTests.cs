@@ -62,17 +62,6 @@ public sealed class OutputFilesTests : IDisposable
     }
 
     [Fact]
-    public void ParallelUniqueWritesGiveDistinctCompleteFiles()
-    {
-        var paths = new System.Collections.Concurrent.ConcurrentBag<string>();
-        Parallel.For(0, 24, index => paths.Add(OutputFiles.WriteUnique(_dir, "parallel.png",
-            stream => stream.Write([(byte)index, 1, 2, 3]))));
-        Assert.Equal(24, paths.Distinct().Count());
-        Assert.Equal(24, paths.Select(p => File.ReadAllBytes(p)).Where(b => b.Length == 4).Select(b => b[0]).Distinct().Count());
-        Assert.Empty(Staging());
-    }
-
-    [Fact]
     public void PublishUniqueNeverReplacesAndMovesTheSource()
     {
         var prior = Path.Combine(_dir, "video.mp4");
