@@ -1,7 +1,7 @@
 namespace ZalvoDor.Services;
 
 internal sealed record CaptureItem(long Id, DateTime Taken, int Width, int Height,
-    string Mode, string Window, string Process, long? CollectionId, string Note,
+    string Mode, string Window, string Process = "", long? CollectionId = null, string Note = "",
     bool HasQr = false, long Session = 0)
 {
     public bool IsVideo => Mode == CaptureStore.VideoMode;
