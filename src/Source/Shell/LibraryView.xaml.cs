@@ -932,7 +932,7 @@ public partial class LibraryView : UserControl
         _busy = null;
     }
 
-    internal void TestSet(string view, string group, string search)
+    internal void TestSet(string view, string group, string search = "")
     {
         _view = view;
         _group = group;
@@ -1317,6 +1317,10 @@ public partial class LibraryView : UserControl
             InitialDirectory = CaptureSettings.OutputFolder
         };
         if (PresentExportDialog(dialog, OwnerWindow) != true)
+        {
+            return;
+        }
+        if (!CaptureLibrary.IsCurrent(item))
         {
             return;
         }
