@@ -69,7 +69,6 @@ internal sealed class CoverFlow : FrameworkElement, ICaptureCarousel
         _scene.Children.Add(new AmbientLight(Colors.White));
         _viewport.Children.Add(new ModelVisual3D { Content = _scene });
         AddVisualChild(_viewport);
-        AddLogicalChild(_viewport);
         Focusable = true;
         FocusVisualStyle = FocusStyle;
         KeyboardNavigation.SetIsTabStop(this, true);
