@@ -9,7 +9,7 @@ using System.Windows.Controls.Primitives;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using ZalvoDor.Capture;
-using ZalvoDor.Native.Win32;
+using static ZalvoDor.Native.Win32;
 using ZalvoDor.Services;
 using ZalvoDor.Video;
 
@@ -568,9 +568,9 @@ static class SelfTestRecordingSafety
          if (path is null || !File.Exists(path))
             throw new InvalidOperationException("An audio source error discarded the finalized recording.");
          var probe=SelfTestMp4Probe.Read(path, TimeSpan.Zero);
-         if (probe.width!=320 || probe.height!=240 || probe.duration<=TimeSpan.Zero)
+         if (probe.Width!=320 || probe.Height!=240 || probe.Duration<=TimeSpan.Zero)
             throw new InvalidOperationException("The retained recording could not be decoded.");
-         report.Add($"Audio source failure retains a playable MP4: PASS ({new FileInfo(path).Length} bytes, {probe.duration.TotalMilliseconds:F1} ms)");
+         report.Add($"Audio source failure retains a playable MP4: PASS ({new FileInfo(path).Length} bytes, {probe.Duration.TotalMilliseconds:F1} ms)");
       }
       finally
       {
