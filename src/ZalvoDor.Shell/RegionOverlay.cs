@@ -10,6 +10,7 @@ using System.Windows.Shapes;
 using ZalvoDor.Capture;
 using ZalvoDor.Services;
 using RECT = ZalvoDor.Native.Win32.RECT;
+using Path = System.Windows.Shapes.Path;
 
 namespace ZalvoDor.Shell;
 
@@ -163,7 +164,7 @@ internal sealed class RegionOverlay : Window
     public void Redraw(RECT? selection)
     {
         // Announced as a live region rather than by focusing the overlay.
-        var hint = LocaleManager.Loc(_owner.Mode is CaptureMode.Preview or CaptureMode.Video
+        var hint = LocaleManager.Loc(_owner.Mode is CaptureMode.Window or CaptureMode.Monitor
             ? "Str_Capture_TargetKeyboard" : "Str_Capture_Keyboard");
         string? target = _owner.TargetDescription;
         if (target != null) hint = target + ". " + hint;
@@ -173,7 +174,7 @@ internal sealed class RegionOverlay : Window
             AutomationProperties.SetName(_hint, hint);
             UIElementAutomationPeer.FromElement(_hint)?.RaiseAutomationEvent(AutomationEvents.LiveRegionChanged);
         }
-        _hint.Visibility = _owner.Mode is CaptureMode.Region or CaptureMode.Preview or CaptureMode.Video or CaptureMode.Qr
+        _hint.Visibility = _owner.Mode is CaptureMode.Region or CaptureMode.Window or CaptureMode.Monitor or CaptureMode.Qr
             ? Visibility.Visible : Visibility.Collapsed;
         double w = ActualWidth, h = ActualHeight;
         if (w <= 0 || h <= 0) return;
