@@ -2,6 +2,8 @@ using ZalvoDor.Capture;
 using ZalvoDor.Native;
 using ZalvoDor.Services;
 using System.IO;
+using System.Windows;
+using System.Windows.Controls;
 using System.Windows.Interop;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
