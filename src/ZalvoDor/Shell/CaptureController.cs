@@ -71,7 +71,7 @@ internal sealed class CaptureController
 
     /// A capture starting from a shortcut: it carries both what the user chose
     /// (a region, a window, a monitor) and what the key does on its own.
-    public Task StartFromShortcut(ShortcutAction action, nint foreground)
+    public Task StartFromShortcut(ShortcutAction action, nint foreground = default)
         => RunAsync(action, requested: null, foreground);
 
     /// Starts a screen recording on the same selection the screen grabs use.
@@ -136,7 +136,7 @@ internal sealed class CaptureController
                 // Recording always gets a region. The keys that act on
                 // something particular (a window, a monitor) also let you
                 // choose once instead of doing whatever was last used.
-                var selector = new RegionSelector(frozen, searchOnOpen: false, showModeBar: true, initialMode: mode, forVideo: video);
+                var selector = new RegionSelector(frozen, showBar: true, mode: mode, video: video);
                 var chosen = await selector.RunAsync();
                 if (chosen is null) return;
                 mode = selector.Mode;
@@ -161,8 +161,8 @@ internal sealed class CaptureController
                         root,
                         frozenDesktop: frozen
                     );
-                    result = window.image;
-                    if (!window.captured && result != null)
+                    result = window.Image;
+                    if (!window.UsedWindowSurface && result != null)
                         WarnWindowFallback();
                     sourceWindow = root;
                 }
@@ -192,8 +192,8 @@ internal sealed class CaptureController
                             root,
                             frozenDesktop: frozen
                         );
-                        result = window.image;
-                        if (!window.captured && result != null)
+                        result = window.Image;
+                        if (!window.UsedWindowSurface && result != null)
                             WarnWindowFallback();
                         sourceWindow = root;
                         break;
@@ -258,7 +258,7 @@ internal sealed class CaptureController
 
             var frozen = FrozenDesktop.Capture(includeCursor: false);
 
-            var region = await new RegionSelector(frozen, searchOnOpen: false, showModeBar: false)
+            var region = await new RegionSelector(frozen)
                 .RunAsync();
             if (region is not { Width: >= 8, Height: >= 8 } saved) return;
 
@@ -428,7 +428,7 @@ internal sealed class CaptureController
         if (d.ShowDialog() != true) return null;
         try
         {
-            ImageOutput.Save(bmp, d.FileName, CaptureSettings.JpegQuality);
+            ImageOutput.Save(bmp, d.FileName, CaptureSettings.JpegQuality, overwrite: true);
             LastSavedPath = d.FileName;
             return d.FileName;
         }
@@ -463,7 +463,7 @@ internal sealed class CaptureController
 
         try
         {
-            ImageOutput.Save(bmp, d.FileName, quality: 95);
+            ImageOutput.Save(bmp, d.FileName, quality: 95, overwrite: true);
             _tray.ShowInfo(Loc("Str_Tray_SavedTitle"), d.FileName);
         }
         catch (Exception ex)
