@@ -7,7 +7,6 @@ using System.Windows; using System.Windows.Automation.Peers; using System.Window
 
 using ZalvoDor.Controls;
 using ZalvoDor.Editor;
-using ZalvoDor.Platform;
 using ZalvoDor.Services; using ZalvoDor.Shell;
 
 namespace ZalvoDor.Shell;

@@ -13,7 +13,6 @@ using System.Windows.Media;
 using TorriTor.Layout;
 using ZalvoDor.Controls;
 using ZalvoDor.Editor;
-using ZalvoDor.Platform;
 using ZalvoDor.Services;
 
 namespace ZalvoDor.Shell;
