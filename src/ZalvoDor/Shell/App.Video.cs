@@ -19,4 +19,7 @@ internal partial class App
         Video?.RunCommand(command);
         return true;
     }
+
+    /// What an exit waits for: a recording stopped and published, or a countdown cleaned up.
+    internal Task<bool> PrepareVideoForExitAsync() => Video?.PrepareForExitAsync() ?? Task.FromResult(true);
 }
