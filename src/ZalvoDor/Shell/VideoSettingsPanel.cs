@@ -22,8 +22,14 @@ internal sealed class VideoSettingsPanel : StackPanel
 
         Choice("Str_VS_Format", ["mp4", "gif"], v => v.ToUpperInvariant(), VideoSettings.Format, v => VideoSettings.Format = v);
         Choice("Str_VS_Mp4Fps", VideoSettings.Mp4FpsChoices, Number, VideoSettings.Mp4Fps, v => VideoSettings.Mp4Fps = v);
-        Choice("Str_VS_Mp4Quality", [0, 1, 2], q => LocaleManager.Loc("Str_VS_Quality" + q), VideoSettings.Mp4Quality, v => VideoSettings.Mp4Quality = v);
-        Choice("Str_VS_Sound", Enum.GetValues<SoundSource>(), s => LocaleManager.Loc("Str_VS_Sound" + s), VideoSettings.Sound, v => VideoSettings.Sound = v);
+        Choice("Str_VS_Mp4Quality", [0, 1, 2], q => LocaleManager.Loc(q switch { 0 => "Str_VS_Quality0", 2 => "Str_VS_Quality2", _ => "Str_VS_Quality1" }), VideoSettings.Mp4Quality, v => VideoSettings.Mp4Quality = v);
+        Choice("Str_VS_Sound", Enum.GetValues<SoundSource>(), s => LocaleManager.Loc(s switch
+        {
+            SoundSource.System => "Str_VS_SoundSystem",
+            SoundSource.Microphone => "Str_VS_SoundMicrophone",
+            SoundSource.Both => "Str_VS_SoundBoth",
+            _ => "Str_VS_SoundNone",
+        }), VideoSettings.Sound, v => VideoSettings.Sound = v);
         Choice("Str_VS_AudioKbps", VideoSettings.AudioKbpsChoices, Number, VideoSettings.AudioKbps, v => VideoSettings.AudioKbps = v);
         Choice("Str_VS_GifFps", VideoSettings.GifFpsChoices, Number, VideoSettings.GifFps, v => VideoSettings.GifFps = v);
         Choice("Str_VS_GifColors", VideoSettings.GifColorChoices, Number, VideoSettings.GifColors, v => VideoSettings.GifColors = v);
