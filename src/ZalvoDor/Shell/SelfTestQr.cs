@@ -82,7 +82,7 @@ internal static class SelfTestQr
             if (CaptureLibrary.QrCodes(id).Single().Text != "https://zalvodor.example/qr")
                 throw new InvalidOperationException("QR results did not survive reopening.");
             var stored = CaptureLibrary.QrCodes(id).Single();
-            if (QrLink.Check(stored.Text).Disposition != QrLinkDisposition.Allowed || stored.Corners.Count != 4)
+            if (QrLink.Check(stored.Text).Disposition != QrLinkDisposition.SafeWeb || stored.Corners.Count != 4)
                 throw new InvalidOperationException("The stored result lost its corners or link assessment.");
             CaptureLibrary.Close();
             var bytes = File.ReadAllBytes(CaptureLibrary.FilePath);

@@ -107,7 +107,7 @@ namespace ZalvoDor.Shell
                 foreach (var theme in new[] { Theme.Black, Theme.Light, Theme.SE98 })
                 {
                     ThemeManager.Apply(theme);
-                    ThemeManager.ApplyAccent(theme, theme == Theme.Light ? Accent.Mauve : Accent.Teal);
+                    ThemeManager.ApplyAccent(theme, theme == Theme.Light ? Accent.Purple : Accent.Teal);
                     await Task.Delay(150);
                     window.UpdateLayout();
                     var root = (FrameworkElement)window.Content!;
