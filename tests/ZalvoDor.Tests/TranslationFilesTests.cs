@@ -1,0 +1,59 @@
+using System.Text.RegularExpressions;
+using ZalvoDor.Services;
+
+namespace ZalvoDor.Tests;
+
+/// Every translation LocaleManager loads is read as it will be: strictly, with exactly the English keys and placeholders.
+public sealed class TranslationFilesTests
+{
+    private static readonly string Strings = Path.Combine(FindSrc(), "ZalvoDor", "Strings");
+
+    private static string FindSrc()
+    {
+        for (var dir = new DirectoryInfo(AppContext.BaseDirectory); dir is not null; dir = dir.Parent)
+            if (File.Exists(Path.Combine(dir.FullName, "src", "ZalvoDor.csproj"))) return Path.Combine(dir.FullName, "src");
+        throw new DirectoryNotFoundException("src/ZalvoDor.csproj");
+    }
+
+    private static Dictionary<string, object> Read(string file, ICollection<string> keys)
+    {
+        using var stream = File.OpenRead(Path.Combine(Strings, file));
+        return TranslationFileReader.Read(stream, keys);
+    }
+
+    /// The {n} and {n:format} items in order of number, and whether any brace stands outside them.
+    private static string Placeholders(string text)
+    {
+        var items = Regex.Matches(text, @"\{\d+(?::[^{}]*)?\}").Select(m => m.Value).Order(StringComparer.Ordinal);
+        bool stray = Regex.Replace(text, @"\{\d+(?::[^{}]*)?\}", "").IndexOfAny(['{', '}']) >= 0;
+        return string.Join(" ", items) + (stray ? " +stray brace" : "");
+    }
+
+    public static TheoryData<string> Translations()
+    {
+        var data = new TheoryData<string>();
+        foreach (string file in Directory.GetFiles(Strings, "*.xaml").Select(Path.GetFileName).Order(StringComparer.Ordinal))
+            if (file != "en-US.xaml") data.Add(file!);
+        return data;
+    }
+
+    [Theory]
+    [MemberData(nameof(Translations))]
+    public void TranslationHasEveryEnglishKeyWithItsPlaceholders(string file)
+    {
+        var english = Read("en-US.xaml", new HashSet<string>(Regex.Matches(File.ReadAllText(Path.Combine(Strings, "en-US.xaml")),
+            "x:Key=\"([^\"]+)\"").Select(m => m.Groups[1].Value)));
+        var translated = Read(file, english.Keys);
+
+        Assert.Empty(english.Keys.Except(translated.Keys).Order());
+        Assert.Empty(translated.Where(t => t.Value is string text && (text.Trim().Length == 0
+            || Placeholders(text) != Placeholders((string)english[t.Key]))).Select(t => $"{t.Key}: {t.Value}"));
+    }
+
+    [Fact]
+    public void EveryLanguageOfTheMenuButEnglishHasItsFile()
+    {
+        string[] cultures = ["cs-CZ", "de", "es", "fr", "hu-HU", "it-IT", "pl-PL"];
+        Assert.Empty(cultures.Where(c => !File.Exists(Path.Combine(Strings, c + ".xaml"))));
+    }
+}
