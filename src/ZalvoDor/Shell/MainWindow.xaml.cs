@@ -48,6 +48,7 @@ internal partial class MainWindow : Window, IAboutHost, IAboutStartup, IAboutTra
         _about = new AboutController(this);
         BuildLanguageMenu();
         BuildCaptureSettings();
+        InitializeEditor();
         new OverlayFocus(this).Track(CaptureSettingsOverlay, AboutOverlay);
         PortableBadge.Visibility = App.IsPortable() ? Visibility.Visible : Visibility.Collapsed;
         FooterCopyright.Text = $"© {AppInfo.ReleaseDate[..4]} ZalvoDor";

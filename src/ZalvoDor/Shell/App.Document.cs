@@ -1,0 +1,249 @@
+using System.Globalization;
+using System.Runtime.InteropServices;
+using System.Windows;
+using System.Windows.Media.Imaging;
+using ZalvoDor.Controls;
+using ZalvoDor.Editor;
+using ZalvoDor.Services;
+
+namespace ZalvoDor.Shell;
+
+/// The open document: which picture the editor shows, where it came from, and what stands between it and
+/// another picture or the exit.
+internal partial class App
+{
+    private EditorDocument? _document;
+    private CaptureItem? _currentItem;
+    private int _albumEpoch;
+
+    /// The picture being edited; null when none is open.
+    public EditorDocument? Document => _document;
+
+    /// The album capture the document edits; its marks go back to the album. Null for files and recoveries.
+    public CaptureItem? CurrentItem => _currentItem;
+
+    /// The capture controller the tray and the editor's capture menu use; null until the tray starts.
+    internal CaptureController? Capture => _capture;
+
+    /// Counts album switches, so that work started for one album never lands in another.
+    internal int AlbumEpoch => _albumEpoch;
+
+    /// Raised after <see cref="Document"/> changes (also when the same document is set again).
+    internal event Action? DocumentChanged;
+
+    /// Raised once an album switch is complete.
+    internal event Action? AlbumSwitched;
+
+    /// What exit was approved against: a relaunch after installing goes ahead only while it still holds.
+    public sealed class ExitApproval(EditorDocument? document, EditorState? state)
+    {
+        public EditorDocument? Document { get; } = document;
+        public EditorState? State { get; } = state;
+    }
+
+    /// Shows <paramref name="document"/> (null closes). A dirty album document stores its marks first; a dirty
+    /// file document asks before it is discarded. False keeps the current document.
+    public bool SetDocument(EditorDocument? document) => SetDocument(document, null);
+
+    private bool SetDocument(EditorDocument? document, CaptureItem? item)
+    {
+        if (_document is { Dirty: true } current && !ReferenceEquals(current, document))
+        {
+            if (_currentItem is { } album)
+            {
+                if (!SaveToAlbum(current, album)) return false;
+            }
+            else if (!Confirm(new ConfirmDialog(LocaleManager.Loc("Str_Doc_UnsavedHeading"), LocaleManager.Loc("Str_Doc_UnsavedDetail"),
+                         LocaleManager.Loc("Str_Doc_Discard"), LocaleManager.Loc("Str_Btn_Cancel"))).Confirmed)
+            {
+                return false;
+            }
+        }
+        if (!ReferenceEquals(_document, document) || item is not null) _currentItem = item;
+        _document = document;
+        DocumentChanged?.Invoke();
+        return true;
+    }
+
+    /// Opens a picture file; an unreadable file leaves the current document and says why.
+    public void OpenImage(string path)
+    {
+        BitmapSource image;
+        try { image = ImageOutput.Load(path); }
+        catch (Exception error) when (error is IOException or UnauthorizedAccessException or NotSupportedException
+                                          or FileFormatException or ArgumentException or COMException or ImageTooLargeException)
+        {
+            _editor?.SetStatus(string.Format(CultureInfo.CurrentCulture, LocaleManager.Loc("Str_Doc_OpenFailed"), Path.GetFileName(path), error.Message));
+            return;
+        }
+        SetDocument(new EditorDocument(image, Path.GetFullPath(path)));
+    }
+
+    /// Opens an album capture with its editable marks. Marks it cannot read open as the flattened output alone
+    /// (no original, no undo) and are never rewritten; an unreadable output throws InvalidDataException.
+    public void OpenLibraryCapture(CaptureItem item)
+    {
+        EditorState? marks;
+        try { marks = CaptureLibrary.LoadMarks(item.Id); }
+        catch (Exception unreadable) when (unreadable is InvalidDataException or NotSupportedException or FileFormatException or COMException)
+        {
+            BitmapSource output;
+            try { output = CaptureLibrary.LoadOutput(item); }
+            catch (Exception error) when (error is NotSupportedException or FileFormatException or ArgumentException
+                                              or COMException or OverflowException)
+            {
+                throw new InvalidDataException("The capture's flattened picture cannot be read.", error);
+            }
+            SetDocument(new EditorDocument(output, null, item.Taken) { Recovery = AlbumRecovery.Flattened });
+            return;
+        }
+        var original = CaptureLibrary.LoadImage(item);
+        SetDocument(marks is null ? new EditorDocument(original, null, item.Taken) : EditorDocument.Restore(original, marks, item.Taken), item);
+    }
+
+    /// Opens a separate copy of the capture's unmarked original; it never writes back to the album.
+    public void RecoverLibraryOriginal(CaptureItem item)
+        => SetDocument(new EditorDocument(CaptureLibrary.LoadImage(item), null, item.Taken) { Recovery = AlbumRecovery.Original });
+
+    /// The document now lives in its file: later switches no longer write its marks to the album.
+    public void DocumentSavedToFile(EditorDocument document)
+    {
+        if (ReferenceEquals(document, _document)) _currentItem = null;
+    }
+
+    /// Drops what the old album's pending work would deliver (OCR, QR) once another album is open.
+    public void CompleteAlbumSwitch()
+    {
+        _albumEpoch++;
+        if (_currentItem is { } item && !CaptureLibrary.IsCurrent(item)) _currentItem = null;
+        AlbumSwitched?.Invoke();
+    }
+
+    /// Waits for the album writer, then refuses when anything changed meanwhile (another document, an edit, an
+    /// open text box, which is committed); asks about unsaved work and pending captures.
+    public async Task<bool> CanExitAsync()
+    {
+        var document = _document;
+        var state = document?.State;
+        await CaptureLibrary.RetryPendingAsync();
+        if (_editor?.CommitOpenText() == true) return false;
+        if (!ReferenceEquals(document, _document) || !ReferenceEquals(state, _document?.State)) return false;
+
+        if (_document is { Dirty: true } dirty)
+        {
+            if (_currentItem is { } album)
+            {
+                if (!SaveToAlbum(dirty, album)) return false;
+            }
+            else
+            {
+                var ask = Confirm(new ConfirmDialog(LocaleManager.Loc("Str_Doc_ExitHeading"), LocaleManager.Loc("Str_Doc_ExitDetail"),
+                    LocaleManager.Loc("Str_Doc_SaveExit"), LocaleManager.Loc("Str_Btn_Cancel"), alternativeText: LocaleManager.Loc("Str_Doc_DiscardExit")));
+                if (!ask.Alternative && (!ask.Confirmed || !SaveForExit(dirty))) return false;
+            }
+        }
+
+        if (CaptureLibrary.PendingCount is > 0 and var pending)
+        {
+            var ask = Confirm(new ConfirmDialog(LocaleManager.Loc("Str_Doc_PendingHeading"),
+                string.Format(CultureInfo.CurrentCulture, LocaleManager.Loc("Str_Doc_PendingDetail"), pending),
+                LocaleManager.Loc("Str_Doc_ExitAnyway"), LocaleManager.Loc("Str_Btn_Cancel"), cancelIsDefault: true));
+            if (!ask.Confirmed) return false;
+        }
+        return true;
+    }
+
+    /// The document and state exit was approved with.
+    public ExitApproval CaptureExitApproval() => new(_document, _document?.State);
+
+    /// Calls <paramref name="relaunch"/> only while nothing changed since <paramref name="approval"/>; an open text
+    /// box is committed into the document and refuses too. May be called off the UI thread.
+    public bool TryCompleteRelaunch(ExitApproval approval, Func<bool> relaunch)
+    {
+        var unchanged = Dispatcher.Invoke(() => _editor?.CommitOpenText() != true
+            && ReferenceEquals(approval.Document, _document) && ReferenceEquals(approval.State, _document?.State));
+        return unchanged && relaunch();
+    }
+
+    /// Another copy asked to open a file or an album capture (`library:&lt;album&gt;:&lt;id&gt;`).
+    private void OpenRequested(string target)
+    {
+        ShowEditor();
+        if (!target.StartsWith("library:", StringComparison.Ordinal))
+        {
+            OpenImage(target);
+            return;
+        }
+        var parts = target.Split(':');
+        if (parts.Length == 3 && long.TryParse(parts[2], NumberStyles.Integer, CultureInfo.InvariantCulture, out var id)
+            && CaptureLibrary.IsOpen && CaptureLibrary.CaptureReference(id) == target
+            && CaptureLibrary.Items().FirstOrDefault(item => item.Id == id) is { } capture)
+        {
+            try { OpenLibraryCapture(capture); }
+            catch (InvalidDataException error) { _editor?.SetStatus(error.Message); }
+        }
+        else
+        {
+            _editor?.SetStatus(string.Format(CultureInfo.CurrentCulture, LocaleManager.Loc("Str_Doc_NoCapture"), target));
+        }
+    }
+
+    /// The editor's side of a capture controller: a capture held for review opens in review; a finished one
+    /// opens when the capture settings ask for the editor, and always for a QR reading.
+    private void WireEditor(CaptureController capture)
+    {
+        capture.ReviewRequested += (image, taken, mode) =>
+        {
+            ShowEditor();
+            _editor?.BeginReview(new EditorDocument(image, null, taken), taken, mode);
+        };
+        capture.Captured += (image, taken, saved, isQr) =>
+        {
+            if (!isQr && !CaptureSettings.OpenEditorAfterCapture) return;
+            if (SetDocument(new EditorDocument(image, saved, taken) { ReadQr = isQr })) ShowEditor();
+        };
+    }
+
+    /// Drains the open requests other copies of ZalvoDor send (`--open`).
+    private void ListenForOpenRequests() => Listen(OpenWakeName, OpenRequests, OpenRequested);
+
+    private bool SaveToAlbum(EditorDocument document, CaptureItem item)
+    {
+        if (CaptureLibrary.SaveMarks(item.Id, document.State, document.Original, document.Render(), item.Session))
+        {
+            document.MarkSaved();
+            return true;
+        }
+        _editor?.SetStatus(LocaleManager.Loc("Str_Doc_AlbumSaveFailed"));
+        return false;
+    }
+
+    /// Saves to the document's own file when it can take the picture; else through the editor's Save As.
+    private bool SaveForExit(EditorDocument document)
+    {
+        if (document.FilePath is { } path && ImageOutput.CanSaveInPlace(path))
+        {
+            try
+            {
+                ImageOutput.Save(document.Render(), path, CaptureSettings.JpegQuality, overwrite: true);
+                document.MarkSaved();
+                DocumentSavedToFile(document);
+                return true;
+            }
+            catch (Exception error) when (error is IOException or UnauthorizedAccessException or NotSupportedException or ArgumentException)
+            {
+                _editor?.SetStatus(error.Message);
+                return false;
+            }
+        }
+        return _editor?.SaveAs(document) == true;
+    }
+
+    private ConfirmDialog Confirm(ConfirmDialog dialog)
+    {
+        if (_editor is { IsVisible: true } owner) dialog.Owner = owner;
+        else dialog.WindowStartupLocation = WindowStartupLocation.CenterScreen;
+        dialog.ShowDialog();
+        return dialog;
+    }
+}
