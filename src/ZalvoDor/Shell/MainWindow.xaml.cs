@@ -48,6 +48,7 @@ internal partial class MainWindow : Window, IAboutHost, IAboutStartup, IAboutTra
         _about = new AboutController(this);
         BuildLanguageMenu();
         BuildCaptureSettings();
+        InitializeLibrary();
         InitializeEditor();
         new OverlayFocus(this).Track(CaptureSettingsOverlay, AboutOverlay);
         PortableBadge.Visibility = App.IsPortable() ? Visibility.Visible : Visibility.Collapsed;

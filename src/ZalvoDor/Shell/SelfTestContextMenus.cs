@@ -272,7 +272,7 @@ internal static class SelfTestContextMenus
                 new Native.Win32.RECT { Left = 0, Top = 0, Right = 1920, Bottom = 1080 }, true);
             var box = new CaptureBar(new RegionSelector(
                 new FrozenDesktop(bounds.Bounds, new byte[1920 * 1080 * 4], new[] { bounds },
-                    Array.Empty<ZalvoDor.Capture.WindowBounds>()), skipWindows: false),
+                    Array.Empty<ZalvoDor.Capture.WindowBounds>()), windowOnly: false),
                 bounds);
             var frame = (FrameworkElement)box.Content!;
             frame.Measure(new Size(double.PositiveInfinity, double.PositiveInfinity));
