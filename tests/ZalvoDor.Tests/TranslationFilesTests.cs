@@ -53,7 +53,7 @@ public sealed class TranslationFilesTests
     [Fact]
     public void EveryLanguageOfTheMenuButEnglishHasItsFile()
     {
-        string[] cultures = ["cs-CZ", "de", "es", "fr", "hu-HU", "it-IT", "pl-PL"];
+        string[] cultures = ["bn", "cs-CZ", "de", "es", "fr", "hu-HU", "it-IT", "ja-JP", "kk-KZ", "pl-PL"];
         Assert.Empty(cultures.Where(c => !File.Exists(Path.Combine(Strings, c + ".xaml"))));
     }
 }
