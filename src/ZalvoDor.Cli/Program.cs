@@ -715,7 +715,7 @@ public static class Program
             case CaptureMode.Window:
                 if (pick)
                 {
-                    RegionSelector windowPicker = new(frozen, windowMode: true);
+                    RegionSelector windowPicker = new(frozen, windowOnly: true);
                     Win32.RECT? area = await windowPicker.RunAsync();
                     if (area is null) break;
                     if (windowPicker.PickedWindow == IntPtr.Zero) { bmp = frozen.Crop(area.Value); break; }
@@ -869,7 +869,7 @@ public static class Program
             case CaptureMode.Region:
             case CaptureMode.Window:
                 App.InitializeKit();
-                RegionSelector selector = new(FrozenDesktop.Capture(false), windowMode: mode == CaptureMode.Window);
+                RegionSelector selector = new(FrozenDesktop.Capture(false), windowOnly: mode == CaptureMode.Window);
                 if (await selector.RunAsync() is not { } chosen)
                 {
                     Err.WriteLine("Recording cancelled.");
