@@ -76,7 +76,7 @@ internal static class SelfTestEditorKeyboard
             CaptureLibrary.UseFolder(Path.Combine(folder, "library"));
             CaptureLibrary.BackgroundWork = false;
             App.InitializeKit();
-            _ = LocaleManager.Apply(Locale.EnUS);
+            LocaleManager.Apply(Locale.EnUS);
             if (!CaptureLibrary.OpenAuto())
             {
                 throw new InvalidOperationException("The scratch library did not open.");
