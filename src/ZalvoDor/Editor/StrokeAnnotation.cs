@@ -7,7 +7,7 @@ using System.Windows.Media;
 namespace ZalvoDor.Editor;
 
 /// <summary>A pen or highlighter stroke: immutable points + width + colour.</summary>
-public sealed record StrokeAnnotation(ImmutableArray<Point> Points, Color Color, double Width, bool Highlighter)
+public sealed record StrokeAnnotation(ImmutableArray<Point> Points, Color Color, double Width, bool Highlighter = false)
     : Annotation(Color, Width)
 {
     private Geometry? _geometry;

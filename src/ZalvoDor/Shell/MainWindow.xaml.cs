@@ -50,7 +50,7 @@ internal partial class MainWindow : Window, IAboutHost, IAboutStartup, IAboutTra
         BuildCaptureSettings();
         InitializeLibrary();
         InitializeEditor();
-        new OverlayFocus(this).Track(CaptureSettingsOverlay, AboutOverlay);
+        new OverlayFocus(this).Track(CaptureSettingsOverlay, VideoSettingsOverlay, AboutOverlay);
         PortableBadge.Visibility = App.IsPortable() ? Visibility.Visible : Visibility.Collapsed;
         FooterCopyright.Text = $"© {AppInfo.ReleaseDate[..4]} ZalvoDor";
         FooterCopyright.Visibility = App.IsPortable() ? Visibility.Collapsed : Visibility.Visible;
@@ -112,7 +112,7 @@ internal partial class MainWindow : Window, IAboutHost, IAboutStartup, IAboutTra
     // ---- Overlays ----
     private void ShowOverlay(FrameworkElement overlay)
     {
-        foreach (var other in new FrameworkElement[] { CaptureSettingsOverlay, AboutOverlay })
+        foreach (var other in new FrameworkElement[] { CaptureSettingsOverlay, VideoSettingsOverlay, AboutOverlay })
             if (other != overlay) other.Visibility = Visibility.Collapsed;
         overlay.Visibility = Visibility.Visible;
         Anim.FadeIn(overlay);
@@ -123,12 +123,14 @@ internal partial class MainWindow : Window, IAboutHost, IAboutStartup, IAboutTra
         bool listening = CaptureSettingsOverlay.IsVisible;
         CaptureSettingsOverlay.Visibility = Visibility.Collapsed;
         AboutOverlay.Visibility = Visibility.Collapsed;
+        VideoSettingsOverlay.Visibility = Visibility.Collapsed;
         if (listening) _tray?.Resume();
     }
 
     internal void TestShowAbout() => ShowAboutOverlay();
     internal void TestShowCaptureSettings() => ShowCaptureSettings(advanced: false);
     internal void TestShowShortcuts(bool advanced) => ShowCaptureSettings(advanced);
+    internal void TestShowVideoSettings() => ShowOverlay(VideoSettingsOverlay);
     internal void TestCloseOverlays() => CloseOverlays();
 
     private void OnCaptureSettings(object sender, RoutedEventArgs e) => ShowCaptureSettings(advanced: false);
@@ -250,6 +252,7 @@ internal partial class MainWindow : Window, IAboutHost, IAboutStartup, IAboutTra
         AutomationProperties.SetName(DockMenuButton, LocaleManager.Loc("Str_Dock_Menu"));
         CaptureSettingsClose.Content = DialogChrome.CloseGlyph(LocaleManager.Loc("Str_Sys_Close"), CloseOverlays);
         AboutClose.Content = DialogChrome.CloseGlyph(LocaleManager.Loc("Str_Sys_Close"), CloseOverlays);
+        VideoSettingsClose.Content = DialogChrome.CloseGlyph(LocaleManager.Loc("Str_Sys_Close"), CloseOverlays);
         Relocalized?.Invoke();
         _tray?.Relocalize();
     }
@@ -287,7 +290,7 @@ internal partial class MainWindow : Window, IAboutHost, IAboutStartup, IAboutTra
         }
     }
 
-    private void OnVideoSettings(object sender, RoutedEventArgs e) => VideoSettingsRequested?.Invoke();
+    private void OnVideoSettings(object sender, RoutedEventArgs e) => ShowOverlay(VideoSettingsOverlay);
     private void OnLibrarySearch(object sender, RoutedEventArgs e) => LibrarySearchRequested?.Invoke();
     private void OnNewCollection(object sender, RoutedEventArgs e) => NewCollectionRequested?.Invoke();
     private void OnQrReading(object sender, RoutedEventArgs e) => QrReadingRequested?.Invoke();
@@ -295,7 +298,7 @@ internal partial class MainWindow : Window, IAboutHost, IAboutStartup, IAboutTra
     private void OnToolbarOverflow(object sender, RoutedEventArgs e) => ToolbarOverflowRequested?.Invoke();
 
     /// The rail and title-bar buttons whose work belongs to the library, editor and video parts.
-    internal event Action? VideoSettingsRequested, LibrarySearchRequested, NewCollectionRequested, QrReadingRequested,
+    internal event Action? LibrarySearchRequested, NewCollectionRequested, QrReadingRequested,
         LibrarySettingsRequested, ToolbarOverflowRequested;
 
     internal DockHost TestNavigationDock => NavigationDock;
@@ -310,7 +313,7 @@ internal partial class MainWindow : Window, IAboutHost, IAboutStartup, IAboutTra
             _themePicker.ToggleFilmGrain();
             e.Handled = true;
         }
-        else if (key == Key.Escape && (CaptureSettingsOverlay.IsVisible || AboutOverlay.IsVisible))
+        else if (key == Key.Escape && (CaptureSettingsOverlay.IsVisible || VideoSettingsOverlay.IsVisible || AboutOverlay.IsVisible))
         {
             CloseOverlays();
             e.Handled = true;
