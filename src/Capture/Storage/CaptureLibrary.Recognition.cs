@@ -18,9 +18,8 @@ internal static partial class CaptureLibrary
     /// <summary>
     /// Makes the text reader for an open album, asked once per session; null reads no text. The reader gets the output
     /// PNG; a failure is not stored (the capture is tried again in a later session), "" is stored as read.
-    /// The editor part points it at <c>TextRecognition.CreateRecognizer</c>.
     /// </summary>
-    public static Func<Func<byte[], Task<string?>>?> OcrEngineFactory { get; set; } = static () => null;
+    public static Func<Func<byte[], Task<string?>>?> OcrEngineFactory { get; set; } = TextRecognition.CreateRecognizer;
 
     /// <summary>Background QR reading of every capture; off until turned on.</summary>
     public static bool QrReadingEnabled
