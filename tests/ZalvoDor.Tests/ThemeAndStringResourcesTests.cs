@@ -61,7 +61,7 @@ public sealed class ThemeAndStringResourcesTests
             // The style dictionary reaches theme keys by DynamicResource only.
             foreach (string key in keys)
                 Assert.DoesNotContain("{StaticResource " + key + "}", File.ReadAllText(Path.Combine(Themes, "Styles.xaml")));
-            if (theme is not (Theme.Dark or Theme.Light or Theme.Black)) continue;
+            if (theme is not (Theme.Dark or Theme.Light or Theme.Black or Theme.SE98)) continue;
             foreach (Accent accent in Enum.GetValues<Accent>().Where(a => a != Accent.Green))
             {
                 var accentKeys = Keys(Path.Combine(Themes, "Accents", theme.ToString(), accent + ".xaml"));
@@ -69,6 +69,6 @@ public sealed class ThemeAndStringResourcesTests
                 Assert.Empty(accentKeys.Except(keys));
             }
         }
-        Assert.Equal(3 * 7, Directory.GetFiles(Path.Combine(Themes, "Accents"), "*.xaml", SearchOption.AllDirectories).Length);
+        Assert.Equal(4 * 7, Directory.GetFiles(Path.Combine(Themes, "Accents"), "*.xaml", SearchOption.AllDirectories).Length);
     }
 }

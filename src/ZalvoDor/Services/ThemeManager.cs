@@ -55,7 +55,7 @@ internal static class ThemeManager
     private static void ApplyAccentDictionary()
     {
         Accent accent = AccentChoiceFor(Current);
-        bool hasFiles = Current is Theme.Dark or Theme.Light or Theme.Black && accent != Accent.Green;
+        bool hasFiles = Current is Theme.Dark or Theme.Light or Theme.Black or Theme.SE98 && accent != Accent.Green;
         _accent = Swap(_accent, hasFiles ? new ResourceDictionary { Source = Pack($"Themes/Accents/{Current}/{accent}.xaml") } : null);
     }
 
