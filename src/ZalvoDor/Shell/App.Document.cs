@@ -1,4 +1,5 @@
 using System.Globalization;
+using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 using System.Windows;
 using System.Windows.Media.Imaging;
@@ -15,6 +16,12 @@ internal partial class App
     private EditorDocument? _document;
     private CaptureItem? _currentItem;
     private int _albumEpoch;
+    /// Captures the album stored, by the picture stored (id, album session): a review of that picture edits that capture.
+    private readonly ConditionalWeakTable<BitmapSource, Tuple<long, long>> _stored = new();
+    /// The picture under review, until its album capture is known.
+    private EditorDocument? _reviewed;
+    /// An accepted review whose marks the album capture has not got yet.
+    private EditorDocument? _owedMarks;
 
     /// The picture being edited; null when none is open.
     public EditorDocument? Document => _document;
@@ -47,6 +54,7 @@ internal partial class App
 
     private bool SetDocument(EditorDocument? document, CaptureItem? item)
     {
+        if (!ReferenceEquals(_document, document) && !SettleOwedMarks(waitForPending: true)) return false;
         if (_document is { Dirty: true } current && !ReferenceEquals(current, document))
         {
             if (_currentItem is { } album)
@@ -60,6 +68,7 @@ internal partial class App
             }
         }
         if (!ReferenceEquals(_document, document) || item is not null) _currentItem = item;
+        if (!ReferenceEquals(_reviewed, document)) _reviewed = null;
         _document = document;
         DocumentChanged?.Invoke();
         return true;
@@ -111,6 +120,10 @@ internal partial class App
         if (ReferenceEquals(document, _document)) _currentItem = null;
     }
 
+    /// Before another album opens: a picture of this album closes, its marks stored first; false keeps it and the album.
+    internal bool ReleaseAlbumDocument()
+        => _currentItem is null && (_owedMarks is null || !ReferenceEquals(_owedMarks, _document)) || SetDocument(null);
+
     /// Drops what the old album's pending work would deliver (OCR, QR) once another album is open.
     public void CompleteAlbumSwitch()
     {
@@ -128,6 +141,7 @@ internal partial class App
         await CaptureLibrary.RetryPendingAsync();
         if (_editor?.CommitOpenText() == true) return false;
         if (!ReferenceEquals(document, _document) || !ReferenceEquals(state, _document?.State)) return false;
+        if (!SettleOwedMarks(waitForPending: false)) return false;
 
         if (_document is { Dirty: true } dirty)
         {
@@ -192,6 +206,8 @@ internal partial class App
     /// opens when the capture settings ask for the editor, and always for a QR reading.
     private void WireEditor(CaptureController capture)
     {
+        CaptureLibrary.CaptureStored -= OnCaptureStored;
+        CaptureLibrary.CaptureStored += OnCaptureStored;
         capture.ReviewRequested += (image, taken, mode) =>
         {
             ShowEditor();
@@ -202,6 +218,62 @@ internal partial class App
             if (!isQr && !CaptureSettings.OpenEditorAfterCapture) return;
             if (SetDocument(new EditorDocument(image, saved, taken) { ReadQr = isQr })) ShowEditor();
         };
+    }
+
+    /// A picture held for review edits the album capture it was filed as: known now when the album already stored
+    /// it, otherwise once the album stores it.
+    internal void LinkReview(EditorDocument document)
+    {
+        if (!ReferenceEquals(document, _document) || _currentItem is not null) return;
+        _reviewed = document;
+        if (_stored.TryGetValue(document.Original, out var stored)) Link(document.Original, stored.Item1, stored.Item2);
+    }
+
+    /// An accepted review is done: its marks go to its album capture now, or once the album has stored it.
+    internal void ReviewAccepted(EditorDocument document)
+    {
+        if (!ReferenceEquals(document, _document) || _currentItem is not { } item || !SaveToAlbum(document, item)) _owedMarks = document;
+        document.MarkSaved();
+    }
+
+    /// Raised on the thread that stored the capture; the link is made on the UI thread.
+    private void OnCaptureStored(BitmapSource image, long id)
+    {
+        var session = CaptureLibrary.Session;
+        if (Dispatcher.CheckAccess()) Link(image, id, session);
+        else Dispatcher.BeginInvoke(() => Link(image, id, session));
+    }
+
+    private void Link(BitmapSource image, long id, long session)
+    {
+        _stored.AddOrUpdate(image, Tuple.Create(id, session));
+        if (_reviewed is not { } document || !ReferenceEquals(document, _document) || !ReferenceEquals(document.Original, image)) return;
+        _currentItem = CaptureLibrary.Items().FirstOrDefault(item => item.Id == id && item.Session == session);
+        if (_currentItem is null) return;
+        _reviewed = null;
+        SettleOwedMarks(waitForPending: false);
+    }
+
+    /// Stores the marks an accepted review owes its album capture. Before the capture is stored the review stays
+    /// (false) while the album still has captures to store; with none left it never will be, and the debt goes.
+    private bool SettleOwedMarks(bool waitForPending)
+    {
+        if (_owedMarks is not { } owed || !ReferenceEquals(owed, _document)) return true;
+        if (_currentItem is { } item)
+        {
+            if (!SaveToAlbum(owed, item)) return false;
+        }
+        else if (CaptureLibrary.PendingCount > 0)
+        {
+            if (waitForPending)
+            {
+                _editor?.SetStatus(LocaleManager.Loc("Str_Doc_ReviewPending"));
+                return false;
+            }
+            return true;
+        }
+        _owedMarks = null;
+        return true;
     }
 
     /// Drains the open requests other copies of ZalvoDor send (`--open`).

@@ -15,6 +15,7 @@ internal partial class MainWindow
 {
     private static readonly string[] LibraryViews = ["shelves", "flow", "grid", "timeline"];
     private static readonly string[] KeepChoices = ["all", "count:50", "count:200", "count:1000"];
+    private const int RecentCount = 10;
 
     private CollectionStrip _navigationStrip = null!;
     private CollectionStrip _strip = null!;
@@ -29,7 +30,7 @@ internal partial class MainWindow
     internal Func<AlbumsDialog, bool?> PresentAlbums { get; set; } = dialog => dialog.ShowDialog();
 
     internal CollectionStrip TestNavigationStrip => _navigationStrip;
-    internal CollectionStrip TestStrip => _strip;
+    internal CollectionStrip TestStrip => LibraryShowing ? _navigationStrip : _strip;
     internal LibraryView TestLibrary => Library;
     internal AlbumsDialog? TestAlbumsDialog => _albums;
     internal bool TestAlbumsOpen => _albums is { IsVisible: true };
@@ -162,6 +163,20 @@ internal partial class MainWindow
         {
             SetStatus(error.Message);
         }
+    }
+
+    /// The latest captures of the album, newest first; one opens in the editor.
+    private void OnRecentMenu(object sender, RoutedEventArgs e)
+    {
+        RecentMenu.Items.Clear();
+        foreach (var item in CaptureLibrary.Items().Where(i => !i.IsVideo).Take(RecentCount))
+        {
+            var entry = new MenuItem { Header = $"{item.Taken.ToString("g", CultureInfo.CurrentCulture)}   {item.Window}" };
+            entry.Click += (_, _) => OpenLibraryCapture(item);
+            RecentMenu.Items.Add(entry);
+        }
+        if (RecentMenu.Items.Count == 0) RecentMenu.Items.Add(new MenuItem { Header = LocaleManager.Loc("Str_Recent_None"), IsEnabled = false });
+        OpenMenu(RecentMenu, RecentBtn);
     }
 
     /// A document hides the album and both strips follow its capture; no document shows the album.
@@ -339,6 +354,7 @@ internal partial class MainWindow
     /// for its password until it opens or the user gives up. The album surfaces wait meanwhile.
     private async Task OpenAlbumAsync(string path)
     {
+        if (!App.Instance.ReleaseAlbumDocument()) return;
         _albumSwitches++;
         SetAlbumSurfacesEnabled(false);
         try

@@ -41,7 +41,8 @@ internal partial class MainWindow : Window, IAboutHost, IAboutStartup, IAboutTra
         StripDock.Side = Settings.Get("StripSide") == nameof(DockSide.Bottom) ? DockSide.Bottom : DockSide.Top;
         StripDock.Body = ContentPane;
         NavigationDock.SideChanged += () => Settings.Set("SidebarSide", NavigationDock.Side.ToString());
-        StripDock.SideChanged += () => Settings.Set("StripSide", StripDock.Side.ToString());
+        // The carousel's place is kept as the window closes, so that docking for a layout never overwrites it meanwhile.
+        Closed += (_, _) => Settings.Set("StripSide", StripDock.Side.ToString());
         FlyoutPlacement.UsePane(ContentPane);
 
         _themePicker = new ThemePicker(this, ThemeMenu, ThemeButton, ContentPane);
@@ -53,7 +54,6 @@ internal partial class MainWindow : Window, IAboutHost, IAboutStartup, IAboutTra
         new OverlayFocus(this).Track(CaptureSettingsOverlay, VideoSettingsOverlay, AboutOverlay);
         PortableBadge.Visibility = App.IsPortable() ? Visibility.Visible : Visibility.Collapsed;
         FooterCopyright.Text = $"© {AppInfo.ReleaseDate[..4]} ZalvoDor";
-        FooterCopyright.Visibility = App.IsPortable() ? Visibility.Collapsed : Visibility.Visible;
         PrintScreenKeyToggle.IsChecked = PrintScreenKey.Enabled;
 
         PreviewKeyDown += OnPreviewKeyDown;
@@ -302,7 +302,9 @@ internal partial class MainWindow : Window, IAboutHost, IAboutStartup, IAboutTra
         LibrarySettingsRequested, ToolbarOverflowRequested;
 
     internal DockHost TestNavigationDock => NavigationDock;
-    internal DockHost TestStripDock => StripDock;
+
+    /// The dock of the current mode's collection strip: the sidebar over the album, the carousel beside the editor.
+    internal DockHost TestStripDock => LibraryShowing ? NavigationDock : StripDock;
 
     // ---- Keys and window ----
     private void OnPreviewKeyDown(object sender, KeyEventArgs e)
@@ -323,6 +325,9 @@ internal partial class MainWindow : Window, IAboutHost, IAboutStartup, IAboutTra
             StripDock.HandleKey(e);
         }
     }
+
+    /// The badge explains itself on a click as on hover.
+    private void OnPortableBadge(object sender, RoutedEventArgs e) => ((ToolTip)PortableBadge.ToolTip).IsOpen = true;
 
     private void OnMinimize(object sender, RoutedEventArgs e) => WindowState = WindowState.Minimized;
     private void OnMaximize(object sender, RoutedEventArgs e)
