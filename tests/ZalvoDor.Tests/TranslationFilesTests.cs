@@ -53,7 +53,8 @@ public sealed class TranslationFilesTests
     [Fact]
     public void EveryLanguageOfTheMenuButEnglishHasItsFile()
     {
-        string[] cultures = ["bn", "cs-CZ", "de", "es", "fr", "hu-HU", "it-IT", "ja-JP", "kk-KZ", "pl-PL"];
+        string[] cultures = ["bn", "cs-CZ", "de", "es", "fr", "hu-HU", "it-IT", "ja-JP", "kk-KZ", "pl-PL", "ru-RU",
+            "nb-NO", "pt-BR", "tr-TR", "uk-UA", "vi-VN", "zh-CN", "zh-TW", "sl-SI"];
         Assert.Empty(cultures.Where(c => !File.Exists(Path.Combine(Strings, c + ".xaml"))));
     }
 }
