@@ -14,7 +14,7 @@ namespace ZalvoDor.Shell;
 internal partial class MainWindow
 {
     private static readonly string[] LibraryViews = ["shelves", "flow", "grid", "timeline"];
-    private static readonly string[] KeepChoices = ["all", "count:50", "count:200", "count:1000"];
+    private static readonly string[] KeepChoices = ["all", "count:100", "count:200", "count:1000"];
     private const int RecentCount = 10;
 
     private CollectionStrip _navigationStrip = null!;

@@ -339,10 +339,11 @@ internal partial class MainWindow : Window, IAboutHost, IAboutStartup, IAboutTra
         Close();
     }
 
-    /// A system close (Alt+F4, the taskbar) hides the window while the tray keeps ZalvoDor running.
+    /// A system close (Alt+F4, the taskbar) hides the app's editor while the tray keeps ZalvoDor running; the close
+    /// button, and any other window, really close.
     private void OnClosingWindow(object? sender, System.ComponentModel.CancelEventArgs e)
     {
-        if (_closing || !App.CloseToTray) return;
+        if (_closing || !ReferenceEquals(App.Instance.EditorWindow, this)) return;
         e.Cancel = true;
         Hide();
     }
