@@ -333,8 +333,14 @@ internal partial class MainWindow : Window, IAboutHost, IAboutStartup, IAboutTra
     private void OnMaximize(object sender, RoutedEventArgs e)
         => WindowState = WindowState == WindowState.Maximized ? WindowState.Normal : WindowState.Maximized;
 
+    /// The close button leaves ZalvoDor unless it is set to keep running in the tray; then it releases the window.
     private void OnCloseButton(object sender, RoutedEventArgs e)
     {
+        if (!App.CloseToTray && ReferenceEquals(App.Instance.EditorWindow, this))
+        {
+            App.Instance.RequestExit();
+            return;
+        }
         _closing = true;
         Close();
     }
