@@ -59,6 +59,7 @@ internal partial class MainWindow : Window, IAboutHost, IAboutStartup, IAboutTra
         PreviewKeyDown += OnPreviewKeyDown;
         Closing += OnClosingWindow;
         Closed += (_, _) => _tray?.Resume();
+        SquareCornersIn98SE();
         ThemeManager.ThemeChanged += OnThemeChanged;
         Closed += (_, _) => ThemeManager.ThemeChanged -= OnThemeChanged;
         Loaded += (_, _) => DwmChrome.SetThemeBorder(this);
@@ -267,9 +268,13 @@ internal partial class MainWindow : Window, IAboutHost, IAboutStartup, IAboutTra
 
     private void OnThemeChanged()
     {
+        SquareCornersIn98SE();
         DwmChrome.SetThemeBorder(this);
         _themePicker.Refresh();
     }
+
+    /// The Width icon's bar is square in 98SE and rounded elsewhere.
+    private void SquareCornersIn98SE() => WidthIcon.RadiusX = WidthIcon.RadiusY = ThemeManager.Current == Theme.SE98 ? 0 : 1;
 
     // ---- Rail ----
     private void OnDockMenu(object sender, RoutedEventArgs e)
