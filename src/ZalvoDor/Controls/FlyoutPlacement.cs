@@ -36,6 +36,7 @@ internal static class FlyoutPlacement
         menu.HorizontalOffset = menu.VerticalOffset = 0;
         menu.CustomPopupPlacementCallback = (size, _, _) => Place(anchor, size, right, MenuHalo(menu));
         menu.Placement = PlacementMode.Custom;
+        menu.MaxHeight = FitHeight(anchor, MenuHalo(menu));
     }
 
     public static void AttachInsidePane(Popup popup, FrameworkElement? anchor, bool right)
@@ -66,6 +67,18 @@ internal static class FlyoutPlacement
         double x = right ? corner.X - popupSize.Width + halo.Right * scaleX : corner.X - halo.Left * scaleX;
         double y = corner.Y - halo.Top * scaleY;
         return [new CustomPopupPlacement(new Point(x - origin.X, y - origin.Y), PopupPrimaryAxis.None)];
+    }
+
+    /// The tallest the menu may be for its face to keep the inset clear of the pane's bottom as of its top;
+    /// past it the menu scrolls. Measured on screen, in the anchor's scale, as the popup is.
+    private static double FitHeight(FrameworkElement anchor, Thickness halo)
+    {
+        FrameworkElement pane = PaneFor(anchor);
+        if (pane.ActualHeight <= 0 || PresentationSource.FromVisual(anchor) is null || PresentationSource.FromVisual(pane) is null)
+            return double.PositiveInfinity;
+        double scaleY = (anchor.PointToScreen(new Point(0, 1)) - anchor.PointToScreen(new Point())).Length;
+        double paneHeight = (pane.PointToScreen(new Point(0, pane.ActualHeight)) - pane.PointToScreen(new Point())).Length;
+        return scaleY > 0 ? Math.Max(0, paneHeight / scaleY - 2 * Inset + halo.Top + halo.Bottom) : double.PositiveInfinity;
     }
 
     /// The pane set by UsePane when it is shown beside the anchor, else the anchor's window content.

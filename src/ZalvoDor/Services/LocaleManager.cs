@@ -60,7 +60,10 @@ internal static class LocaleManager
     /// Reads a translation strictly: only keys that English has; a missing text falls back to English per key.
     private static ResourceDictionary? Translation(Locale locale, ResourceDictionary english)
     {
-        var info = Application.GetResourceStream(new Uri($"ZalvoDor/Strings/{CultureName(locale)}.xaml", UriKind.Relative));
+        System.Windows.Resources.StreamResourceInfo? info;
+        // A language without a file of its own throws rather than returning null; it reads as English.
+        try { info = Application.GetResourceStream(new Uri($"ZalvoDor/Strings/{CultureName(locale)}.xaml", UriKind.Relative)); }
+        catch (IOException) { return null; }
         if (info is null) return null;
         using Stream stream = info.Stream;
         HashSet<string> keys = english.Keys.OfType<string>().ToHashSet(StringComparer.Ordinal);
