@@ -40,6 +40,13 @@ internal sealed class CollectionBrowser : ListBox
                     </ControlTemplate>
                 </Setter.Value>
             </Setter>
+            <Style.Triggers>
+                <!-- A pile's tilted photos reach up to 12 px above their artwork: the row makes room so the list's
+                     viewport does not slice the first row's. -->
+                <DataTrigger Binding="{Binding Style}" Value="pile">
+                    <Setter Property="Padding" Value="10 12 10 6"/>
+                </DataTrigger>
+            </Style.Triggers>
         </Style>
         """);
 

@@ -106,6 +106,8 @@ internal partial class MainWindow
             Library.CreateCollection();
         };
         LibrarySettingsRequested += ShowAlbums;
+        // After the window's own handler has put the sidebar's sides on the rail's menu.
+        RailMenu.Opened += (_, _) => _navigationStrip.AddSidebarOptions(RailMenu);
         CollectionPickerBtn.Click += (_, _) => _navigationStrip.SourceMenu(CollectionPickerBtn).IsOpen = true;
         _stripChooser.SelectionChanged += (_, _) =>
         {
@@ -135,6 +137,8 @@ internal partial class MainWindow
     private void ShowLibrary(bool show)
     {
         Library.Visibility = show ? Visibility.Visible : Visibility.Collapsed;
+        // The album's carousel shares its info-card preference with the editor's strip.
+        if (show) ((CoverFlow)Library.FindName("BigFlow")).ShowInfoCards = Settings.GetBool(CollectionStrip.InfoCardsSetting, false);
         EditorStage.Visibility = show ? Visibility.Collapsed : Visibility.Visible;
         UpdateLibraryControls();
     }
