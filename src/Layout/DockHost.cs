@@ -209,12 +209,12 @@ public class DockHost : Grid
             return;
         }
 
-        bool restore = side != Side || ClosedOrClosing;
+        bool restore = ClosedOrClosing;
         StopSlide();
         IsMinimized = false;
         Side = side;
         LayoutChanged?.Invoke();
-        // A panel at a new edge, or one that was closed, grows from nothing.
+        // A panel that was closed grows from nothing; an open one keeps its size at the new edge.
         if (restore)
         {
             SlideOpen();

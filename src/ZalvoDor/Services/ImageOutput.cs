@@ -67,9 +67,10 @@ internal static class ImageOutput
         if (extension is not (".png" or ".jpg" or ".jpeg")) return false;
         try
         {
-            using var stream = new MemoryStream(File.ReadAllBytes(path));
+            var bytes = File.ReadAllBytes(path);
+            using var stream = new MemoryStream(bytes);
             var decoder = BitmapDecoder.Create(stream, BitmapCreateOptions.None, BitmapCacheOption.None);
-            var matches = extension == ".png" ? decoder is PngBitmapDecoder : decoder is JpegBitmapDecoder;
+            var matches = extension == ".png" ? decoder is PngBitmapDecoder && !IsAnimatedPng(bytes) : decoder is JpegBitmapDecoder;
             return matches && decoder.Frames.Count == 1;
         }
         catch (Exception e) when (e is IOException or UnauthorizedAccessException or NotSupportedException
@@ -77,6 +78,20 @@ internal static class ImageOutput
         {
             return false;
         }
+    }
+
+    /// An APNG carries an animation control chunk (acTL) before its first image data; Windows decodes only its first frame.
+    private static bool IsAnimatedPng(byte[] png)
+    {
+        for (int at = 8; at + 8 <= png.Length;)
+        {
+            int length = System.Buffers.Binary.BinaryPrimitives.ReadInt32BigEndian(png.AsSpan(at));
+            var type = png.AsSpan(at + 4, 4);
+            if (type.SequenceEqual("acTL"u8)) return true;
+            if (type.SequenceEqual("IDAT"u8) || length < 0) return false;
+            at += 12 + length;
+        }
+        return false;
     }
 
     public static bool TryCopy(BitmapSource image, out string? error) => TryCopy(image, null, out error);
