@@ -61,10 +61,13 @@ public sealed class FolderScannerTests : IDisposable
     public void MissingRootIsEmptyAndAvailableAndTopLevelScanSkipsNested()
     {
         var scanner = new FolderScanner(new DenyingReader());
-        Assert.Equal((0, true), (scanner.Scan(Path.Combine(_root, "gone"), false).Files.Count, scanner.Scan(Path.Combine(_root, "gone"), false).Available));
+        var gone = scanner.Scan(Path.Combine(_root, "gone"), false);
+        Assert.Equal((0, true, true), (gone.Files.Count, gone.Available, gone.Missing));
         Touch("top.png");
         Touch("nested/deep.png");
-        Assert.Single(scanner.Scan(_root, recursive: false).Files);
+        var top = scanner.Scan(_root, recursive: false);
+        Assert.False(top.Missing);
+        Assert.Single(top.Files);
     }
 
     [Fact]

@@ -235,12 +235,15 @@ internal static partial class CaptureLibrary
     /// <summary>Loads the SQLCipher-capable native library and points the SQLite provider at it.</summary>
     private static void EnsureNative()
     {
-        if (_nativeReady) return;
-        SqlCipherBootstrap.EnsureLoaded();
-        System.Runtime.InteropServices.NativeLibrary.SetDllImportResolver(typeof(SQLitePCL.SQLite3Provider_sqlite3mc).Assembly,
-            static (name, _, _) => name == "sqlite3mc" ? System.Runtime.InteropServices.NativeLibrary.Load("e_sqlcipher.dll") : 0);
-        SQLitePCL.raw.SetProvider(new SQLitePCL.SQLite3Provider_sqlite3mc());
-        _nativeReady = true;
+        lock (Gate)
+        {
+            if (_nativeReady) return;
+            SqlCipherBootstrap.EnsureLoaded();
+            System.Runtime.InteropServices.NativeLibrary.SetDllImportResolver(typeof(SQLitePCL.SQLite3Provider_sqlite3mc).Assembly,
+                static (name, _, _) => name == "sqlite3mc" ? System.Runtime.InteropServices.NativeLibrary.Load("e_sqlcipher.dll") : 0);
+            SQLitePCL.raw.SetProvider(new SQLitePCL.SQLite3Provider_sqlite3mc());
+            _nativeReady = true;
+        }
     }
 
     private static void Opened(CaptureStore store, string? password)

@@ -94,7 +94,7 @@ internal static partial class CaptureLibrary
     /// <summary>The output decoded at size: longest edge at most 2048 pixels, frozen.</summary>
     public static BitmapSource LoadPreview(CaptureItem item)
     {
-        if (item.Id < 0) return Scaled(FolderCaptures.LoadImage(item.Id), PreviewEdge);
+        if (item.Id < 0) return FolderCaptures.LoadPreview(item.Id);
         var png = LoadOutputPng(Checked(item));
         var image = new BitmapImage();
         image.BeginInit();

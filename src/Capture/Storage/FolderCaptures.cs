@@ -13,6 +13,7 @@ internal static class FolderCaptures
     public const string FolderSource = "folder";
     private const string LinkedKey = "LinkedFolders";
     private const int ThumbEdge = 512;
+    private const int PreviewEdge = 2048;
     private static readonly object Gate = new();
     private static FolderScanner _scanner = new(new SystemFolderDirectoryReader());
     private static string _folder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyPictures), "Screenshots");
@@ -20,9 +21,11 @@ internal static class FolderCaptures
     private static FileSystemWatcher? _watcher;
     private static Timer? _debounce;
     private static Dictionary<string, string>? _linked;
+    private static long _scans;
 
+    /// <summary>What a source showed after its scan numbered <paramref name="Scan"/>; an older scan never replaces it.</summary>
     private sealed record State(string Path, IReadOnlyList<CaptureItem> Items, bool Available, bool Loading,
-        Dictionary<string, (DateTime Taken, long Length, int Width, int Height)> Sizes);
+        Dictionary<string, (DateTime Taken, long Length, int Width, int Height)> Sizes, long Scan = 0);
 
     public static event Action? Changed;
 
@@ -104,9 +107,12 @@ internal static class FolderCaptures
         {
             linked[source] = normalized;
             Settings.SetRequired(LinkedKey, string.Join("\n", linked.Values));
-            lock (Gate) _linked = linked;
+            lock (Gate)
+            {
+                _linked = linked;
+                States[source] = new State(normalized, [], true, true, new(StringComparer.OrdinalIgnoreCase), Interlocked.Increment(ref _scans));
+            }
         }
-        lock (Gate) States[source] = new State(normalized, [], true, true, new(StringComparer.OrdinalIgnoreCase));
         Changed?.Invoke();
         _ = RefreshFolderAsync(source);
         return source;
@@ -175,6 +181,10 @@ internal static class FolderCaptures
     public static BitmapSource LoadImage(long id) =>
         Decode(PathOf(id) ?? throw new FileNotFoundException("The folder capture is gone."), 0);
 
+    /// <summary>The picture decoded at size: longest edge at most 2048 pixels, frozen.</summary>
+    public static BitmapSource LoadPreview(long id) =>
+        Decode(PathOf(id) ?? throw new FileNotFoundException("The folder capture is gone."), PreviewEdge);
+
     /// <summary>Whether the Recycle Bin takes files from this path (local drives only).</summary>
     public static bool CanRecycle(string path) =>
         !path.StartsWith(@"\\", StringComparison.Ordinal) && Path.GetPathRoot(Path.GetFullPath(path)) is { Length: > 0 } root
@@ -216,9 +226,11 @@ internal static class FolderCaptures
         return [];
     }
 
-    /// <summary>Scans and publishes one source; sizes are read again only for new or changed files.</summary>
+    /// <summary>Scans and publishes one source; sizes are read again only for new or changed files. A linked folder
+    /// that is missing is unavailable; a missing Screenshots folder is just empty.</summary>
     private static void Read(string source, string path, bool recursive)
     {
+        var scan = Interlocked.Increment(ref _scans);
         FolderScanner scanner;
         Dictionary<string, (DateTime, long, int, int)> known;
         lock (Gate)
@@ -227,6 +239,7 @@ internal static class FolderCaptures
             known = States.TryGetValue(source, out var state) ? state.Sizes : new(StringComparer.OrdinalIgnoreCase);
         }
         var result = scanner.Scan(path, recursive);
+        var available = result.Available && !(result.Missing && source != FolderSource);
         var sizes = new Dictionary<string, (DateTime Taken, long Length, int Width, int Height)>(StringComparer.OrdinalIgnoreCase);
         var items = new List<CaptureItem>();
         foreach (var file in result.Files)
@@ -241,12 +254,13 @@ internal static class FolderCaptures
             items.Add(new CaptureItem(file.Id, file.Taken, size.Item3, size.Item4, "", Path.GetFileNameWithoutExtension(file.Path),
                 "", -1, ""));
         }
-        if (!result.Available)
+        if (!available)
             foreach (var (old, size) in known) sizes.TryAdd(old, size);
         lock (Gate)
         {
             if (scanner != _scanner || source != FolderSource && !Linked().ContainsKey(source)) return;
-            if (result.Available)
+            if (States.TryGetValue(source, out var current) && current.Scan > scan) return;
+            if (available)
             {
                 var used = States.Where(pair => pair.Key != source).SelectMany(pair => pair.Value.Sizes.Keys)
                     .Concat(sizes.Keys).ToHashSet(StringComparer.OrdinalIgnoreCase);
@@ -256,7 +270,7 @@ internal static class FolderCaptures
                     scanner.Forget([gone]);
                 }
             }
-            States[source] = new State(path, items.OrderByDescending(item => item.Taken).ToArray(), result.Available, false, sizes);
+            States[source] = new State(path, items.OrderByDescending(item => item.Taken).ToArray(), available, false, sizes, scan);
         }
         Changed?.Invoke();
     }

@@ -16,8 +16,8 @@ internal sealed class FolderScanner(IFolderDirectoryReader reader)
     /// <summary>A file found by a scan.</summary>
     internal sealed record Entry(long Id, string Path, DateTime Taken, long Length);
 
-    /// <summary>The result of a scan: its files, and whether every directory could be read.</summary>
-    internal sealed record Result(IReadOnlyList<Entry> Files, bool Available);
+    /// <summary>The result of a scan: its files, whether every directory could be read, and whether the root is missing.</summary>
+    internal sealed record Result(IReadOnlyList<Entry> Files, bool Available, bool Missing = false);
 
     public static string Normalize(string path)
     {
@@ -53,7 +53,7 @@ internal sealed class FolderScanner(IFolderDirectoryReader reader)
         var root = Normalize(folder);
         var files = new List<Entry>();
         var available = true;
-        if (!Directory.Exists(root)) return new Result(files, true);
+        if (!Directory.Exists(root)) return new Result(files, true, Missing: true);
         var options = new EnumerationOptions
         {
             RecurseSubdirectories = false,
