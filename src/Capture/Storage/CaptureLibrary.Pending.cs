@@ -4,7 +4,10 @@ namespace ZalvoDor.Services;
 
 internal static partial class CaptureLibrary
 {
-    private sealed record PendingCapture(BitmapSource Image, DateTime Taken, string Mode, string? Window, string? Process, long Bytes);
+    /// <summary>A queued capture: <paramref name="Image"/> frozen for the writer, <paramref name="Given"/> the caller's own
+    /// instance, which <see cref="CaptureStored"/> reports.</summary>
+    private sealed record PendingCapture(BitmapSource Image, BitmapSource Given, DateTime Taken, string Mode, string? Window,
+        string? Process, long Bytes);
 
     /// <summary>Held while the writer stores pending captures (a self-test locks it by reflection: keep a plain object).</summary>
     private static readonly object PendingWriter = new();
@@ -27,7 +30,7 @@ internal static partial class CaptureLibrary
         lock (PendingGate)
         {
             if (_pendingBytes + bytes > PendingBudgetBytes) return false;
-            Pending.Add(new PendingCapture(frozen, taken, mode, window, process, bytes));
+            Pending.Add(new PendingCapture(frozen, image, taken, mode, window, process, bytes));
             _pendingBytes += bytes;
         }
         _ = RetryPendingAsync();
@@ -61,7 +64,7 @@ internal static partial class CaptureLibrary
                         _pendingBytes -= next.Bytes;
                     }
                     Committed(store);
-                    CaptureStored?.Invoke(next.Image, id);
+                    CaptureStored?.Invoke(next.Given, id);
                     Recognize();
                 }
                 catch (Exception error) when (error is Microsoft.Data.Sqlite.SqliteException or InvalidOperationException or IOException)
