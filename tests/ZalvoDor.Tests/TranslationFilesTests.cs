@@ -3,7 +3,8 @@ using ZalvoDor.Services;
 
 namespace ZalvoDor.Tests;
 
-/// Every translation LocaleManager loads is read as it will be: strictly, with exactly the English keys and placeholders.
+/// Every translation LocaleManager loads is read as it will be: strictly, with exactly the English keys and placeholders,
+/// and with distinct names for the colour picker's fields.
 public sealed class TranslationFilesTests
 {
     private static readonly string Strings = Path.Combine(FindSrc(), "ZalvoDor", "Strings");
@@ -46,6 +47,8 @@ public sealed class TranslationFilesTests
         var translated = Read(file, english.Keys);
 
         Assert.Empty(english.Keys.Except(translated.Keys).Order());
+        // The colour picker names its R, G, B and Hex boxes from these; they must stay apart in every language.
+        Assert.Equal(4, new[] { "Str_Color_Red", "Str_Color_Green", "Str_Color_Blue", "Str_Color_Hex" }.Select(key => translated[key]).Distinct().Count());
         Assert.Empty(translated.Where(t => t.Value is string text && (text.Trim().Length == 0
             || Placeholders(text) != Placeholders((string)english[t.Key]))).Select(t => $"{t.Key}: {t.Value}"));
     }
