@@ -30,6 +30,7 @@ internal partial class MainWindow : Window, IAboutHost, IAboutStartup, IAboutTra
         AutomationProperties.SetName(DockMenuButton, LocaleManager.Loc("Str_Dock_Menu"));
         CaptureSettingsClose.Content = DialogChrome.CloseGlyph(LocaleManager.Loc("Str_Sys_Close"), CloseOverlays);
         AboutClose.Content = DialogChrome.CloseGlyph(LocaleManager.Loc("Str_Sys_Close"), CloseOverlays);
+        VideoSettingsClose.Content = DialogChrome.CloseGlyph(LocaleManager.Loc("Str_Sys_Close"), CloseOverlays);
 
         NavigationDock.Children.Clear();
         NavigationDock.AllowedSides = [DockSide.Left, DockSide.Right];
