@@ -228,9 +228,6 @@ internal sealed class CaptureStore : IDisposable
     public byte[]? OutputPng(long id) =>
         Blob("SELECT coalesce((SELECT output_image FROM capture_marks WHERE capture_id = c.id), c.image) FROM captures c WHERE c.id = $id", id);
 
-    public void SetThumb(long id, byte[] thumb) => Write(() =>
-        Execute("UPDATE captures SET thumb = $thumb WHERE id = $id", ("$id", id), ("$thumb", thumb)));
-
     public (int Version, string Marks, byte[]? BaseImage, byte[] Output)? Marks(long id)
     {
         lock (Gate)

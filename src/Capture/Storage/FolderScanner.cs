@@ -44,8 +44,6 @@ internal sealed class FolderScanner(IFolderDirectoryReader reader)
     /// <summary>Drops the ids of paths no longer referenced by any folder.</summary>
     public void Forget(IEnumerable<string> paths) { lock (Gate) foreach (var path in paths) _ids.Remove(Normalize(path)); }
 
-    public IReadOnlyCollection<string> KnownPaths { get { lock (Gate) return _ids.Keys.ToArray(); } }
-
     /// <summary>Scans a folder (nested folders too with <paramref name="recursive"/>). A missing root is empty and available;
     /// a directory that fails is left out and makes the result unavailable.</summary>
     public Result Scan(string folder, bool recursive)

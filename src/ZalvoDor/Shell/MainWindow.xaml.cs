@@ -59,6 +59,11 @@ internal partial class MainWindow : Window, IAboutHost, IAboutStartup, IAboutTra
         PreviewKeyDown += OnPreviewKeyDown;
         Closing += OnClosingWindow;
         Closed += (_, _) => _tray?.Resume();
+        if (_tray is not null)
+        {
+            _tray.PrintScreenKeyChanged += SyncExtraRows;
+            Closed += (_, _) => _tray.PrintScreenKeyChanged -= SyncExtraRows;
+        }
         SquareCornersIn98SE();
         ThemeManager.ThemeChanged += OnThemeChanged;
         Closed += (_, _) => ThemeManager.ThemeChanged -= OnThemeChanged;
