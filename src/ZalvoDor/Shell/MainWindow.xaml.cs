@@ -98,6 +98,9 @@ internal partial class MainWindow : Window, IAboutHost, IAboutStartup, IAboutTra
 
     private void ShowAboutOverlay() => _about.Show();
 
+    /// The name in the title bar opens About.
+    private void OnAppTitle(object sender, MouseButtonEventArgs e) => ShowAboutOverlay();
+
     /// The startup update check, once the window shows.
     internal void CheckForUpdatesOnStartup() => _about.CheckOnStartup();
 
