@@ -777,7 +777,7 @@ public static class Program
         bool copied = false;
         string? clipboardFailure = null;
         if (copy) copied = ImageOutput.TryCopy(bmp, out clipboardFailure);
-        if (editor) OpenInEditor(saved ?? libraryReference!);
+        if (editor && (saved ?? libraryReference) is { } opened) OpenInEditor(opened);
         if (options.Has("json"))
             Out.WriteLine(Json(j =>
             {

@@ -1,3 +1,4 @@
+using System.Diagnostics.CodeAnalysis;
 using System.Globalization;
 using System.Windows.Media.Imaging;
 
@@ -28,10 +29,10 @@ internal static partial class CaptureLibrary
     }
 
     public static bool TryAddNowFromCli(BitmapSource image, DateTime taken, string mode, string? window, string? process,
-        out long id, out string reference)
+        out long id, [NotNullWhen(true)] out string? reference)
     {
         id = 0;
-        reference = "";
+        reference = null;
         if (!OpenForCli()) return false;
         id = AddNow(image, taken, mode, window, process);
         reference = CaptureReference(id);

@@ -179,8 +179,9 @@ internal partial class App
         return unchanged && relaunch();
     }
 
-    /// Another copy asked to open a file or an album capture (`library:&lt;album&gt;:&lt;id&gt;`).
-    private void OpenRequested(string target)
+    /// Another copy asked to open a file or an album capture (`library:&lt;album&gt;:&lt;id&gt;`); a capture waits for
+    /// the album that is still opening at start.
+    private async void OpenRequested(string target)
     {
         ShowEditor();
         if (!target.StartsWith("library:", StringComparison.Ordinal))
@@ -188,6 +189,7 @@ internal partial class App
             OpenImage(target);
             return;
         }
+        if (!CaptureLibrary.IsOpen) await Task.WhenAny(CaptureLibrary.Opening);
         var parts = target.Split(':');
         if (parts.Length == 3 && long.TryParse(parts[2], NumberStyles.Integer, CultureInfo.InvariantCulture, out var id)
             && CaptureLibrary.IsOpen && CaptureLibrary.CaptureReference(id) == target
