@@ -88,6 +88,7 @@ internal sealed class CoverFlow : FrameworkElement, ICaptureCarousel
             CardColors.Changed -= Restyle;
             _thumbRetry.Stop();
             StopGlide();
+            _position = SelectedIndex;
         };
     }
 
