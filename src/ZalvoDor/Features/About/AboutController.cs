@@ -117,6 +117,8 @@ internal sealed class AboutController
     private async Task InstallAsync(string tag)
     {
         if (_updating) return;
+        if (!await Shell.App.Instance.CanExitAsync()) return;   // unsaved work is settled before the update closes ZalvoDor
+        var approval = Shell.App.Instance.CaptureExitApproval();
         _updating = true;
         _host.UpdateEnabled = false;
         _host.UpdateText = _host.Loc("Str_About_Downloading");
@@ -132,7 +134,8 @@ internal sealed class AboutController
         }
         try
         {
-            UpdateService.StartSwap(zip, tag.TrimStart('v', 'V'));
+            if (!await Task.Run(() => Shell.App.Instance.TryCompleteRelaunch(approval, () => { UpdateService.StartSwap(zip, tag.TrimStart('v', 'V')); return true; })))
+                throw new OperationCanceledException("The picture changed while the update downloaded.");
             System.Windows.Application.Current.Shutdown();   // release the install root so the swap can replace it
         }
         catch
