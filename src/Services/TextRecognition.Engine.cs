@@ -22,12 +22,6 @@ internal static partial class TextRecognition
     private const int Slot_CreateBitmapFromMemory = 20;     // IWICImagingFactory (IUnknown takes 0-2)
     private const uint ClsctxInprocServer = 1;
 
-    [DllImport("combase.dll", ExactSpelling = true, CharSet = CharSet.Unicode)]
-    private static extern int WindowsCreateString(string source, int length, out nint hstring);
-
-    [DllImport("combase.dll", ExactSpelling = true)]
-    private static extern int WindowsDeleteString(nint hstring);
-
     [DllImport("combase.dll", ExactSpelling = true)]
     private static extern unsafe char* WindowsGetStringRawBuffer(nint hstring, out uint length);
 
@@ -101,7 +95,7 @@ internal static partial class TextRecognition
         try
         {
             factory = WinRt.Factory("Windows.Globalization.Language", IID_ILanguageFactory);
-            Marshal.ThrowExceptionForHR(WindowsCreateString(tag, tag.Length, out name));
+            Marshal.ThrowExceptionForHR(WinRt.WindowsCreateString(tag, tag.Length, out name));
             nint created;
             if (((delegate* unmanaged[Stdcall]<nint, nint, nint*, int>)WinRt.Slot(factory, Slot_CreateLanguage))(factory, name, &created) < 0)
                 return 0;
@@ -112,7 +106,7 @@ internal static partial class TextRecognition
         }
         finally
         {
-            if (name != 0) WindowsDeleteString(name);
+            if (name != 0) WinRt.WindowsDeleteString(name);
             WinRt.Release(ref language);
             WinRt.Release(ref factory);
         }
@@ -214,6 +208,6 @@ internal static partial class TextRecognition
             var buffer = WindowsGetStringRawBuffer(hstring, out var length);
             return buffer == null ? "" : new string(buffer, 0, (int)length);
         }
-        finally { if (hstring != 0) WindowsDeleteString(hstring); }
+        finally { if (hstring != 0) WinRt.WindowsDeleteString(hstring); }
     }
 }

@@ -21,10 +21,10 @@ internal static class WinRt
     private static extern int RoGetActivationFactory(nint activatableClassId, in Guid iid, out nint factory);
 
     [DllImport("combase.dll", ExactSpelling = true, CharSet = CharSet.Unicode)]
-    private static extern int WindowsCreateString(string source, int length, out nint hstring);
+    internal static extern int WindowsCreateString(string source, int length, out nint hstring);
 
     [DllImport("combase.dll", ExactSpelling = true)]
-    private static extern int WindowsDeleteString(nint hstring);
+    internal static extern int WindowsDeleteString(nint hstring);
 
     /// Releases a COM reference if there is one and clears it.
     internal static void Release(ref nint com)
