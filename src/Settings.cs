@@ -17,6 +17,9 @@ internal static class Settings
         lock (Gate) { Dir = dir; _cache = null; }
     }
 
+    /// <summary>Drops the cached values, so the next read sees what another process wrote.</summary>
+    internal static void Reload() { lock (Gate) _cache = null; }
+
     private static Dictionary<string, string> Load()
     {
         if (_cache is not null) return _cache;

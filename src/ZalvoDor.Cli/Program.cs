@@ -388,6 +388,9 @@ public static class Program
                 ?? throw new CliException($"There is no saved region named '{name}'.", ExitFailed);
             if (!options.Has("yes")) throw new CliException("regions remove needs --yes.", ExitUsage);
             RegionMemory.RemovePreset(preset.Name);
+            // A running copy re-reads the saved regions for its Alt+N keys; the request is queued before this returns.
+            try { _ = App.SendCommandAsync("regions"); }
+            catch (InvalidOperationException) { }
             Out.WriteLine(options.Has("json")
                 ? Json(j => { j.WriteStartObject(); j.WriteString("removed", preset.Name); j.WriteEndObject(); })
                 : $"Removed {preset.Name}.");

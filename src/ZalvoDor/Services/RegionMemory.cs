@@ -37,6 +37,9 @@ internal static class RegionMemory
         return true;
     }
 
+    /// Raised after a saved region is added, replaced or removed in this process.
+    public static event Action? PresetsChanged;
+
     /// The saved regions in the order they were saved.
     public static IReadOnlyList<RegionPreset> Presets
     {
@@ -56,6 +59,7 @@ internal static class RegionMemory
             while (presets.Count > MaxPresets) presets.RemoveAt(0);
             WritePresets(presets);
         }
+        PresetsChanged?.Invoke();
     }
 
     public static void RemovePreset(string name)
@@ -63,8 +67,10 @@ internal static class RegionMemory
         lock (Gate)
         {
             var presets = ReadPresets();
-            if (presets.RemoveAll(p => SameName(p.Name, name)) > 0) WritePresets(presets);
+            if (presets.RemoveAll(p => SameName(p.Name, name)) == 0) return;
+            WritePresets(presets);
         }
+        PresetsChanged?.Invoke();
     }
 
     /// Where a saved region lands now: its place while the monitors still cover it whole, or its size

@@ -25,11 +25,26 @@ internal sealed class RegionShortcuts : IDisposable
             Height = 0,
         });
         _keys.AddHook(WindowProc);
-        for (int i = 0; i < Count; i++)
+        Register();
+        RegionMemory.PresetsChanged += Register;
+    }
+
+    /// Takes Alt+N only for the slots that hold a saved region, so other programs keep the rest.
+    public void Register()
+    {
+        Unregister();
+        int saved = Math.Min(Count, RegionMemory.Presets.Count);
+        for (int i = 0; i < saved; i++)
         {
             if (Win32.RegisterHotKey(_keys.Handle, FirstId + i, Win32.MOD_ALT | Win32.MOD_NOREPEAT, (uint)('1' + i)))
                 _registered.Add(FirstId + i);
         }
+    }
+
+    private void Unregister()
+    {
+        foreach (int id in _registered) Win32.UnregisterHotKey(_keys.Handle, id);
+        _registered.Clear();
     }
 
     private IntPtr WindowProc(IntPtr hwnd, int msg, IntPtr wParam, IntPtr lParam, ref bool handled)
@@ -45,8 +60,8 @@ internal sealed class RegionShortcuts : IDisposable
 
     public void Dispose()
     {
-        foreach (int id in _registered) Win32.UnregisterHotKey(_keys.Handle, id);
-        _registered.Clear();
+        RegionMemory.PresetsChanged -= Register;
+        Unregister();
         _keys.Dispose();
     }
 }
