@@ -1,3 +1,4 @@
+using System.Globalization;
 using ZalvoDor.Capture;
 using ZalvoDor.Services;
 
@@ -18,6 +19,15 @@ public sealed class OutputFilesTests : IDisposable
             new DateTime(2026, 10, 13, 9, 5, 7), CaptureMode.Window, 800, 600, "png");
         Assert.Equal("Shot 2026-10-13 090507 window 800x600 a_b.png", name);
         Assert.Equal("all _x_y_ _.jpg", OutputFiles.FileName("{mode} <x|y> \t", default, CaptureMode.AllMonitors, 1, 1, "jpg"));
+    }
+
+    [Fact]
+    public void DateTokensUseTheGregorianCalendarWhateverTheCulture()
+    {
+        var culture = CultureInfo.CurrentCulture;
+        CultureInfo.CurrentCulture = new CultureInfo("th-TH");
+        try { Assert.Equal("2026-10-13.png", OutputFiles.FileName("{yyyy}-{MM}-{dd}", new DateTime(2026, 10, 13), CaptureMode.Region, 1, 1, "png")); }
+        finally { CultureInfo.CurrentCulture = culture; }
     }
 
     [Fact]

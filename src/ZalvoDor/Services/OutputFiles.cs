@@ -1,3 +1,4 @@
+using System.Globalization;
 using ZalvoDor.Capture;
 
 namespace ZalvoDor.Services;
@@ -23,12 +24,12 @@ internal static class OutputFiles
     public static string FileName(string pattern, DateTime taken, CaptureMode mode, int width, int height, string extension)
     {
         var name = pattern
-            .Replace("{yyyy}", taken.ToString("yyyy"))
-            .Replace("{MM}", taken.ToString("MM"))
-            .Replace("{dd}", taken.ToString("dd"))
-            .Replace("{HH}", taken.ToString("HH"))
-            .Replace("{mm}", taken.ToString("mm"))
-            .Replace("{ss}", taken.ToString("ss"))
+            .Replace("{yyyy}", taken.ToString("yyyy", CultureInfo.InvariantCulture))
+            .Replace("{MM}", taken.ToString("MM", CultureInfo.InvariantCulture))
+            .Replace("{dd}", taken.ToString("dd", CultureInfo.InvariantCulture))
+            .Replace("{HH}", taken.ToString("HH", CultureInfo.InvariantCulture))
+            .Replace("{mm}", taken.ToString("mm", CultureInfo.InvariantCulture))
+            .Replace("{ss}", taken.ToString("ss", CultureInfo.InvariantCulture))
             .Replace("{mode}", ModeWord(mode))
             .Replace("{width}", width.ToString(System.Globalization.CultureInfo.InvariantCulture))
             .Replace("{height}", height.ToString(System.Globalization.CultureInfo.InvariantCulture));
