@@ -147,7 +147,7 @@ internal sealed class CaptureController
                     // instead of sharing the screenshot cleanup.
                     var videoController = _video ?? App.Instance.Video;
                     if (videoController != null)
-                    { var fire = restore; restore = null; await videoController.StartAsync(chosen.Value, fire); }
+                    { var fire = restore; restore = null; await videoController.StartAsync(chosen.Value, fire, mode); }
                     return;
                 }
                 var picked = selector.PickedWindow != nint.Zero

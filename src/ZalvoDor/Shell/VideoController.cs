@@ -38,6 +38,7 @@ internal sealed class VideoController
     private string? _stage, _staged, _folder, _extension;
     private DateTime _startedAt;
     private int _width, _height;
+    private CaptureMode _mode;
 
     /// Opens the region picker for a recording (CaptureController.StartVideo); App sets it.
     public Func<bool, Task>? PickRegion { get; set; }
@@ -70,7 +71,7 @@ internal sealed class VideoController
 
     /// Records <paramref name="region"/>; <paramref name="restore"/> runs once when it is over,
     /// however it ends. Failures are warned about, never thrown.
-    public Task StartAsync(Win32.RECT region, Action? restore = null)
+    public Task StartAsync(Win32.RECT region, Action? restore = null, CaptureMode mode = CaptureMode.Region)
     {
         if (_phase != Phase.Idle)
         {
@@ -79,6 +80,7 @@ internal sealed class VideoController
         }
         _phase = Phase.Starting;
         _restore = restore;
+        _mode = mode;
         LastVideoPath = null;
         _cancelStart = new CancellationTokenSource();
         _startNow = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
@@ -228,7 +230,7 @@ internal sealed class VideoController
         {
             try
             {
-                var name = OutputFiles.FileName(VideoSettings.FileNamePattern, _startedAt, CaptureMode.Region,
+                var name = OutputFiles.FileName(VideoSettings.FileNamePattern, _startedAt, _mode,
                     _width, _height, _extension!);
                 published = OutputFiles.PublishUnique(_staged!, _folder!, name);
                 kept = true;
