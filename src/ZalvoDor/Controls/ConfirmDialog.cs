@@ -7,7 +7,7 @@ namespace ZalvoDor.Controls;
 /// Asks the user to confirm an action, with up to two check boxes and an optional third answer beside OK and Cancel.
 internal sealed class ConfirmDialog : Window
 {
-    private readonly CheckBox? _check1, _check2;
+    private readonly CheckBox? _check1;
 
     /// <param name="danger">The OK button is drawn as a destructive action.</param>
     /// <param name="cancelIsDefault">Enter and the first focus go to Cancel instead of OK.</param>
@@ -34,7 +34,7 @@ internal sealed class ConfirmDialog : Window
             body.Children.Add(text);
         }
         _check1 = Check(body, check1, check1Checked);
-        _check2 = Check(body, check2, check2Checked);
+        Check(body, check2, check2Checked);
 
         var ok = DialogChrome.Named(this, "OkButton", DialogChrome.Button(okText, "PrimaryButton", (_, _) =>
         {
@@ -75,7 +75,6 @@ internal sealed class ConfirmDialog : Window
     public bool Alternative { get; private set; }
 
     public bool Check1Checked => _check1?.IsChecked == true;
-    public bool Check2Checked => _check2?.IsChecked == true;
 
     private static CheckBox? Check(Panel body, string? text, bool isChecked)
     {

@@ -1,5 +1,3 @@
-using ZalvoDor.Video;
-
 namespace ZalvoDor.Shell;
 
 internal partial class App
@@ -9,16 +7,11 @@ internal partial class App
 
     /// Builds the recorder on the app's tray; <paramref name="pickRegion"/> opens the region
     /// picker for a recording (CaptureController.StartVideo).
-    internal void StartVideo(TrayHost tray, Func<bool, Task> pickRegion, IEnumerable<IAudioCaptureSource>? audioSources = null)
-        => Video = new VideoController(tray, audioSources) { PickRegion = pickRegion };
+    internal void StartVideo(TrayHost tray, Func<bool, Task> pickRegion)
+        => Video = new VideoController(tray) { PickRegion = pickRegion };
 
-    /// Hands a record-pause|resume|stop|cancel command from another copy to the recorder; false for other commands.
-    internal bool RunVideoCommand(string command)
-    {
-        if (!command.StartsWith("record-", StringComparison.Ordinal)) return false;
-        Video?.RunCommand(command);
-        return true;
-    }
+    /// Hands a record-pause|resume|stop|cancel command from another copy to the recorder; it ignores other commands.
+    internal void RunVideoCommand(string command) => Video?.RunCommand(command);
 
     /// What an exit waits for: a recording stopped and published, or a countdown cleaned up.
     internal Task<bool> PrepareVideoForExitAsync() => Video?.PrepareForExitAsync() ?? Task.FromResult(true);
