@@ -7,7 +7,7 @@ internal static partial class WindowCapture
 {
     private const int D3D11_USAGE_STAGING = 3;
     private const uint D3D11_CPU_ACCESS_READ = 0x20000;
-    private const int D3D11_MAP_READ = 1;
+    internal const int D3D11_MAP_READ = 1;
 
     /// Copies a capture frame's texture into packed premultiplied BGRA, cut to the smaller of the content
     /// size and the texture: the frame texture is copied to a CPU-readable staging texture and mapped.
@@ -24,17 +24,8 @@ internal static partial class WindowCapture
             h = Math.Min(h, (int)desc.Height);
             if (w <= 0 || h <= 0) return null;
 
-            desc.MipLevels = 1;
-            desc.ArraySize = 1;
-            desc.SampleCount = 1;
-            desc.SampleQuality = 0;
-            desc.Usage = D3D11_USAGE_STAGING;
-            desc.BindFlags = 0;
-            desc.CPUAccessFlags = D3D11_CPU_ACCESS_READ;
-            desc.MiscFlags = 0;
-            nint device = _device.D3D, context = _device.Context;
-            Marshal.ThrowExceptionForHR(((delegate* unmanaged[Stdcall]<nint, D3D11_TEXTURE2D_DESC*, nint, nint*, int>)Slot(device, Slot_CreateTexture2D))(
-                device, &desc, 0, &staging));
+            nint context = _device.Context;
+            staging = CreateStaging(_device.D3D, desc);
             ((delegate* unmanaged[Stdcall]<nint, nint, nint, void>)Slot(context, Slot_CopyResource))(context, staging, texture);
 
             D3D11_MAPPED_SUBRESOURCE mapped;
@@ -54,5 +45,22 @@ internal static partial class WindowCapture
             WinRt.Release(ref staging);
             WinRt.Release(ref texture);
         }
+    }
+
+    /// Creates on <paramref name="device"/> a CPU-readable staging texture of <paramref name="desc"/>'s size and format.
+    internal static unsafe nint CreateStaging(nint device, D3D11_TEXTURE2D_DESC desc)
+    {
+        desc.MipLevels = 1;
+        desc.ArraySize = 1;
+        desc.SampleCount = 1;
+        desc.SampleQuality = 0;
+        desc.Usage = D3D11_USAGE_STAGING;
+        desc.BindFlags = 0;
+        desc.CPUAccessFlags = D3D11_CPU_ACCESS_READ;
+        desc.MiscFlags = 0;
+        nint staging;
+        Marshal.ThrowExceptionForHR(((delegate* unmanaged[Stdcall]<nint, D3D11_TEXTURE2D_DESC*, nint, nint*, int>)Slot(device, Slot_CreateTexture2D))(
+            device, &desc, 0, &staging));
+        return staging;
     }
 }

@@ -174,20 +174,20 @@ internal static partial class WindowCapture
         }
     }
 
-    private const int Slot_CreateTexture2D = 5;
-    private const int Slot_GetDesc = 10;
-    private const int Slot_Map = 14;
-    private const int Slot_Unmap = 15;
-    private const int Slot_CopyResource = 47;
+    internal const int Slot_CreateTexture2D = 5;
+    internal const int Slot_GetDesc = 10;
+    internal const int Slot_Map = 14;
+    internal const int Slot_Unmap = 15;
+    internal const int Slot_CopyResource = 47;
 
-    private struct D3D11_MAPPED_SUBRESOURCE
+    internal struct D3D11_MAPPED_SUBRESOURCE
     {
         public nint pData;
         public uint RowPitch;
         public uint DepthPitch;
     }
 
-    private struct D3D11_TEXTURE2D_DESC
+    internal struct D3D11_TEXTURE2D_DESC
     {
         public uint Width, Height, MipLevels, ArraySize;
         public int Format;

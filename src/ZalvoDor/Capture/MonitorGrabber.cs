@@ -1,6 +1,7 @@
 using System.Diagnostics;
 using System.Runtime.InteropServices;
 using ZalvoDor.Native;
+using static ZalvoDor.Capture.WindowCapture;
 
 namespace ZalvoDor.Capture;
 
@@ -9,26 +10,6 @@ namespace ZalvoDor.Capture;
 internal sealed class MonitorGrabber : IFrameGrabber
 {
     private const int FirstFrameWaitMs = 500;
-    private const int Slot_CreateTexture2D = 5, Slot_GetDesc = 10, Slot_Map = 14, Slot_Unmap = 15, Slot_CopyResource = 47;
-    private const int D3D11_USAGE_STAGING = 3, D3D11_MAP_READ = 1;
-    private const uint D3D11_CPU_ACCESS_READ = 0x20000;
-
-    [StructLayout(LayoutKind.Sequential)]
-    private struct TextureDesc
-    {
-        public uint Width, Height, MipLevels, ArraySize;
-        public int Format;
-        public uint SampleCount, SampleQuality;
-        public int Usage;
-        public uint BindFlags, CPUAccessFlags, MiscFlags;
-    }
-
-    [StructLayout(LayoutKind.Sequential)]
-    private struct MappedSubresource
-    {
-        public nint pData;
-        public uint RowPitch, DepthPitch;
-    }
 
     /// One monitor's capture: the part of the source it shows and its WinRT objects.
     private sealed class Part(MonitorBounds monitor, Win32.RECT overlap)
@@ -145,31 +126,19 @@ internal sealed class MonitorGrabber : IFrameGrabber
         nint texture = GraphicsCapture.FrameTexture(frame);
         try
         {
-            TextureDesc desc;
-            ((delegate* unmanaged[Stdcall]<nint, TextureDesc*, void>)WinRt.Slot(texture, Slot_GetDesc))(texture, &desc);
+            D3D11_TEXTURE2D_DESC desc;
+            ((delegate* unmanaged[Stdcall]<nint, D3D11_TEXTURE2D_DESC*, void>)WinRt.Slot(texture, Slot_GetDesc))(texture, &desc);
             if (part.Staging == 0 || part.StagingWidth != desc.Width || part.StagingHeight != desc.Height)
             {
                 WinRt.Release(ref part.Staging);
-                var staging = desc;
-                staging.MipLevels = 1;
-                staging.ArraySize = 1;
-                staging.SampleCount = 1;
-                staging.SampleQuality = 0;
-                staging.Usage = D3D11_USAGE_STAGING;
-                staging.BindFlags = 0;
-                staging.CPUAccessFlags = D3D11_CPU_ACCESS_READ;
-                staging.MiscFlags = 0;
-                nint created;
-                Marshal.ThrowExceptionForHR(((delegate* unmanaged[Stdcall]<nint, TextureDesc*, nint, nint*, int>)WinRt.Slot(_device.D3D, Slot_CreateTexture2D))(
-                    _device.D3D, &staging, 0, &created));
-                part.Staging = created;
+                part.Staging = CreateStaging(_device.D3D, desc);
                 part.StagingWidth = desc.Width;
                 part.StagingHeight = desc.Height;
             }
             nint context = _device.Context;
             ((delegate* unmanaged[Stdcall]<nint, nint, nint, void>)WinRt.Slot(context, Slot_CopyResource))(context, part.Staging, texture);
-            MappedSubresource mapped;
-            Marshal.ThrowExceptionForHR(((delegate* unmanaged[Stdcall]<nint, nint, uint, int, uint, MappedSubresource*, int>)WinRt.Slot(context, Slot_Map))(
+            D3D11_MAPPED_SUBRESOURCE mapped;
+            Marshal.ThrowExceptionForHR(((delegate* unmanaged[Stdcall]<nint, nint, uint, int, uint, D3D11_MAPPED_SUBRESOURCE*, int>)WinRt.Slot(context, Slot_Map))(
                 context, part.Staging, 0, D3D11_MAP_READ, 0, &mapped));
             try
             {

@@ -200,7 +200,7 @@ internal sealed partial class Mp4Encoder : IVideoSink, IDisposable
     }
 
     // Box average: each destination pixel is the mean of the source pixels in its range.
-    static byte[] Scale(byte[] src, int sw, int sh, int dw, int dh)
+    internal static byte[] Scale(byte[] src, int sw, int sh, int dw, int dh)
     {
         var output = new byte[dw * dh * 4];
         for (int y = 0; y < dh; y++)
