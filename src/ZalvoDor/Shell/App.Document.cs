@@ -26,7 +26,8 @@ internal partial class App
     /// The picture being edited; null when none is open.
     public EditorDocument? Document => _document;
 
-    /// The album capture the document edits; its marks go back to the album. Null for files and recoveries.
+    /// The capture the document edits: an album capture's marks go back to the album, a folder picture (Id &lt; 0) is
+    /// saved to its file. Null for files and recoveries.
     public CaptureItem? CurrentItem => _currentItem;
 
     /// The capture controller the tray and the editor's capture menu use; null until the tray starts.
@@ -57,7 +58,7 @@ internal partial class App
         if (!ReferenceEquals(_document, document) && !SettleOwedMarks(waitForPending: true)) return false;
         if (_document is { Dirty: true } current && !ReferenceEquals(current, document))
         {
-            if (_currentItem is { } album)
+            if (_currentItem is { Id: >= 0 } album)
             {
                 if (!SaveToAlbum(current, album)) return false;
             }
@@ -107,7 +108,8 @@ internal partial class App
             return;
         }
         var original = CaptureLibrary.LoadImage(item);
-        SetDocument(marks is null ? new EditorDocument(original, null, item.Taken) : EditorDocument.Restore(original, marks, item.Taken), item);
+        var path = item.Id < 0 ? FolderCaptures.PathOf(item.Id) : null;
+        SetDocument(marks is null ? new EditorDocument(original, path, item.Taken) : EditorDocument.Restore(original, marks, item.Taken), item);
     }
 
     /// Opens a separate copy of the capture's unmarked original; it never writes back to the album.
@@ -122,7 +124,7 @@ internal partial class App
 
     /// Before another album opens: a picture of this album closes, its marks stored first; false keeps it and the album.
     internal bool ReleaseAlbumDocument()
-        => _currentItem is null && (_owedMarks is null || !ReferenceEquals(_owedMarks, _document)) || SetDocument(null);
+        => _currentItem is not { Id: >= 0 } && (_owedMarks is null || !ReferenceEquals(_owedMarks, _document)) || SetDocument(null);
 
     /// Drops what the old album's pending work would deliver (OCR, QR) once another album is open.
     public void CompleteAlbumSwitch()
@@ -145,7 +147,7 @@ internal partial class App
 
         if (_document is { Dirty: true } dirty)
         {
-            if (_currentItem is { } album)
+            if (_currentItem is { Id: >= 0 } album)
             {
                 if (!SaveToAlbum(dirty, album)) return false;
             }
@@ -213,7 +215,7 @@ internal partial class App
         capture.ReviewRequested += (image, taken, mode) =>
         {
             ShowEditor();
-            _editor?.BeginReview(new EditorDocument(image, null, taken), taken, mode);
+            _editor?.BeginReview(new EditorDocument(image, null, taken) { ReadQr = mode == CaptureMode.Qr }, taken, mode);
         };
         capture.Captured += (image, taken, saved, isQr) =>
         {
