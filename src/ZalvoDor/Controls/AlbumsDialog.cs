@@ -3,6 +3,7 @@ using System.Windows.Automation;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using ZalvoDor.Services;
+using ZalvoDor.Shell;
 
 namespace ZalvoDor.Controls;
 
@@ -13,7 +14,6 @@ namespace ZalvoDor.Controls;
 internal sealed class AlbumsDialog : Window
 {
     private const string AlbumExtension = ".kshot";
-    private readonly FrameworkElement _settings;
     private readonly Action _giveBack;
     private readonly Func<string, Task> _openAlbum;
     private readonly ListBox _albums = new() { MinHeight = 160, BorderThickness = new Thickness(1) };
@@ -25,7 +25,6 @@ internal sealed class AlbumsDialog : Window
     public AlbumsDialog(Window? owner, FrameworkElement settings, Func<string, Task> openAlbum)
     {
         Owner = owner;
-        _settings = settings;
         _openAlbum = openAlbum;
         Title = LocaleManager.Loc("Str_Albums_Title");
         Width = 520;
@@ -178,7 +177,8 @@ internal sealed class AlbumsDialog : Window
         }
     }
 
-    /// <summary>Sets or changes the open album's password; an empty one removes it.</summary>
+    /// <summary>Sets or changes the open album's password; an empty one removes it. The album reopens under a new
+    /// session, so its open picture is released first, as for an album switch.</summary>
     private async void Protect()
     {
         if (!SelectedIsOpen || !CaptureLibrary.IsOpen) return;
@@ -186,6 +186,7 @@ internal sealed class AlbumsDialog : Window
             LocaleManager.Loc("Str_Lib_Save"), "", PromptKind.NewPassword) { Owner = this };
         if (prompt.ShowDialog() != true) return;
         var password = prompt.Text.Length > 0 ? prompt.Text : null;
+        if (!App.Instance.ReleaseAlbumDocument()) return;
         IsEnabled = false;
         try
         {
@@ -198,6 +199,7 @@ internal sealed class AlbumsDialog : Window
         }
         finally
         {
+            App.Instance.CompleteAlbumSwitch();
             IsEnabled = true;
             UpdateButtons();
         }
