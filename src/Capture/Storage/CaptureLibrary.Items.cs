@@ -10,20 +10,24 @@ internal static partial class CaptureLibrary
     /// <summary>Captures newest first; every word of <paramref name="search"/> must start a word of the title, program,
     /// note, recognised text or collection name.</summary>
     public static IReadOnlyList<CaptureItem> Items(string? search = null) =>
-        Store(out var session) is { } store ? store.Items(search, session) : [];
+        Store(out var session) is { } store
+            ? store.Items(search, session).Select(item => Edits.TryGetValue(item.Id, out var edits) ? item with { Version = edits } : item).ToList()
+            : [];
 
     public static IReadOnlyList<CaptureCollection> Collections() =>
         Store(out var session) is { } store ? store.Collections(session) : [];
 
-    /// <summary>Stores a capture now and returns its id; mode "qr" reads its codes at once. Then stores whatever is still pending.</summary>
+    /// <summary>Stores a capture now and returns its id; mode "qr" reads its codes at once, then the retention applies.
+    /// Then stores whatever is still pending.</summary>
     public static long AddNow(BitmapSource image, DateTime taken, string mode, string? window, string? process = null)
     {
         var store = Store(out var session) ?? throw new InvalidOperationException("The library is not open.");
         var frozen = Frozen(image);
-        var id = store.Insert(taken, frozen.PixelWidth, frozen.PixelHeight, mode, window, process, EncodePng(frozen), EncodePng(Scaled(frozen, ThumbEdge)));
+        var id = store.Insert(taken, frozen.PixelWidth, frozen.PixelHeight, mode, window, process, ImageOutput.EncodePng(frozen), ImageOutput.EncodePng(Scaled(frozen, ThumbEdge)));
         Committed(store);
         CaptureStored?.Invoke(image, id);
         if (mode == "qr") ReadQr(store, session, id);
+        ApplyKeep();
         Recognize();
         _ = RetryPendingAsync();
         return id;

@@ -37,7 +37,7 @@ internal static partial class CaptureLibrary
         return true;
     }
 
-    /// <summary>Stores every pending capture once; one that still fails stays pending.</summary>
+    /// <summary>Stores every pending capture once (codes read for mode "qr", retention applied); one that still fails stays pending.</summary>
     public static Task RetryPendingAsync() => Task.Run(StorePending);
 
     private static void StorePending()
@@ -55,9 +55,9 @@ internal static partial class CaptureLibrary
                 if (!IsOpen) return;
                 try
                 {
-                    var store = Current(null);
+                    var store = Store(out var session) ?? throw new InvalidOperationException("The library is not open.");
                     var id = store.Insert(next.Taken, next.Image.PixelWidth, next.Image.PixelHeight, next.Mode, next.Window,
-                        next.Process, EncodePng(next.Image), EncodePng(Scaled(next.Image, ThumbEdge)));
+                        next.Process, ImageOutput.EncodePng(next.Image), ImageOutput.EncodePng(Scaled(next.Image, ThumbEdge)));
                     lock (PendingGate)
                     {
                         Pending.Remove(next);
@@ -65,6 +65,8 @@ internal static partial class CaptureLibrary
                     }
                     Committed(store);
                     CaptureStored?.Invoke(next.Given, id);
+                    if (next.Mode == "qr") ReadQr(store, session, id);
+                    ApplyKeep();
                     Recognize();
                 }
                 catch (Exception error) when (error is Microsoft.Data.Sqlite.SqliteException or InvalidOperationException or IOException)
