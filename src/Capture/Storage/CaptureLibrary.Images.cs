@@ -1,4 +1,3 @@
-using System.Collections.Concurrent;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
 
@@ -11,7 +10,6 @@ internal static partial class CaptureLibrary
     private const int ThumbQueueLimit = 256;
     private static readonly object ThumbGate = new();
     private static readonly LinkedList<(CaptureItem Item, TaskCompletionSource<BitmapSource?> Done)> ThumbQueue = new();
-    private static readonly ConcurrentDictionary<(long, long), Task<BitmapSource?>> ThumbLoads = new();
     private static bool _thumbWorker;
 
     /// <summary>The original image, frozen and pixel-exact.</summary>
@@ -113,15 +111,6 @@ internal static partial class CaptureLibrary
     /// <summary>The id of an item of the album now open; a stale item throws, so a modal never reaches another album's capture.</summary>
     private static long Checked(CaptureItem item) => IsCurrent(item) ? item.Id
         : throw new InvalidOperationException("The capture belongs to an album that is no longer open.");
-
-    internal static byte[] EncodePng(BitmapSource image)
-    {
-        var encoder = new PngBitmapEncoder();
-        encoder.Frames.Add(BitmapFrame.Create(image));
-        using var stream = new MemoryStream();
-        encoder.Save(stream);
-        return stream.ToArray();
-    }
 
     /// <summary>Decodes a stored picture, frozen; bytes that are no picture throw <see cref="InvalidDataException"/>.</summary>
     private static BitmapSource Decode(byte[] png)

@@ -40,7 +40,7 @@ internal static partial class CaptureLibrary
                 var png = File.ReadAllBytes(file);
                 var image = Decode(png);
                 store.Insert(LegacyTaken(file), image.PixelWidth, image.PixelHeight, "region", "", null, png,
-                    EncodePng(Scaled(image, ThumbEdge)));
+                    ImageOutput.EncodePng(Scaled(image, ThumbEdge)));
                 store.SetSetting(kept, "1");
                 Committed(store);
             }

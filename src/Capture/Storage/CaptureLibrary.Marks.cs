@@ -40,9 +40,9 @@ internal static partial class CaptureLibrary
         try
         {
             saved = plain
-                ? store.SaveMarks(id, null, null, null, EncodePng(Scaled(Frozen(original), ThumbEdge)))
-                : store.SaveMarks(id, MarksFormat.Write(state.Items), SamePixels(state.Image, original) ? null : EncodePng(Frozen(state.Image)),
-                    EncodePng(outputFrozen), EncodePng(Scaled(outputFrozen, ThumbEdge)));
+                ? store.SaveMarks(id, null, null, null, ImageOutput.EncodePng(Scaled(Frozen(original), ThumbEdge)))
+                : store.SaveMarks(id, MarksFormat.Write(state.Items), SamePixels(state.Image, original) ? null : ImageOutput.EncodePng(Frozen(state.Image)),
+                    ImageOutput.EncodePng(outputFrozen), ImageOutput.EncodePng(Scaled(outputFrozen, ThumbEdge)));
         }
         catch (Exception error) when (error is SqliteException or ObjectDisposedException or InvalidOperationException)
         {

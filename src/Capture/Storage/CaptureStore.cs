@@ -18,14 +18,14 @@ internal sealed class CaptureStore : IDisposable
 
     /// <summary>Opens (creating or migrating) the album at <paramref name="path"/> with <paramref name="key"/>.
     /// A wrong key throws <see cref="SqliteException"/> with code 26.</summary>
-    public CaptureStore(string path, string key, bool readOnly = false)
+    public CaptureStore(string path, string key)
     {
         Path = path;
         _db = new SqliteConnection(new SqliteConnectionStringBuilder
         {
             DataSource = path,
             Password = key,
-            Mode = readOnly ? SqliteOpenMode.ReadOnly : SqliteOpenMode.ReadWriteCreate,
+            Mode = SqliteOpenMode.ReadWriteCreate,
             Pooling = false,
             DefaultTimeout = 30
         }.ConnectionString);
@@ -34,7 +34,7 @@ internal sealed class CaptureStore : IDisposable
             _db.Open();
             Execute("PRAGMA busy_timeout = 30000");
             Scalar("SELECT count(*) FROM sqlite_master");
-            if (!readOnly) Migrate();
+            Migrate();
         }
         catch
         {
@@ -151,8 +151,6 @@ internal sealed class CaptureStore : IDisposable
             Reindex(id);
             return id;
         });
-
-    public bool Exists(long id) { lock (Gate) return Scalar("SELECT 1 FROM captures WHERE id = $id", ("$id", id)) != null; }
 
     public long CreateCollection(string name, IEnumerable<long>? ids) => Write(() =>
     {

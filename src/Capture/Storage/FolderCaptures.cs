@@ -1,3 +1,4 @@
+using System.Runtime.InteropServices;
 using System.Security.Cryptography;
 using System.Text;
 using System.Windows.Media.Imaging;
@@ -190,13 +191,31 @@ internal static class FolderCaptures
         !path.StartsWith(@"\\", StringComparison.Ordinal) && Path.GetPathRoot(Path.GetFullPath(path)) is { Length: > 0 } root
         && new DriveInfo(root).DriveType == DriveType.Fixed;
 
+    /// <summary>Sends the file to the Recycle Bin; only the shell's error dialogs show, owned by <paramref name="owner"/>.</summary>
     public static void Recycle(long id, nint owner = 0)
     {
         var path = PathOf(id) ?? throw new FileNotFoundException("The folder capture is gone.");
-        Microsoft.VisualBasic.FileIO.FileSystem.DeleteFile(path, Microsoft.VisualBasic.FileIO.UIOption.OnlyErrorDialogs,
-            Microsoft.VisualBasic.FileIO.RecycleOption.SendToRecycleBin);
+        // FO_DELETE with FOF_SILENT | FOF_NOCONFIRMATION | FOF_ALLOWUNDO | FOF_NOCONFIRMMKDIR | FOF_NO_CONNECTED_ELEMENTS.
+        var operation = new ShellFileOperation { Owner = owner, Function = 3, From = path + "\0", Flags = 0x2254 };
+        if (SHFileOperationW(ref operation) is var error and not 0) throw new IOException(new System.ComponentModel.Win32Exception(error).Message);
         Removed(id);
     }
+
+    [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
+    private struct ShellFileOperation
+    {
+        public nint Owner;
+        public uint Function;
+        public string From;
+        public string? To;
+        public ushort Flags;
+        public bool Aborted;
+        public nint NameMappings;
+        public string? ProgressTitle;
+    }
+
+    [DllImport("shell32.dll", CharSet = CharSet.Unicode)]
+    private static extern int SHFileOperationW(ref ShellFileOperation operation);
 
     public static Task DeleteForGoodAsync(long id) => Task.Run(() =>
     {
@@ -337,7 +356,7 @@ internal static class FolderCaptures
         "linked:" + Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(normalized.ToUpperInvariant())))[..16].ToLowerInvariant();
 
     /// <summary>Watches the Screenshots folder while enabled; changes are read again after a short pause.</summary>
-    private static void Watch()
+    public static void Watch()
     {
         lock (Gate)
         {
