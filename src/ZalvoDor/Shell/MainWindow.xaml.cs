@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Windows;
 using System.Windows.Automation;
 using System.Windows.Controls;
@@ -158,10 +159,15 @@ internal partial class MainWindow : Window, IAboutHost, IAboutStartup, IAboutTra
         (string Key, Func<bool> Get, Action<bool> Set)[] options =
         [
             ("Str_CS_CopyToClipboard", () => CaptureSettings.CopyToClipboard, v => CaptureSettings.CopyToClipboard = v),
+            ("Str_CS_CopyFilePath", () => CaptureSettings.CopyFilePath, v => CaptureSettings.CopyFilePath = v),
             ("Str_CS_SaveToFolder", () => CaptureSettings.SaveToFolder, v => CaptureSettings.SaveToFolder = v),
+            ("Str_CS_AskToSave", () => CaptureSettings.AskToSave, v => CaptureSettings.AskToSave = v),
             ("Str_CS_OpenEditor", () => CaptureSettings.OpenEditorAfterCapture, v => CaptureSettings.OpenEditorAfterCapture = v),
             ("Str_CS_ReviewFirst", () => CaptureSettings.ReviewFirst, v => CaptureSettings.ReviewFirst = v),
+            ("Str_CS_OpenWithApps", () => CaptureSettings.OpenWithApps, v => CaptureSettings.OpenWithApps = v),
+            ("Str_CS_EmailCapture", () => CaptureSettings.EmailCapture, v => CaptureSettings.EmailCapture = v),
             ("Str_CS_IncludeCursor", () => CaptureSettings.IncludeCursor, v => CaptureSettings.IncludeCursor = v),
+            ("Str_CS_PickWindow", () => CaptureSettings.PickWindow, v => CaptureSettings.PickWindow = v),
             ("Str_CS_PlaySound", () => CaptureSettings.PlaySound, v => CaptureSettings.PlaySound = v),
             ("Str_CS_Notify", () => CaptureSettings.Notify, v => CaptureSettings.Notify = v),
         ];
@@ -172,6 +178,55 @@ internal partial class MainWindow : Window, IAboutHost, IAboutStartup, IAboutTra
             box.SetResourceReference(StyleProperty, "ThemeCheck");
             box.Click += (_, _) => set(box.IsChecked == true);
             CaptureOptions.Children.Add(box);
+        }
+
+        var rows = new Grid { Margin = new Thickness(0, 8, 0, 0) };
+        rows.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
+        rows.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
+        CaptureOptions.Children.Add(rows);
+        AddRow(rows, "Str_CS_Delay", NumberSlider("Str_CS_Delay", 0, 30, CaptureSettings.DelaySeconds, v => CaptureSettings.DelaySeconds = v));
+        var format = new ComboBox { Margin = new Thickness(0, 2, 0, 2), ItemsSource = new[] { "PNG", "JPEG" }, SelectedIndex = CaptureSettings.Format == "jpg" ? 1 : 0 };
+        format.SelectionChanged += (_, _) => CaptureSettings.Format = format.SelectedIndex == 1 ? "jpg" : "png";
+        AddRow(rows, "Str_CS_Format", format);
+        AddRow(rows, "Str_CS_JpegQuality", NumberSlider("Str_CS_JpegQuality", 10, 100, CaptureSettings.JpegQuality, v => CaptureSettings.JpegQuality = v));
+        var pattern = new TextBox { Text = CaptureSettings.FileNamePattern, Margin = new Thickness(0, 2, 0, 2) };
+        pattern.SetResourceReference(StyleProperty, "TextInput");
+        pattern.TextChanged += (_, _) => { if (!string.IsNullOrWhiteSpace(pattern.Text)) CaptureSettings.FileNamePattern = pattern.Text; };
+        pattern.LostKeyboardFocus += (_, _) => pattern.Text = CaptureSettings.FileNamePattern;
+        AddRow(rows, "Str_CS_FileName", pattern);
+        var apps = new StackPanel();
+        AddRow(rows, "Str_CS_Programs", apps);
+        ShowApps();
+
+        // The "Open with" programs, each with its Remove button, and Add while fewer than Handoff keeps.
+        void ShowApps()
+        {
+            apps.Children.Clear();
+            foreach (string app in Handoff.Apps)
+            {
+                var remove = new Button { Margin = new Thickness(8, 2, 0, 2) };
+                remove.SetResourceReference(ContentProperty, "Str_CS_RemoveProgram");
+                remove.SetResourceReference(StyleProperty, "SmallButton");
+                remove.Click += (_, _) => { Handoff.Apps = [.. Handoff.Apps.Where(a => a != app)]; ShowApps(); };
+                DockPanel.SetDock(remove, Dock.Right);
+                var name = new TextBlock { Text = Handoff.AppName(app), ToolTip = app, VerticalAlignment = VerticalAlignment.Center, TextTrimming = TextTrimming.CharacterEllipsis };
+                apps.Children.Add(new DockPanel { Children = { remove, name } });
+            }
+            var add = new Button { Margin = new Thickness(0, 2, 0, 2), HorizontalAlignment = HorizontalAlignment.Left, IsEnabled = apps.Children.Count < Handoff.MaxApps };
+            add.SetResourceReference(ContentProperty, "Str_CS_AddProgram");
+            add.SetResourceReference(StyleProperty, "SurfaceButton");
+            add.Click += (_, _) =>
+            {
+                var dialog = new FileDialog(FileDialogMode.Open)
+                {
+                    Filter = LocaleManager.Loc("Str_CS_ProgramFilter"),
+                    InitialDirectory = Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles),
+                };
+                if (dialog.ShowDialog(this) != true) return;
+                Handoff.Apps = [.. Handoff.Apps, dialog.FileName];
+                ShowApps();
+            };
+            apps.Children.Add(add);
         }
 
         ShortcutRows.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
@@ -190,6 +245,31 @@ internal partial class MainWindow : Window, IAboutHost, IAboutStartup, IAboutTra
             ShortcutRows.Children.Add(label);
             ShortcutRows.Children.Add(key);
         }
+    }
+
+    private static void AddRow(Grid rows, string key, FrameworkElement field)
+    {
+        rows.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
+        var label = new TextBlock { VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(0, 2, 12, 2) };
+        label.SetResourceReference(TextBlock.TextProperty, key);
+        AutomationProperties.SetLabeledBy(field, label);
+        Grid.SetRow(label, rows.RowDefinitions.Count - 1);
+        Grid.SetRow(field, rows.RowDefinitions.Count - 1);
+        Grid.SetColumn(field, 1);
+        rows.Children.Add(label);
+        rows.Children.Add(field);
+    }
+
+    /// A whole-number slider with its value beside it; each step is stored at once.
+    private static DockPanel NumberSlider(string key, int min, int max, int value, Action<int> set)
+    {
+        var shown = new TextBlock { Text = value.ToString(CultureInfo.CurrentCulture), MinWidth = 32, TextAlignment = TextAlignment.Right, VerticalAlignment = VerticalAlignment.Center };
+        var slider = new Slider { Minimum = min, Maximum = max, Value = value, IsSnapToTickEnabled = true, TickFrequency = 1, SmallChange = 1, LargeChange = 5, VerticalAlignment = VerticalAlignment.Center };
+        slider.SetResourceReference(StyleProperty, "LibSlider");
+        slider.SetResourceReference(AutomationProperties.NameProperty, key);
+        slider.ValueChanged += (_, e) => { set((int)e.NewValue); shown.Text = ((int)e.NewValue).ToString(CultureInfo.CurrentCulture); };
+        DockPanel.SetDock(shown, Dock.Right);
+        return new DockPanel { Margin = new Thickness(0, 2, 0, 2), Children = { shown, slider } };
     }
 
     /// The next key chord pressed on the button becomes the shortcut; Escape keeps the old one. The tray lets go
