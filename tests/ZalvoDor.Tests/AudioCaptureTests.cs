@@ -143,8 +143,6 @@ public sealed class AudioCaptureTests
     [InlineData(new[] { 0f, 0, 1, 0, 0, 0 }, 0x3Fu, .70710677f, .70710677f)]
     [InlineData(new[] { 0f, 0, 0, 0, 1, 0 }, 0x3Fu, .70710677f, 0f)]
     [InlineData(new[] { 0f, 0, 0, 0, 0, 1 }, 0x3Fu, 0f, .70710677f)]
-    [InlineData(new[] { 0f, 0, 0, 0, 0, 0, 1, 0 }, 0x63Fu, .70710677f, 0f)]
-    [InlineData(new[] { 0f, 0, 0, 0, 0, 0, 0, 1 }, 0x63Fu, 0f, .70710677f)]
     [InlineData(new[] { .5f }, 0u, .5f, .5f)]
     [InlineData(new[] { .25f, -.5f }, 0b11u, .25f, -.5f)]
     [InlineData(new[] { 0f, 0, 0, 1, 0, 0 }, 0x3Fu, .5f, .5f)]

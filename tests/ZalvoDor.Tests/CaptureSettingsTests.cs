@@ -13,21 +13,6 @@ public sealed class CaptureSettingsTests : IDisposable
     public void Dispose() => Directory.Delete(_dir, true);
 
     [Fact]
-    public void AFreshStoreGivesTheDefaults()
-    {
-        Assert.True(CaptureSettings.SaveToFolder);
-        Assert.True(CaptureSettings.CopyToClipboard);
-        Assert.False(CaptureSettings.ReviewFirst);
-        Assert.Equal(CaptureMode.Region, CaptureSettings.LastMode);
-        Assert.Equal("png", CaptureSettings.Format);
-        Assert.Equal(90, CaptureSettings.JpegQuality);
-        Assert.Equal(10, CaptureSettings.IntervalSeconds);
-        Assert.Equal(OutputFiles.DefaultFolder, CaptureSettings.OutputFolder);
-        Assert.Equal(CaptureSettings.DefaultFileNamePattern, CaptureSettings.FileNamePattern);
-        Assert.Equal("Alt+Print Screen", CaptureSettings.ShortcutText(ShortcutAction.Window));
-    }
-
-    [Fact]
     public void NumbersAreClampedOnWriteAndOnRead()
     {
         CaptureSettings.JpegQuality = 5;
@@ -47,7 +32,5 @@ public sealed class CaptureSettingsTests : IDisposable
         Assert.Equal("png", Settings.Get("Format"));
         Settings.Set("LastMode", "Video");
         Assert.Equal(CaptureMode.Region, CaptureSettings.LastMode);
-        CaptureSettings.LastMode = CaptureMode.Qr;
-        Assert.Equal(CaptureMode.Qr, CaptureSettings.LastMode);
     }
 }

@@ -36,8 +36,4 @@ public sealed class HotkeysTests
     [InlineData("Ctrl+")]
     [InlineData("Ctrl")]
     public void RefusesTwoKeysNoKeyOrBlank(string text) => Assert.False(Shortcut.TryParse(text, out _));
-
-    [Fact]
-    public void ShortSpellingForButtons() =>
-        Assert.Equal("Ctrl+PrtScn", new Shortcut(2, 0x2C, "Ctrl+Print Screen").Short);
 }

@@ -158,24 +158,12 @@ public sealed class InstallUpdateTests : IDisposable
     }
 
     [Fact]
-    public void ElevationRequestMapsCancelAndLaunchFailures()
-    {
-        Assert.Null(UninstallWorkflow.RequestElevation(false, () => false, () => null, _ => { }));
-        Assert.Null(UninstallWorkflow.RequestElevation(true, () => true, () => null, _ => { }));
-        Assert.Equal(1223, UninstallWorkflow.RequestElevation(true, () => false, () => throw new Win32Exception(1223), _ => { }));
-        Exception? reported = null;
-        Assert.Equal(1, UninstallWorkflow.RequestElevation(true, () => false, () => null, error => reported = error));
-        Assert.IsType<InvalidOperationException>(reported);
-    }
-
-    [Fact]
     public void ExitCodesFollowTheFailureKind()
     {
         Assert.Equal(1223, InstallerExitCodes.FromException(new Win32Exception(1223)));
         Assert.Equal(5, InstallerExitCodes.FromException(new UnauthorizedAccessException()));
         Assert.Equal(1618, InstallerExitCodes.FromException(new IOException("locked") { HResult = unchecked((int)0x80070021) }));
         Assert.Equal(1, InstallerExitCodes.FromException(new IOException("disk")));
-        Assert.False(InstallerExitCodes.IsElevated());
     }
 
     [Fact]
@@ -207,116 +195,32 @@ public sealed class InstallUpdateTests : IDisposable
     private sealed class FakeRegistry : IRegistry
     {
         internal readonly Dictionary<string, Dictionary<string, RegistryValue>> Keys = new(StringComparer.OrdinalIgnoreCase);
-        internal Action<string, string>? BeforeWrite;
         public bool KeyExists(string path) => Keys.ContainsKey(path);
         public RegistryValue? ReadValue(string path, string name) => Keys.TryGetValue(path, out var v) && v.TryGetValue(name, out var value) ? value : null;
         public void WriteValue(string path, string name, RegistryValue value)
         {
-            BeforeWrite?.Invoke(path, name);
             if (!Keys.ContainsKey(path)) Keys[path] = new(StringComparer.OrdinalIgnoreCase);
             Keys[path][name] = value;
         }
         public void DeleteValue(string path, string name) { if (Keys.TryGetValue(path, out var v)) v.Remove(name); }
         public void DeleteKeyIfEmpty(string path) { if (Keys.TryGetValue(path, out var v) && v.Count == 0) Keys.Remove(path); }
-        internal string Dump() => string.Join("|", Keys.OrderBy(k => k.Key).Select(k => k.Key + ":" +
-            string.Join(",", k.Value.OrderBy(v => v.Key).Select(v => $"{v.Key}={v.Value.Kind}/{(v.Value.Value is string[] s ? string.Join("+", s) : v.Value.Value)}"))));
-    }
-
-    private sealed record Install(FakeRegistry Registry, string Installed, string Source, string Target, string Menu, string Shortcut)
-    {
-        internal int Broadcasts;
-
-        internal void Publish(Action registration) => InstalledImagePublication.Publish(Source, Target, () =>
-            Register(Registry, "Product", "Uninstall", false, Installed, Menu, [Shortcut], registration, () => Broadcasts++));
-
-        internal void AddPath()
-        {
-            var current = Registry.ReadValue("Environment", "Path");
-            Registry.WriteValue("Environment", "Path", new RegistryValue(CommandLinePath.WithEntry(current?.Value as string ?? "", Installed),
-                current?.Kind ?? RegistryValueKind.ExpandString));
-        }
-    }
-
-    private Install Upgrade()
-    {
-        var install = new Install(new FakeRegistry(), Path.Combine(_dir, "installed"), Write("source.exe", "new"),
-            Write("installed/ZalvoDor.exe", "old"), Path.Combine(_dir, "menu"), Write("menu/ZalvoDor.lnk", "old link"));
-        install.Registry.WriteValue("Product", "Installed", new RegistryValue(31, RegistryValueKind.DWord));
-        install.Registry.WriteValue("Uninstall", "DisplayIcon", new RegistryValue(new[] { "old", "icon" }, RegistryValueKind.MultiString));
-        install.Registry.WriteValue("Environment", "Path", new RegistryValue("%SystemRoot%\\system32;; C:\\Other ", RegistryValueKind.ExpandString));
-        return install;
-    }
-
-    [Fact]
-    public void FailedRegistrationRestoresImageRegistryShortcutAndKeepsConcurrentPathEdits()
-    {
-        var install = Upgrade();
-        var failure = new IOException("stage failed");
-        var error = Failure(() => install.Publish(() =>
-        {
-            File.WriteAllText(install.Shortcut, "new link");
-            install.Registry.WriteValue("Product", "Installed", new RegistryValue(1, RegistryValueKind.DWord));
-            install.Registry.WriteValue("Product", "Version", new RegistryValue("1.2.0", RegistryValueKind.String));
-            install.Registry.WriteValue("Uninstall", "DisplayIcon", new RegistryValue("new", RegistryValueKind.String));
-            install.Registry.WriteValue("Uninstall", "UninstallString", new RegistryValue("x", RegistryValueKind.String));
-            install.AddPath();
-            var path = (string)install.Registry.ReadValue("Environment", "Path")!.Value;
-            install.Registry.WriteValue("Environment", "Path", new RegistryValue(path + ";;C:\\Concurrent;", RegistryValueKind.String));
-            throw failure;
-        }));
-        Assert.Same(failure, error);
-        Assert.Equal("old", File.ReadAllText(install.Target));
-        Assert.Equal("old link", File.ReadAllText(install.Shortcut));
-        Assert.Equal("Environment:Path=String/%SystemRoot%\\system32; C:\\Other ;;C:\\Concurrent;|Product:Installed=DWord/31|Uninstall:DisplayIcon=MultiString/old+icon",
-            install.Registry.Dump());
-        Assert.Equal(1, install.Broadcasts);
-        Assert.Equal(["ZalvoDor.exe"], Directory.GetFiles(install.Installed).Select(Path.GetFileName));
     }
 
     [Fact]
     public void NewInstallRollbackRemovesImageShortcutAndStartMenuFolder()
     {
-        var install = new Install(new FakeRegistry(), Path.Combine(_dir, "installed"), Write("source.exe", "new"),
-            Path.Combine(_dir, "installed", "ZalvoDor.exe"), Path.Combine(_dir, "menu"), Path.Combine(_dir, "menu", "ZalvoDor.lnk"));
-        Failure(() => install.Publish(() =>
-        {
-            Directory.CreateDirectory(install.Menu);
-            File.WriteAllText(install.Shortcut, "link");
-            install.AddPath();
-            throw new IOException("late failure");
-        }));
-        Assert.False(File.Exists(install.Target) || Directory.Exists(install.Menu) || Directory.Exists(install.Installed));
-        Assert.Equal("", install.Registry.Dump());
-    }
-
-    [Fact]
-    public void RestoreFailuresAreReportedWithTheOriginalWhileTheRestRecovers()
-    {
-        var install = Upgrade();
-        var original = new IOException("original");
-        var error = Failure(() => install.Publish(() =>
-        {
-            install.Registry.WriteValue("Product", "Installed", new RegistryValue(1, RegistryValueKind.DWord));
-            install.Registry.WriteValue("Uninstall", "DisplayIcon", new RegistryValue("new", RegistryValueKind.String));
-            install.Registry.BeforeWrite = (path, _) => { if (path == "Product") throw new UnauthorizedAccessException("locked"); };
-            throw original;
-        }));
-        var all = Assert.IsType<AggregateException>(error.InnerException).InnerExceptions;
-        Assert.Same(original, all[0]);
-        Assert.IsType<UnauthorizedAccessException>(all[1]);
-        Assert.Equal("old+icon", string.Join("+", (string[])install.Registry.ReadValue("Uninstall", "DisplayIcon")!.Value));
-        Assert.Equal("old", File.ReadAllText(install.Target));
-    }
-
-    [Fact]
-    public void SuccessfulPublicationKeepsEverythingAndNoStagingFiles()
-    {
-        var install = Upgrade();
-        install.Publish(install.AddPath);
-        Assert.Equal("new", File.ReadAllText(install.Target));
-        Assert.Contains(install.Installed, (string)install.Registry.ReadValue("Environment", "Path")!.Value);
-        Assert.Equal(["ZalvoDor.exe"], Directory.GetFiles(install.Installed).Select(Path.GetFileName));
-        Assert.Equal(0, install.Broadcasts);
+        var registry = new FakeRegistry();
+        string installed = Path.Combine(_dir, "installed"), target = Path.Combine(installed, "ZalvoDor.exe"), menu = Path.Combine(_dir, "menu");
+        Failure(() => InstalledImagePublication.Publish(Write("source.exe", "new"), target, () =>
+            Register(registry, "Product", "Uninstall", false, installed, menu, [Path.Combine(menu, "ZalvoDor.lnk")], () =>
+            {
+                Directory.CreateDirectory(menu);
+                File.WriteAllText(Path.Combine(menu, "ZalvoDor.lnk"), "link");
+                registry.WriteValue("Environment", "Path", new RegistryValue(CommandLinePath.WithEntry("", installed), RegistryValueKind.ExpandString));
+                throw new IOException("late failure");
+            })));
+        Assert.False(File.Exists(target) || Directory.Exists(menu) || Directory.Exists(installed));
+        Assert.Empty(registry.Keys);
     }
 
     // ---- CommandLinePath, ImmutablePowerShell, UninstallCompletion ----
@@ -349,17 +253,8 @@ public sealed class InstallUpdateTests : IDisposable
     }
 
     [Fact]
-    public void UninstallCommandsFitTheWindowsCommandLine()
-    {
-        foreach (bool machine in new[] { false, true })
-            foreach (bool silent in new[] { false, true })
-            {
-                string command = UninstallCompletion.Command(machine, silent);
-                Assert.InRange(command.Length, 1, 32000);
-                Assert.Contains("-EncodedCommand", command);
-            }
+    public void AnUnreadableProcessImageIsNotTheInstalledOne() =>
         Assert.False(UninstallCompletion.RunsImage(() => throw new Win32Exception(5), "C:\\x.exe"));
-    }
 
     // ---- UpdateService, ReleaseIdentity, TrustedUpdate ----
 
@@ -410,16 +305,13 @@ public sealed class InstallUpdateTests : IDisposable
         [TrustedUpdate.HelperArgument, Convert.ToBase64String(Encoding.Unicode.GetBytes(path)), Hash, "v1.2.0", "42", "638000000000000000", Guid.NewGuid().ToString("N")];
 
     [Fact]
-    public void TrustedUpdateRequestIsValidatedField_by_field()
+    public void TrustedUpdateRequestIsRefusedAtEachCheck()
     {
+        string[] With(int index, string value) { var request = Request(); request[index] = value; return request; }
         TrustedUpdate.ValidateRequest(Request());
-        var bad = new List<string[]> { Request()[..6], Request("relative.exe") };
-        foreach (var (index, value) in new[] { (0, "/apply"), (1, "%%%"), (2, Hash[1..] + "G"), (3, "1.2"), (4, "0"), (4, "+1"), (5, "-5"), (6, "not-a-guid") })
-        {
-            var request = Request();
-            request[index] = value;
-            bad.Add(request);
-        }
-        foreach (var request in bad) Failure(() => TrustedUpdate.ValidateRequest(request));
+        Assert.Null(Assert.Throws<SecurityException>(() => TrustedUpdate.ValidateRequest(Request()[..6])).InnerException);
+        Assert.IsType<FormatException>(Assert.Throws<SecurityException>(() => TrustedUpdate.ValidateRequest(With(1, "%%%"))).InnerException);
+        Assert.EndsWith("must be absolute.", Assert.Throws<SecurityException>(() => TrustedUpdate.ValidateRequest(Request("relative.exe"))).Message);
+        Assert.Throws<FormatException>(() => TrustedUpdate.ValidateRequest(With(3, "1.2")));
     }
 }

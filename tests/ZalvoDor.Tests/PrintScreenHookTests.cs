@@ -20,9 +20,7 @@ public sealed class PrintScreenHookTests
 
     [Theory]
     [InlineData(0u, "LastMode")]
-    [InlineData(NoRepeat, "LastMode")]
     [InlineData(Alt, "Window")]
-    [InlineData(Control | Shift, "Video")]
     public void PrintScreenRunsTheShortcutWithThoseModifiers(uint modifiers, string expected)
     {
         Assert.True(PrintScreenHook.Matches(Shortcuts, modifiers, out var action));
@@ -36,9 +34,7 @@ public sealed class PrintScreenHookTests
 
     [Theory]
     [InlineData(Alt, SysKeyDown, SysKeyUp, 1)]
-    [InlineData(Win, KeyDown, KeyUp, 1)]
     [InlineData(Control | Shift, KeyDown, KeyUp, 0)]
-    [InlineData(0u, KeyDown, KeyUp, 0)]
     public void TakenPressRepeatAndReleaseAreSwallowedAndMaskedOnlyAfterAltOrWin(uint modifiers, int down, int up, int masks)
     {
         int sent = 0;

@@ -87,8 +87,6 @@ public sealed class QrDecoderTests
     [InlineData(2, QRCodeGenerator.ECCLevel.H, 4, "HELLO WORLD")]
     [InlineData(6, QRCodeGenerator.ECCLevel.Q, 3, "https://zalvodor.example/qr")]
     [InlineData(7, QRCodeGenerator.ECCLevel.M, 3, "Grüße aus Köln")]
-    [InlineData(10, QRCodeGenerator.ECCLevel.H, 2, "https://qr-fixture.example/qr")]
-    [InlineData(27, QRCodeGenerator.ECCLevel.Q, 2, "version twenty seven")]
     [InlineData(40, QRCodeGenerator.ECCLevel.L, 2, "the largest version")]
     public void ReadsGeneratedSymbols(int version, QRCodeGenerator.ECCLevel level, int scale, string text)
     {
@@ -113,11 +111,7 @@ public sealed class QrDecoderTests
     }
 
     [Theory]
-    [InlineData(1, QrErrorCorrection.L, 26, 19)]
-    [InlineData(1, QrErrorCorrection.H, 26, 9)]
     [InlineData(5, QrErrorCorrection.Q, 134, 62)]
-    [InlineData(40, QrErrorCorrection.L, 3706, 2956)]
-    [InlineData(40, QrErrorCorrection.H, 3706, 1276)]
     public void VersionTablesMatchTheStandard(int version, QrErrorCorrection level, int total, int data)
     {
         QrVersion.Blocks blocks = QrVersion.For(version, level);

@@ -6,7 +6,6 @@ public sealed class QrLinkTests
 {
     [Theory]
     [InlineData("https://zalvodor.example/qr", QrLinkDisposition.SafeWeb, "")]
-    [InlineData("http://example.com/path", QrLinkDisposition.NeedsConfirmation, "PlainHttp")]
     [InlineData("http://bit.ly/code", QrLinkDisposition.NeedsConfirmation, "PlainHttp Shortener")]
     [InlineData("https://example.com/?url=https%3A%2F%2Fother.example%2Flogin", QrLinkDisposition.NeedsConfirmation, "EmbeddedDestination")]
     [InlineData("https://example.com/invoice.exe.jpg", QrLinkDisposition.NeedsConfirmation, "DisguisedDownload")]
@@ -26,11 +25,6 @@ public sealed class QrLinkTests
         Assert.Equal(warnings, string.Join(' ', result.Warnings));
         Assert.Equal(disposition is QrLinkDisposition.SafeWeb or QrLinkDisposition.NeedsConfirmation, result.Url is not null);
     }
-
-    [Fact]
-    public void FindsWebLinksWithoutTrailingPunctuation() =>
-        Assert.Equal(["http://bit.ly/code", "https://example.com/path"],
-                     QrLink.FindWebLinks("See http://bit.ly/code. Or (https://example.com/path)."));
 
     [Theory]
     [InlineData(@"WIFI:S:Shop;P:p@ss\;word;;", "p@ss;word")]

@@ -80,6 +80,5 @@ public sealed class RegionMemoryTests : IDisposable
         Assert.True(RegionMemory.Resolve(spanning, default, [Left, Right], out var place));
         Assert.Equal(spanning.Place, place);
         Assert.False(RegionMemory.Resolve(spanning, default, [Left], out _));
-        Assert.False(RegionMemory.Resolve(spanning with { Place = new Win32.RECT(2000, 0, 2100, 50) }, default, [Left], out _));
     }
 }

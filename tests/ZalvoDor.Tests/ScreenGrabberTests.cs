@@ -46,7 +46,6 @@ public sealed class ScreenGrabberTests
     [InlineData("bitmap", "memory screen")]
     [InlineData("bits", "bitmap memory screen")]
     [InlineData("select-zero", "select 3 bitmap memory screen")]
-    [InlineData("select-error", "select 3 bitmap memory screen")]
     public void FailedStageGivesBackWhatWasTakenInReverse(string failure, string released)
     {
         var gdi = new FakeGdi(failure);

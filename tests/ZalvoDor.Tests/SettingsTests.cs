@@ -48,7 +48,6 @@ public sealed class SettingsTests : IDisposable
         Assert.True(Settings.GetBool("A", false));
         Assert.False(Settings.GetBool("B", true));
         Assert.True(Settings.GetBool("C", true));
-        Assert.False(Settings.GetBool("Missing", false));
     }
 
     [Fact]

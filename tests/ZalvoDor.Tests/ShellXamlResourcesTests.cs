@@ -11,7 +11,7 @@ public sealed class ShellXamlResourcesTests
     [Fact]
     public void StaticResourcesResolveAtLoadAndGridTracksTakeGridLengths()
     {
-        string src = Path.GetDirectoryName(FindProject())!;
+        string src = SourceTree.Src;
         string stylesFile = Path.Combine(src, "ZalvoDor", "Themes", "Styles.xaml");
         var styles = Regex.Matches(File.ReadAllText(stylesFile), "x:Key=\"([^\"]+)\"").Select(m => m.Groups[1].Value).ToHashSet();
         var files = Directory.EnumerateFiles(src, "*.xaml", SearchOption.AllDirectories)
@@ -32,12 +32,5 @@ public sealed class ShellXamlResourcesTests
                     faults.Add($"{Path.GetFileName(file)}: grid track {track.Groups[1].Value}");
         }
         Assert.Empty(faults);
-    }
-
-    private static string FindProject()
-    {
-        for (var dir = new DirectoryInfo(AppContext.BaseDirectory); dir is not null; dir = dir.Parent)
-            if (File.Exists(Path.Combine(dir.FullName, "src", "ZalvoDor.csproj"))) return Path.Combine(dir.FullName, "src", "ZalvoDor.csproj");
-        throw new DirectoryNotFoundException("src/ZalvoDor.csproj");
     }
 }

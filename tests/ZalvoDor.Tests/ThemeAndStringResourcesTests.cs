@@ -7,15 +7,8 @@ namespace ZalvoDor.Tests;
 /// The resource dictionaries read as text: every key the code asks for exists, and every theme file ThemeManager loads is there.
 public sealed class ThemeAndStringResourcesTests
 {
-    private static readonly string Src = FindSrc();
+    private static readonly string Src = SourceTree.Src;
     private static readonly string Themes = Path.Combine(Src, "ZalvoDor", "Themes");
-
-    private static string FindSrc()
-    {
-        for (var dir = new DirectoryInfo(AppContext.BaseDirectory); dir is not null; dir = dir.Parent)
-            if (File.Exists(Path.Combine(dir.FullName, "src", "ZalvoDor.csproj"))) return Path.Combine(dir.FullName, "src");
-        throw new DirectoryNotFoundException("src/ZalvoDor.csproj");
-    }
 
     private static List<string> Keys(string file) => Regex.Matches(File.ReadAllText(file), "x:Key=\"([^\"]+)\"").Select(m => m.Groups[1].Value).ToList();
 
@@ -43,32 +36,38 @@ public sealed class ThemeAndStringResourcesTests
         Assert.Empty(used.Except(english).Order());
     }
 
+    /// The keys the code reads: theme keys that the code or Styles.xaml names and Styles.xaml does not define for all.
+    /// The themes with accent files, and the accent without one, come from ThemeManager's rule.
     [Fact]
     public void EveryThemeAndAccentFileExistsAndDefinesTheKeysTheCodeReads()
     {
-        string[] read =
-        [
-            "TextBrush", "MutedTextBrush", "BackgroundBrush", "PaneBrush", "PaneBorderBrush", "SurfaceBrush", "ContentPaneBrush",
-            "CardBorderBrush", "MenuBorderBrush", "PrimaryBrush", "SelectionAccent", "SelectionBg", "AccentLogo",
-            "ControlDisabledBrush", "DangerBrush", "GrainOpacity", "BarShadowOpacity",
-        ];
-        var styles = Keys(Path.Combine(Themes, "Styles.xaml"));
-        foreach (Theme theme in Enum.GetValues<Theme>())
+        string stylesFile = Path.Combine(Themes, "Styles.xaml");
+        var styles = Keys(stylesFile);
+        var themeKeys = Enum.GetValues<Theme>().ToDictionary(theme => theme, theme => Keys(Path.Combine(Themes, theme + ".xaml")));
+        string code = string.Concat(SourceFiles().Where(f => f == stylesFile || !f.StartsWith(Themes)).Select(File.ReadAllText));
+        var read = themeKeys.Values.SelectMany(keys => keys).Distinct().Except(styles)
+            .Where(key => code.Contains($"\"{key}\"") || code.Contains($"Resource {key}}}")).ToList();
+        Assert.Contains("SelectionBg", read);
+        var rule = Regex.Match(File.ReadAllText(Path.Combine(Src, "ZalvoDor", "Services", "ThemeManager.cs")),
+            @"hasFiles = Current is ([^&]+)&& accent != Accent\.(\w+);");
+        var accented = Regex.Matches(rule.Groups[1].Value, @"Theme\.(\w+)").Select(m => Enum.Parse<Theme>(m.Groups[1].Value)).ToList();
+        var own = Enum.Parse<Accent>(rule.Groups[2].Value);
+        Assert.NotEmpty(accented);
+        foreach (var (theme, keys) in themeKeys)
         {
-            var keys = Keys(Path.Combine(Themes, theme + ".xaml"));
             Assert.Empty(read.Except(keys));
             Assert.Empty(keys.Intersect(styles).Except(["ControlCornerRadius", "UiFont", "HeadingFont"]));
             // The style dictionary reaches theme keys by DynamicResource only.
             foreach (string key in keys)
                 Assert.DoesNotContain("{StaticResource " + key + "}", File.ReadAllText(Path.Combine(Themes, "Styles.xaml")));
-            if (theme is not (Theme.Dark or Theme.Light or Theme.Black or Theme.SE98)) continue;
-            foreach (Accent accent in Enum.GetValues<Accent>().Where(a => a != Accent.Green))
+            if (!accented.Contains(theme)) continue;
+            foreach (Accent accent in Enum.GetValues<Accent>().Where(a => a != own))
             {
                 var accentKeys = Keys(Path.Combine(Themes, "Accents", theme.ToString(), accent + ".xaml"));
                 Assert.Contains("SelectionBg", accentKeys);
                 Assert.Empty(accentKeys.Except(keys));
             }
         }
-        Assert.Equal(4 * 7, Directory.GetFiles(Path.Combine(Themes, "Accents"), "*.xaml", SearchOption.AllDirectories).Length);
+        Assert.Equal(accented.Count * (Enum.GetValues<Accent>().Length - 1), Directory.GetFiles(Path.Combine(Themes, "Accents"), "*.xaml", SearchOption.AllDirectories).Length);
     }
 }

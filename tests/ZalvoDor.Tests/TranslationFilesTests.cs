@@ -7,14 +7,7 @@ namespace ZalvoDor.Tests;
 /// and with distinct names for the colour picker's fields.
 public sealed class TranslationFilesTests
 {
-    private static readonly string Strings = Path.Combine(FindSrc(), "ZalvoDor", "Strings");
-
-    private static string FindSrc()
-    {
-        for (var dir = new DirectoryInfo(AppContext.BaseDirectory); dir is not null; dir = dir.Parent)
-            if (File.Exists(Path.Combine(dir.FullName, "src", "ZalvoDor.csproj"))) return Path.Combine(dir.FullName, "src");
-        throw new DirectoryNotFoundException("src/ZalvoDor.csproj");
-    }
+    private static readonly string Strings = Path.Combine(SourceTree.Src, "ZalvoDor", "Strings");
 
     private static Dictionary<string, object> Read(string file, ICollection<string> keys)
     {
@@ -53,11 +46,14 @@ public sealed class TranslationFilesTests
             || Placeholders(text) != Placeholders((string)english[t.Key]))).Select(t => $"{t.Key}: {t.Value}"));
     }
 
+    /// The languages are LocaleManager's CultureNames, read from its source; the first, English, is compiled in.
     [Fact]
     public void EveryLanguageOfTheMenuButEnglishHasItsFile()
     {
-        string[] cultures = ["bn", "cs-CZ", "de", "es", "fr", "hu-HU", "it-IT", "ja-JP", "kk-KZ", "pl-PL", "ru-RU",
-            "nb-NO", "pt-BR", "tr-TR", "uk-UA", "vi-VN", "zh-CN", "zh-TW", "sl-SI"];
-        Assert.Empty(cultures.Where(c => !File.Exists(Path.Combine(Strings, c + ".xaml"))));
+        string manager = File.ReadAllText(Path.Combine(SourceTree.Src, "ZalvoDor", "Services", "LocaleManager.cs"));
+        var cultures = Regex.Matches(Regex.Match(manager, @"CultureNames =\s*\[([^\]]*)\]").Groups[1].Value, "\"([^\"]+)\"")
+            .Select(m => m.Groups[1].Value).ToList();
+        Assert.Equal("en-US", cultures[0]);
+        Assert.Empty(cultures.Skip(1).Where(c => !File.Exists(Path.Combine(Strings, c + ".xaml"))));
     }
 }
