@@ -61,6 +61,22 @@ public sealed class RegionMemoryTests : IDisposable
     }
 
     [Fact]
+    public void EveryChangeOfTheSavedRegionsIsAnnouncedForTheAltKeys()
+    {
+        int changes = 0;
+        Action count = () => changes++;
+        RegionMemory.PresetsChanged += count;
+        try
+        {
+            RegionMemory.SavePreset(new RegionPreset("Ticket", null, 300, 200));
+            RegionMemory.RemovePreset("Nothing");
+            RegionMemory.RemovePreset("ticket");
+            Assert.Equal(2, changes);
+        }
+        finally { RegionMemory.PresetsChanged -= count; }
+    }
+
+    [Fact]
     public void FixedSizeIsCentredOnThePointerAndKeptOnItsMonitor()
     {
         var square = new RegionPreset("Square", null, 400, 400);
