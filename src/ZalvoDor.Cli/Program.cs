@@ -1762,7 +1762,7 @@ public static class Program
                 if (Array.IndexOf(values, name) >= 0)
                 {
                     string? value = attached ?? (i + 1 < args.Length ? args[++i] : null);
-                    if (string.IsNullOrWhiteSpace(value))
+                    if (value is null || name != "text" && string.IsNullOrWhiteSpace(value))
                         throw new CliException($"--{name} needs a value.", ExitUsage);
                     options._items[name] = value;
                 }

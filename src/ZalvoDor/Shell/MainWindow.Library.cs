@@ -119,6 +119,10 @@ internal partial class MainWindow
         BuildFooterControls();
         FillKeepChoices();
         PreviewKeyDown += OnLibraryKeyDown;
+        // Pictures dropped on the album go into it; ZalvoDor's own tile drags add no copy.
+        Library.AllowDrop = true;
+        Library.DragOver += (_, e) => { if (ImageDrag.Active) { e.Effects = DragDropEffects.None; e.Handled = true; } };
+        Library.Drop += (_, e) => e.Handled = !ImageDrag.Active && DropImages(e.Data);
         App.Instance.DocumentChanged += OnLibraryDocumentChanged;
         Relocalized += RelocalizeLibrary;
         Closed += (_, _) =>

@@ -21,6 +21,11 @@ internal partial class MainWindow : Window, IAboutHost, IAboutStartup, IAboutTra
     private readonly AboutController _about;
     /// Closing through the close button really closes; a system close hides to the tray when that is on.
     private bool _closing;
+    /// A shortcut being recorded sees each chord before the window's own keys act on it.
+    private KeyEventHandler? _shortcutListeners;
+
+    static MainWindow() => EventManager.RegisterClassHandler(typeof(MainWindow), PreviewKeyDownEvent,
+        new KeyEventHandler((sender, e) => ((MainWindow)sender)._shortcutListeners?.Invoke(sender, e)));
 
     public MainWindow() : this(null) { }
 
@@ -280,11 +285,12 @@ internal partial class MainWindow : Window, IAboutHost, IAboutStartup, IAboutTra
         button.Content = LocaleManager.Loc("Str_CS_PressKeys");
         void OnKey(object sender, KeyEventArgs e)
         {
+            if (!button.IsKeyboardFocused) return;
             Key key = e.Key == Key.System ? e.SystemKey : e.Key;
             if (key is Key.LeftCtrl or Key.RightCtrl or Key.LeftAlt or Key.RightAlt or Key.LeftShift or Key.RightShift or Key.LWin or Key.RWin)
                 return;
             e.Handled = true;
-            button.PreviewKeyDown -= OnKey;
+            _shortcutListeners -= OnKey;
             if (key != Key.Escape)
             {
                 string text = string.Join("+", new[]
@@ -293,14 +299,14 @@ internal partial class MainWindow : Window, IAboutHost, IAboutStartup, IAboutTra
                     Keyboard.Modifiers.HasFlag(ModifierKeys.Alt) ? "Alt" : null,
                     Keyboard.Modifiers.HasFlag(ModifierKeys.Shift) ? "Shift" : null,
                     Keyboard.Modifiers.HasFlag(ModifierKeys.Windows) ? "Win" : null,
-                    key == Key.Snapshot ? "Print Screen" : key.ToString(),
+                    key == Key.Snapshot ? "Print Screen" : key is >= Key.D0 and <= Key.D9 ? key.ToString()[1..] : key.ToString(),
                 }.OfType<string>());
                 if (Shortcut.TryParse(text, out _)) CaptureSettings.SetShortcutText(action, text);
             }
             button.Content = CaptureSettings.ShortcutText(action);
             _tray?.Resume();
         }
-        button.PreviewKeyDown += OnKey;
+        _shortcutListeners += OnKey;
         button.Focus();
     }
 
