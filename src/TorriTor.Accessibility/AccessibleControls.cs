@@ -173,9 +173,9 @@ internal static class AccessibleControls
         BindingBase? existing = BindingOperations.GetBindingBase(control, AutomationProperties.NameProperty);
         bool owned = existing != null && ReferenceEquals(existing, control.GetValue(OwnedNameProperty));
         if (!owned && IsReadable(AutomationProperties.GetName(control))) return;
-        object? contentValue = control is ContentControl cc ? cc.Content
+        object? contentValue = control is HeaderedContentControl hcc ? hcc.Header
+            : control is ContentControl cc ? cc.Content
             : control is HeaderedItemsControl hic ? hic.Header
-            : control is HeaderedContentControl hcc ? hcc.Header
             : null;
         // Watch the tooltip once per control so the name follows later changes.
         if (!(bool)control.GetValue(TrackedTooltipProperty))
@@ -189,7 +189,7 @@ internal static class AccessibleControls
             // With a non-string tooltip the name is bound to the visible content.
             if (control.ToolTip is not null and not string)
             {
-                var extended = new Binding(control is ContentControl ? nameof(ContentControl.Content) : nameof(HeaderedItemsControl.Header))
+                var extended = new Binding(control is ContentControl and not HeaderedContentControl ? nameof(ContentControl.Content) : nameof(HeaderedItemsControl.Header))
                 {
                     Source = control,
                     Converter = TooltipName
@@ -318,10 +318,10 @@ internal static class AccessibleControls
     private static readonly DataTemplateSelector GlyphTemplates = new GlyphTemplateSelector();
 
     /// <summary>The ring drawn 2 px outside the control's edge.</summary>
-    private static Style FocusStyle => _focusStyle ??= BuildFocusStyle(2);
+    private static Style FocusStyle => _focusStyle ??= BuildFocusStyle(-2);
 
     /// <summary>The ring drawn just inside a compact control's own edge.</summary>
-    private static Style CompactFocusStyle => _compactFocusStyle ??= BuildFocusStyle(-3);
+    private static Style CompactFocusStyle => _compactFocusStyle ??= BuildFocusStyle(3);
 
     // ActualWidth is zero until the control is laid out; such a control is not treated as compact.
     private static bool IsCompact(FrameworkElement control) =>
