@@ -1,5 +1,6 @@
 using System.Windows;
 using System.Windows.Automation;
+using System.Windows.Automation.Peers;
 using System.Windows.Controls;
 using System.Windows.Interop;
 using System.Windows.Media.Imaging;
@@ -123,8 +124,10 @@ internal sealed partial class ScrollCaptureSession
     {
         if (_status is null || _status.Text == text) return;
         _status.Text = text;
-        // The live announcement comes from the AutomationProperties.LiveSetting="Polite" set at
-        // creation.
+        // The live announcement uses the AutomationProperties.LiveSetting="Polite" set at
+        // creation; the change event is raised here.
+        var peer = UIElementAutomationPeer.FromElement(_status) ?? UIElementAutomationPeer.CreatePeerForElement(_status);
+        peer?.RaiseAutomationEvent(AutomationEvents.LiveRegionChanged);
     }
 
     private void ShowChrome()
