@@ -55,7 +55,7 @@ public static class CursorTooltipPlacement {
         States.Add(tip, state);
         tip.SetCurrentValue(ToolTip.PlacementRectangleProperty, rect);
         tip.SetCurrentValue(ToolTip.VerticalOffsetProperty, state.VerticalOffset + 4);
-        tip.SetCurrentValue(ToolTip.PlacementProperty, PlacementMode.Relative);
+        tip.SetCurrentValue(ToolTip.PlacementProperty, PlacementMode.Bottom);
     }
 
     private static void Closed(object sender, RoutedEventArgs args) => Restore((ToolTip)sender);
