@@ -25,7 +25,7 @@ public sealed class ThemeAndStringResourcesTests
         Assert.DoesNotMatch(@"<sys:String x:Key=""[^""]+""\s*/>|<sys:String x:Key=""[^""]+"">\s*</sys:String>", File.ReadAllText(Path.Combine(Src, "ZalvoDor", "Strings", "en-US.xaml")));
 
         var used = SourceFiles().SelectMany(f => Regex.Matches(File.ReadAllText(f), @"\bStr_\w*[A-Za-z0-9]\b").Select(m => m.Value)).ToHashSet();
-        string qrLink = File.ReadAllText(Path.Combine(Src, "EvriFen.Core", "Qr", "QrLink.cs"));
+        string qrLink = File.ReadAllText(Path.Combine(Src, "EvriFen.Qr", "QrLink.cs"));
         var warnings = Regex.Matches(qrLink, @"warnings\.Add\(""(\w+)""\)|\[""(\w+)""\]").Select(m => m.Groups[1].Value + m.Groups[2].Value);
         used.UnionWith(warnings.Select(w => "Str_QrWarn_" + w));
         used.UnionWith(Enum.GetNames<Theme>().Select(t => "Str_Theme_" + (t == nameof(Theme.SE98) ? "98SE" : t)));
