@@ -46,7 +46,7 @@ internal static class SelfTestTray
                 var captures = 0;
                 tray.OpenEditorRequested += () => opened++;
                 tray.CaptureRequested += (_, _, _) => captures++;
-                SendMessage(tray.Handle, 0x8001,
+                SendMessage(tray.Handle, TrayHost.CallbackMessage,
                     IntPtr.Zero, new(Win32.WM_LBUTTONUP));
                 await Task.Delay(600);
                 report.Add($"Left click: opened={opened} captures={captures}");
