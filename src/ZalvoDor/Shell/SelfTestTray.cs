@@ -58,7 +58,7 @@ internal static class SelfTestTray
             // Now take Alt+Print Screen away and turn the Print Screen switch on.
             var blocker = new HwndSource(new HwndSourceParameters("ZalvoDorTrayTestBlocker")
             {
-                WindowStyle = unchecked((int)0x8000_0000) /* WS_POPUP */, Width = 0, Height = 0
+                WindowStyle = unchecked((int)Win32.WS_POPUP), Width = 0, Height = 0
             });
             try
             {
