@@ -157,7 +157,7 @@ internal static class SelfTestSidebarSelection
                     using (DrawingContext context = visual.RenderOpen()) context.DrawRectangle(new VisualBrush(selected), null, new Rect(0, 0, selected.ActualWidth, selected.ActualHeight));
                     row.Render(visual);
                     byte[] pixels = new byte[12];
-                    ((BitmapSource)row).CopyPixels(new Int32Rect(0, (int)(selected.ActualHeight / 2), 3, 1), pixels, 12, 0);
+                    row.CopyPixels(new Int32Rect(0, (int)(selected.ActualHeight / 2), 3, 1), pixels, 12, 0);
                     if (Enumerable.Range(0, 4).Any(channel => Math.Abs(pixels[channel] - pixels[channel + 8]) > 3)) throw new InvalidOperationException($"Selected {style} row has an accent outline in {theme}: {string.Join(',', pixels)}.");
                     report.Add($"{theme} {style}: filled selection without accent outline PASS");
                 }
