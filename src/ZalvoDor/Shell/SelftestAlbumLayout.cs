@@ -155,9 +155,9 @@ internal static class SelfTestAlbumLayout
             var document = App.Instance.Document;
 
             var stripDock = window.TestStripDock;
-            var stripPane = (FrameworkElement)window.TestNavigationStrip.PreviewMenu()
+            var pileItem = (FrameworkElement)window.TestNavigationStrip.PreviewMenu()
                 .Items.OfType<MenuItem>().Single(item => Equals(item.Tag, "pile"));
-            stripPane.RaiseEvent(new RoutedEventArgs(MenuItem.ClickEvent));
+            pileItem.RaiseEvent(new RoutedEventArgs(MenuItem.ClickEvent));
             foreach (var mainSide in new[] { DockSide.Left, DockSide.Right })
             {
                 foreach (var stripSide in new[] { DockSide.Top, DockSide.Bottom })
