@@ -171,9 +171,9 @@ internal static class SelfTestRegions
             CaptureSettings.DelaySeconds = 0;
 
             // One remembered region is supplied so the interval capture never shows the selector.
-            var scratch = Capture.FrozenDesktop.EnumerateMonitors().First(m => m.Primary).Bounds;
-            RegionMemory.Remember(new Native.Win32.RECT(scratch.Left, scratch.Top,
-                scratch.Left + 1, scratch.Top + 1), Capture.FrozenDesktop.EnumerateMonitors());
+            var primary = Capture.FrozenDesktop.EnumerateMonitors().First(m => m.Primary).Bounds;
+            RegionMemory.Remember(new Native.Win32.RECT(primary.Left, primary.Top,
+                primary.Left + 1, primary.Top + 1), Capture.FrozenDesktop.EnumerateMonitors());
 
             tray = new TrayHost();
             var capture = new CaptureController(tray, null);
