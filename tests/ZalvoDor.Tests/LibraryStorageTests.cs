@@ -45,9 +45,9 @@ public sealed class LibraryStorageTests : IDisposable
         var first = Add(store, "a");
         store.Delete([first, Add(store, "b")]);
         Assert.Equal(3, Add(store, "c"));
-        var k1 = store.CreateCollection("one", null);
-        store.DeleteCollection(k1);
-        Assert.Equal(k1, store.CreateCollection("two", null));
+        var collection = store.CreateCollection("one", null);
+        store.DeleteCollection(collection);
+        Assert.Equal(collection, store.CreateCollection("two", null));
     }
 
     [Fact]
