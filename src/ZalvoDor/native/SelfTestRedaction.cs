@@ -1,6 +1,6 @@
 using System.IO;
 using ZalvoDor.Editor;
-using WpfAnnotation = ZalvoDor.Editor.Annotation;
+using EditorAnnotation = ZalvoDor.Editor.Annotation;
 
 namespace ZalvoDor.Shell;
 
