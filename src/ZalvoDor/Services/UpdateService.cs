@@ -220,9 +220,9 @@ internal static class UpdateService {
             var localAppData = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
             var programFiles = Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles);
             var userExe  = Path.Combine(localAppData, "Programs", "ZalvoDor", "ZalvoDor.exe");
-            var mIdxExe  = Path.Combine(programFiles,  "ZalvoDor", "ZalvoDor.exe");
+            var machineExe  = Path.Combine(programFiles,  "ZalvoDor", "ZalvoDor.exe");
             if (string.Equals(exePath, userExe,  StringComparison.OrdinalIgnoreCase)) return "HKCU";
-            if (string.Equals(exePath, mIdxExe,  StringComparison.OrdinalIgnoreCase)) return "HKLM";
+            if (string.Equals(exePath, machineExe,  StringComparison.OrdinalIgnoreCase)) return "HKLM";
         } catch { /* fall through to empty */ }
         return "";
     }
