@@ -60,9 +60,9 @@ internal static class UpdateService {
         if (!Version.TryParse(tag.Groups[1].Value.TrimStart('v'), out var release)) return null;
         // A Revision-stamped AssemblyVersion (x.y.z.N) must compare as its published z-part.
         var build = current.Build < 0 ? 0 : current.Build;
-        var his = new Version(current.Major, current.Minor, build);
+        var running = new Version(current.Major, current.Minor, build);
         var latest = new Version(release.Major, release.Minor, release.Build < 0 ? 0 : release.Build);
-        return latest > his ? "v" + latest.ToString(3) : null; // e.g. "v1.2.0"
+        return latest > running ? "v" + latest.ToString(3) : null; // e.g. "v1.2.0"
     }
 
     internal static async Task<string> DownloadAsync(string tag) {
