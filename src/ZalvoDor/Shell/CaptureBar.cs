@@ -273,7 +273,7 @@ internal sealed class CaptureBar : Window
         }
 
         Win32.SetWindowPos(new System.Windows.Interop.WindowInteropHelper(this).Handle,
-            Win32.HWND_TOPMOST, x, y, width, height, 0x0010 /* SWP_NOACTIVATE */);
+            Win32.HWND_TOPMOST, x, y, width, height, Win32.SWP_NOACTIVATE);
     }
 
     private static Ellipse Pip()
