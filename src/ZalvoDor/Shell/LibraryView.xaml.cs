@@ -534,7 +534,7 @@ public partial class LibraryView : UserControl
         panel.ColumnDefinitions.Add(new ColumnDefinition());
         panel.Children.Add(TimelineLine());
         // A ring in the surface colour rather than a flat dot, so the spine reads as passing through.
-        var ring = new Ellipse { Width = TileGap, Height = TileGap, HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Bottom, Margin = new Thickness(0, 0, 0, 11), StrokeThickness = 2 };
+        var ring = new Ellipse { Width = 12, Height = 12, HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Bottom, Margin = new Thickness(0, 0, 0, 11), StrokeThickness = 2 };
         ring.SetResourceReference(Shape.FillProperty, "ContentPaneBrush");
         ring.SetResourceReference(Shape.StrokeProperty, "SelectionAccent");
         panel.Children.Add(ring);
@@ -616,7 +616,7 @@ public partial class LibraryView : UserControl
             var image = new System.Windows.Controls.Image { Width = tileWidth, Height = tileHeight, Stretch = Stretch.Uniform };
             RenderOptions.SetBitmapScalingMode(image, BitmapScalingMode.HighQuality);
             LoadThumbAsync(image, item);
-            var name = new TextBlock { Text = Title(item), FontSize = TileGap, Width = tileWidth, Margin = new Thickness(0, 6, 0, 0), TextTrimming = TextTrimming.CharacterEllipsis };
+            var name = new TextBlock { Text = Title(item), FontSize = 12, Width = tileWidth, Margin = new Thickness(0, 6, 0, 0), TextTrimming = TextTrimming.CharacterEllipsis };
             var when = new TextBlock
             {
                 Text = row.Timeline ? item.Taken.ToString("t", CultureInfo.CurrentCulture) : item.Taken.ToString("g", CultureInfo.CurrentCulture),
