@@ -60,9 +60,9 @@ internal static class UpdateService {
         if (!Version.TryParse(tag.Groups[1].Value.TrimStart('v'), out var release)) return null;
         // A Revision-stamped AssemblyVersion (x.y.z.N) must compare as its published z-part.
         var build = current.Build < 0 ? 0 : current.Build;
-        var his = new Version(current.Major, current.Minor, build);
+        var running = new Version(current.Major, current.Minor, build);
         var latest = new Version(release.Major, release.Minor, release.Build < 0 ? 0 : release.Build);
-        return latest > his ? "v" + latest.ToString(3) : null; // e.g. "v1.2.0"
+        return latest > running ? "v" + latest.ToString(3) : null; // e.g. "v1.2.0"
     }
 
     internal static async Task<string> DownloadAsync(string tag) {
@@ -220,9 +220,9 @@ internal static class UpdateService {
             var localAppData = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
             var programFiles = Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles);
             var userExe  = Path.Combine(localAppData, "Programs", "ZalvoDor", "ZalvoDor.exe");
-            var mIdxExe  = Path.Combine(programFiles,  "ZalvoDor", "ZalvoDor.exe");
+            var machineExe  = Path.Combine(programFiles,  "ZalvoDor", "ZalvoDor.exe");
             if (string.Equals(exePath, userExe,  StringComparison.OrdinalIgnoreCase)) return "HKCU";
-            if (string.Equals(exePath, mIdxExe,  StringComparison.OrdinalIgnoreCase)) return "HKLM";
+            if (string.Equals(exePath, machineExe,  StringComparison.OrdinalIgnoreCase)) return "HKLM";
         } catch { /* fall through to empty */ }
         return "";
     }
