@@ -9,7 +9,7 @@ using ZalvoDor.Capture;
 using ZalvoDor.Native;
 using ZalvoDor.Services;
 using ZalvoDor.Video;
-using ColorRect = ZalvoDor.Native.Win32.RECT;
+using RECT = ZalvoDor.Native.Win32.RECT;
 
 namespace ZalvoDor.Shell;
 
@@ -34,7 +34,7 @@ internal sealed partial class ScrollCaptureSession
         BeforeAdd,
     }
 
-    public ScrollCaptureSession(ColorRect rect, Func<IFrameGrabber>? grabberFactory = null, Action<Checkpoint>? checkpoint = null)
+    public ScrollCaptureSession(RECT rect, Func<IFrameGrabber>? grabberFactory = null, Action<Checkpoint>? checkpoint = null)
     {
         _rect = rect;
         _grabberFactory = grabberFactory;
@@ -204,7 +204,7 @@ internal sealed partial class ScrollCaptureSession
     private void DisposeGrabber() => _grabber?.Dispose();
     private static string Loc(string key) => LocaleManager.Loc(key);
 
-    private readonly ColorRect _rect;
+    private readonly RECT _rect;
     private readonly Func<IFrameGrabber>? _grabberFactory;
     private readonly Action<Checkpoint>? _checkpoint;
     private ScrollStitcher? _stitcher;
