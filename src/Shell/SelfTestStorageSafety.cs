@@ -720,21 +720,21 @@ internal static class SelfTestStorageSafety
 
         // Each pair sets a password, then interrupts the next change after the original was renamed
         // and a folder took its place: password to password, password to none, and none to password.
-        foreach (var (initialAccount, nextAccount) in new[]
+        foreach (var (initialPassword, nextPassword) in new[]
         {
             ((string?)"final swap password", (string?)"interrupted password"),
             ("final swap password", null),
             (null, "interrupted password")
         })
         {
-            CaptureLibrary.SetPassword(initialAccount);
-            var oldKey = initialAccount ?? Encoding.UTF8.GetString(ProtectedData.Unprotect(File.ReadAllBytes(Path.ChangeExtension(databasePath, ".key")),
+            CaptureLibrary.SetPassword(initialPassword);
+            var oldKey = initialPassword ?? Encoding.UTF8.GetString(ProtectedData.Unprotect(File.ReadAllBytes(Path.ChangeExtension(databasePath, ".key")),
                 KeyEntropy, DataProtectionScope.CurrentUser));
 
             var interrupted = false;
             try
             {
-                CaptureLibrary.SetPassword(nextAccount, (source, destination, backup) =>
+                CaptureLibrary.SetPassword(nextPassword, (source, destination, backup) =>
                 {
                     File.Move(destination, backup);
                     Directory.CreateDirectory(destination);
@@ -746,7 +746,7 @@ internal static class SelfTestStorageSafety
             if (!interrupted || CaptureLibrary.IsOpen || !Directory.Exists(databasePath))
                 throw new InvalidOperationException("The restoration rename fixture did not leave the album closed.");
 
-            var interruptedPassword = nextAccount ?? Encoding.UTF8.GetString(ProtectedData.Unprotect(File.ReadAllBytes(Path.ChangeExtension(databasePath, ".key") + ".next"),
+            var interruptedPassword = nextPassword ?? Encoding.UTF8.GetString(ProtectedData.Unprotect(File.ReadAllBytes(Path.ChangeExtension(databasePath, ".key") + ".next"),
                 KeyEntropy, DataProtectionScope.CurrentUser));
             foreach (var (file, filePassword) in new[] { (databasePath + ".bak", oldKey), (databasePath + ".rekey", interruptedPassword) })
             {
@@ -767,14 +767,14 @@ internal static class SelfTestStorageSafety
 
             Directory.Delete(databasePath);
             File.Move(databasePath + ".bak", databasePath);
-            if (!(initialAccount == null ? CaptureLibrary.OpenAuto() : CaptureLibrary.Unlock(initialAccount))
+            if (!(initialPassword == null ? CaptureLibrary.OpenAuto() : CaptureLibrary.Unlock(initialPassword))
                 || CaptureLibrary.Items().Single().Id != id)
                 throw new InvalidOperationException("The retained original album did not reopen after the fixture blocker was removed.");
 
             // A later password change must succeed and lock out the earlier password.
             CaptureLibrary.SetPassword("retired recovery key");
             CaptureLibrary.Close();
-            if (CaptureLibrary.OpenAuto() || initialAccount != null && CaptureLibrary.Unlock(initialAccount)
+            if (CaptureLibrary.OpenAuto() || initialPassword != null && CaptureLibrary.Unlock(initialPassword)
                 || !CaptureLibrary.Unlock("retired recovery key") || CaptureLibrary.Items().Single().Id != id
                 || CaptureLibrary.LoadImage(id).PixelWidth != 1)
                 throw new InvalidOperationException("The later password change did not preserve the capture and new key.");
@@ -782,7 +782,7 @@ internal static class SelfTestStorageSafety
             var copiesAfterLaterSuccess = Directory.GetFiles(directory, Path.GetFileName(databasePath) + ".restore-*")
                 .Count(file => file != unrelated);
 
-            log.AppendLine($"restoration_copy_lifecycle old_account={initialAccount == null} new_account={nextAccount == null} after_failure={copiesAfterFailure} after_later_success={copiesAfterLaterSuccess}");
+            log.AppendLine($"restoration_copy_lifecycle old_account={initialPassword == null} new_account={nextPassword == null} after_failure={copiesAfterFailure} after_later_success={copiesAfterLaterSuccess}");
             enforcedEveryFailureAndSuccess &= copiesAfterFailure == 0 && copiesAfterLaterSuccess == 0;
             if (File.ReadAllText(unrelated) != "Independent retained file"
                 || File.Exists(databasePath + ".bak") || File.Exists(databasePath + ".rekey"))
