@@ -18,7 +18,7 @@ public static class HeadingAccent
 
 	public static void SetEnabled(DependencyObject element, bool value) => element.SetValue(EnabledProperty, value);
 
-	private static readonly IValueConverter Converter = new HeadingOutlineConverter();
+	private static readonly IValueConverter Converter = new HeadingBevelConverter();
 
 	private static void OnEnabledChanged(DependencyObject element, DependencyPropertyChangedEventArgs args)
 		{
@@ -26,8 +26,8 @@ public static class HeadingAccent
 			{
 			return;
 			}
-		text.Loaded -= RefreshOutline;
-		text.SizeChanged -= RefreshOutline;
+		text.Loaded -= RefreshBevel;
+		text.SizeChanged -= RefreshBevel;
 		if(!(bool)args.NewValue)
 			{
 			text.ClearValue(TextBlock.ForegroundProperty);
@@ -41,17 +41,17 @@ public static class HeadingAccent
 			Converter = Converter,
 			ConverterParameter = text
 			});
-		text.Loaded += RefreshOutline;
-		text.SizeChanged += RefreshOutline;
+		text.Loaded += RefreshBevel;
+		text.SizeChanged += RefreshBevel;
 		}
 
-	private static void RefreshOutline(object sender, RoutedEventArgs args)
+	private static void RefreshBevel(object sender, RoutedEventArgs args)
 		{
 		var text = (TextBlock)sender;
 		text.GetBindingExpression(UIElement.EffectProperty)?.UpdateTarget();
 		}
 
-	private sealed class HeadingOutlineConverter : IValueConverter
+	private sealed class HeadingBevelConverter : IValueConverter
 		{
 		public object? Convert(object? value, Type targetType, object? parameter, System.Globalization.CultureInfo culture)
 			=> SystemParameters.HighContrast
