@@ -164,7 +164,7 @@ internal static class UninstallCompletion
         foreach (Process process in Process.GetProcessesByName("ZalvoDor"))
             using (process)
                 if (RunsImage(() => process.MainModule?.FileName, image))
-                    throw new System.ComponentModel.Win32Exception(1618);
+                    throw new System.ComponentModel.Win32Exception(InstallerExitCodes.Busy);
         using var metadata = new Registration(machine);
         // A failed removal restores the captured registration and shortcuts.
         RemovalTransaction.Run(directory, metadata.Remove, () => metadata.Restore(), CommandLinePath.BroadcastEnvironmentChange);

@@ -73,7 +73,7 @@ internal static class UninstallWorkflow
             using Process process = launch() ?? throw new InvalidOperationException(
                 "The administrator uninstall process did not start.");
             if (!process.WaitForExit(waitMilliseconds))
-                throw new Win32Exception(1618, "The administrator uninstall process has not finished.");
+                throw new Win32Exception(InstallerExitCodes.Busy, "The administrator uninstall process has not finished.");
             return process.ExitCode;
         }
         catch (Win32Exception exception) when (exception.NativeErrorCode == 1223) { return 1223; }
@@ -108,7 +108,7 @@ internal static class UninstallWorkflow
                     return 0;
                 }
                 catch (IOException exception) when (attempt + 1 < attempts &&
-                    InstallerExitCodes.FromException(exception) == 1618)
+                    InstallerExitCodes.FromException(exception) == InstallerExitCodes.Busy)
                 { Thread.Sleep(retryMilliseconds); }
             }
         }
