@@ -46,7 +46,7 @@ internal static class SelfTestInstallation
         var deferred = new DeferredUninstall(processes);
         var operation = Guid.NewGuid().ToString("N");
         var staging = Path.Combine(folder, "staging");
-        if (deferred.Start(source, staging, targetDirectory, ["ZalvoDor.exe"], false, operation) != 997)
+        if (deferred.Start(source, staging, targetDirectory, ["ZalvoDor.exe"], false, operation) != UninstallWorkflow.Pending)
             throw new InvalidOperationException("The synthetic uninstall did not start.");
         var replacement = sameImage ? "original image" : "new installation";
         File.WriteAllText(source, replacement);
@@ -60,7 +60,7 @@ internal static class SelfTestInstallation
             integrationRetryMilliseconds: 0, afterIntegrationRemoval: () => integrationRemoved = true);
         report.Add($"replacement result={result}, image remains={File.Exists(target)}, metadata removed={metadataRemoved}, integration removed={integrationRemoved}");
         var expected = sameImage ? "original image" : "new installation";
-        if (result != 1618 || !File.Exists(target) || File.ReadAllText(target) != expected || metadataRemoved || integrationRemoved)
+        if (result != TorriTor.Deployment.InstallerExitCodes.Busy || !File.Exists(target) || File.ReadAllText(target) != expected || metadataRemoved || integrationRemoved)
             throw new InvalidOperationException("Deferred uninstall removed or changed a replacement installation.");
         report.Add((sameImage ? "same-byte" : "changed-image") + " replacement survives deferred uninstall PASS");
     }
@@ -80,7 +80,7 @@ internal static class SelfTestInstallation
             if (!start.Wait(5000)) throw new TimeoutException("Uninstall waited while installation held its lease.");
             uninstallResult = start.Result;
         });
-        if (uninstallResult != 1618 || File.ReadAllText(target) != "image") throw new InvalidOperationException($"Uninstall staging raced installation registration: {uninstallResult}.");
+        if (uninstallResult != TorriTor.Deployment.InstallerExitCodes.Busy || File.ReadAllText(target) != "image") throw new InvalidOperationException($"Uninstall staging raced installation registration: {uninstallResult}.");
         report.Add("uninstall staging reports Busy during image publication and registration PASS");
     }
 
@@ -96,7 +96,7 @@ internal static class SelfTestInstallation
         var deferred = new DeferredUninstall(processes);
         var operation = Guid.NewGuid().ToString("N");
         var staging = Path.Combine(folder, "staging");
-        if (deferred.Start(source, staging, targetDirectory, ["ZalvoDor.exe"], false, operation) != 997)
+        if (deferred.Start(source, staging, targetDirectory, ["ZalvoDor.exe"], false, operation) != UninstallWorkflow.Pending)
             throw new InvalidOperationException("The synthetic worker did not start.");
         processes.Worker = true;
         var duringIntegration = -1;
@@ -130,7 +130,7 @@ internal static class SelfTestInstallation
             timeoutMilliseconds: 30000, integrationAttempts: 1, integrationRetryMilliseconds: 0,
             afterIntegrationRemoval: () => duringIntegration = InstallAttempt());
         report.Add($"worker result={result}, installer during integration={duringIntegration}, installer before metadata={beforeMetadata}");
-        if (result != 0 || duringIntegration != 1618 || beforeMetadata != 1618 || File.Exists(target) || !waitedWithoutLease)
+        if (result != 0 || duringIntegration != TorriTor.Deployment.InstallerExitCodes.Busy || beforeMetadata != TorriTor.Deployment.InstallerExitCodes.Busy || File.Exists(target) || !waitedWithoutLease)
             throw new InvalidOperationException("Installation raced the deferred worker's cleanup transaction.");
         report.Add("worker holds the lifecycle lease through integration, image and metadata removal PASS");
         report.Add("worker waits for its parent before acquiring the lifecycle lease PASS");
@@ -154,7 +154,7 @@ internal static class SelfTestInstallation
                 using var independent = TorriTor.Deployment.InstallerExitCodes.Acquire("ZalvoDor", second);
                 return attempt;
             });
-            if (!task.Wait(5000) || task.Result != 1618)
+            if (!task.Wait(5000) || task.Result != TorriTor.Deployment.InstallerExitCodes.Busy)
                 throw new InvalidOperationException("Lifecycle leases did not normalize or separate target scopes.");
             report.Add("same target spellings share a lease; independent target directories do not block PASS");
         }
