@@ -40,23 +40,21 @@ public sealed record StrokeAnnotation(ImmutableArray<Point> Points, Color Color,
 
     public override Annotation Offset(Vector v)
     {
-        var b = this with
+        return this with
         {
             Points = Points.Select(p => p + v).ToImmutableArray(),
             _geometry = null
         };
-        return b;
     }
 
     public override Annotation Transform(Matrix m, double scale)
     {
-        var b = this with
+        return this with
         {
             Points = Points.Select(m.Transform).ToImmutableArray(),
             Width = Width * scale,
             _geometry = null
         };
-        return b;
     }
 
     public override Annotation Resize(Vector d)
@@ -64,12 +62,11 @@ public sealed record StrokeAnnotation(ImmutableArray<Point> Points, Color Color,
         Rect b = Geometry.Bounds;
         double sx = b.Width > 0 ? Math.Max(2, b.Width + d.X) / b.Width : 1;
         double sy = b.Height > 0 ? Math.Max(2, b.Height + d.Y) / b.Height : 1;
-        var o = this with
+        return this with
         {
             Points = Points.Select(p => new Point(b.X + (p.X - b.X) * sx, b.Y + (p.Y - b.Y) * sy)).ToImmutableArray(),
             _geometry = null
         };
-        return o;
     }
 
     public override bool Hit(Point p, double tolerance) =>
