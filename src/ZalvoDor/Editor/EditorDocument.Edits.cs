@@ -215,8 +215,7 @@ public sealed partial class EditorDocument
                 }
         }
         if (pixels is null) return picture;
-        ImageAnnotation covered = picture with { Image = Bitmap(pixels, sourceWidth, sourceHeight) };
-        return covered;
+        return picture with { Image = Bitmap(pixels, sourceWidth, sourceHeight) };
     }
 
     /// <summary>Append a solid-colour margin of <paramref name="size"/> px around the whole image.</summary>
