@@ -23,9 +23,8 @@ internal sealed class CollectionHeader : StackPanel
 
         if (IsKeyboardFocusWithin && ContextMenu is not null && ActualWidth > 1 && ActualHeight > 1)
         {
-            DrawingContext drawingContext = drawing;
             Brush brush = TryFindResource("SelectionAccent") as Brush ?? SystemColors.HighlightBrush;
-            drawingContext.DrawRectangle(null, new Pen(brush, 1), new Rect(0.5, 0.5, ActualWidth - 1, ActualHeight - 1));
+            drawing.DrawRectangle(null, new Pen(brush, 1), new Rect(0.5, 0.5, ActualWidth - 1, ActualHeight - 1));
         }
     }
 
