@@ -74,8 +74,7 @@ internal sealed class AboutController
         _host.AliasVisible = officialSigner;
         // The thumbprint is shown at once; the SHA-256 is computed in the background. Extra rows
         // are synced by the host in OnShow.
-        string thumbprint = thumb;
-        _host.Thumbprint = thumbprint;
+        _host.Thumbprint = thumb;
         _host.Sha256 = _host.Loc("Str_About_Computing");
         _host.UpdateVisible = false;
         _host.StartupUpdateCheck = StartupCheckEnabled;
