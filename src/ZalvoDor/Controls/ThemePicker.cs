@@ -70,7 +70,7 @@ internal sealed class ThemePicker
     private void RunTransition(Action<Action>? transition, Action apply)
     {
         if (transition is not null) { transition(apply); return; }
-        ThemeTransition.CrossFade((FrameworkElement)((ContentControl)_window).Content, apply);
+        ThemeTransition.CrossFade((FrameworkElement)_window.Content, apply);
     }
 
     internal void Toggle()
