@@ -124,9 +124,9 @@ internal static class SelfTestEditorObjects
             canvas.Select(text);
             if (!canvas.EditSelectedText())
                 throw new InvalidOperationException("Placed text could not be edited.");
-            var box2 = canvas.Children.OfType<System.Windows.Controls.TextBox>().Single();
-            if (box2.Text != "Before") throw new InvalidOperationException("The edit box did not start with the mark's text.");
-            box2.Text = "After";
+            var editBox = canvas.Children.OfType<System.Windows.Controls.TextBox>().Single();
+            if (editBox.Text != "Before") throw new InvalidOperationException("The edit box did not start with the mark's text.");
+            editBox.Text = "After";
             canvas.CommitText();
             var edited = document.State.Items[index] as TextAnnotation;
             if (edited is null || edited.Text != "After")
