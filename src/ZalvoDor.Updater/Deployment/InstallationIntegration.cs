@@ -181,7 +181,7 @@ internal static class InstallationIntegration
     static void BroadcastEnvironmentChange()
     {
         const uint abortIfHung = 0x0002;
-        SendMessageTimeout(new nint(0xFFFF), 0x001A, 0, UserEnvironment, abortIfHung, 2000, out _);
+        SendMessageTimeout(new nint(0xFFFF), ZalvoDor.Native.Win32.WM_SETTINGCHANGE, 0, UserEnvironment, abortIfHung, 2000, out _);
     }
 
     internal sealed record RegistryValue(object Value, RegistryValueKind Kind);
