@@ -156,7 +156,7 @@ internal partial class MainWindow : Window, IAboutHost, IAboutStartup, IAboutTra
     private void ShowCaptureSettings(bool advanced)
     {
         ShowOverlay(CaptureSettingsOverlay);
-        (advanced ? (FrameworkElement)ShortcutsHeading : CaptureSettingsTitle).BringIntoView();
+        (advanced ? ShortcutsHeading : CaptureSettingsTitle).BringIntoView();
     }
 
     private void BuildCaptureSettings()
