@@ -46,7 +46,7 @@ internal static class SelfTestAccessiblePickers
                 ThemeManager.ApplyAccent(theme, Accent.Teal);
                 var dialog = ShowColorPicker();
                 await Task.Delay(250);
-                Render((FrameworkElement)((ContentControl)dialog).Content,
+                Render((FrameworkElement)dialog.Content,
                     Path.Combine(folder, $"saved-colors-{theme}.png"));
                 dialog.Close();
             }
@@ -84,7 +84,7 @@ internal static class SelfTestAccessiblePickers
             {
                 LocaleManager.Apply(locale);
                 var dialog = ShowColorPicker();
-                ((UIElement)dialog).UpdateLayout();
+                dialog.UpdateLayout();
                 var fields = Descendants<TextBox>(dialog).ToArray();
                 var names = fields.Select(b => UIElementAutomationPeer.CreatePeerForElement(b).GetName()).ToArray();
                 string[] expected = new[] { "Str_Color_Red", "Str_Color_Green", "Str_Color_Blue", "Str_Color_Hex" }
@@ -163,7 +163,7 @@ internal static class SelfTestAccessiblePickers
         window.Closed += (_, _) => closed = true;
         window.Closing += (_, e) => e.Cancel = !allowClose;
         FrameworkElement close = DialogChrome.CloseGlyph(LocaleManager.Loc("Str_Sys_Close"), window.Close);
-        ((ContentControl)window).Content = new Grid { Children = { close } };
+        window.Content = new Grid { Children = { close } };
         window.Show();
         IInvokeProvider invoke =
             RequirePeer(close, "Dialog Close").GetPattern(PatternInterface.Invoke) as IInvokeProvider
@@ -247,7 +247,7 @@ internal static class SelfTestAccessiblePickers
 
     static void Render(FrameworkElement root, string path)
     {
-        ((UIElement)root).UpdateLayout();
+        root.UpdateLayout();
         var image = new RenderTargetBitmap((int)Math.Ceiling(root.ActualWidth),
             (int)Math.Ceiling(root.ActualHeight), 96, 96, PixelFormats.Pbgra32);
         image.Render(root);
