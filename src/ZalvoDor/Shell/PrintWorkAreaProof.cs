@@ -49,7 +49,7 @@ internal static class SelfTestPrintWorkArea
     if(!Win32.GetWindowRect(handle,out var window)) throw new InvalidOperationException("Could not measure the preview HWND.");
     if(!GetClientRect(handle,out var client)) throw new InvalidOperationException("Could not measure the preview client area.");
     var info=new Win32.MONITORINFOEX{cbSize=Marshal.SizeOf<Win32.MONITORINFOEX>(),szDevice=""};
-    if(!Win32.GetMonitorInfo(MonitorFromWindow(handle,2),ref info)) throw new InvalidOperationException("Could not measure the monitor work area.");
+    if(!Win32.GetMonitorInfo(MonitorFromWindow(handle,Win32.MONITOR_DEFAULTTONEAREST),ref info)) throw new InvalidOperationException("Could not measure the monitor work area.");
     var dpi=VisualTreeHelper.GetDpi(preview);
     var buttons=Descendants(preview).OfType<Button>().Where(b=>b.IsVisible).Select(b=>
     {
