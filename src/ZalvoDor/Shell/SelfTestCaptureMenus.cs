@@ -284,8 +284,8 @@ internal static class SelfTestCaptureMenus
             };
             await controller.StartFromShortcut(ShortcutAction.AllMonitors);
             var image = controller.Last ?? throw new InvalidOperationException("The shortcut produced no image.");
-            var vx = (int)clientPoint.X - Native.Win32.GetSystemMetrics(76);
-            var vy = (int)clientPoint.Y - Native.Win32.GetSystemMetrics(77);
+            var vx = (int)clientPoint.X - Native.Win32.GetSystemMetrics(Native.Win32.SM_XVIRTUALSCREEN);
+            var vy = (int)clientPoint.Y - Native.Win32.GetSystemMetrics(Native.Win32.SM_YVIRTUALSCREEN);
             var pixel = new byte[4];
             image.CopyPixels(new(vx, vy, 1, 1), pixel, 4, 0);
             if (Enumerable.Range(0, 3).Any(i => Math.Abs(pixel[i] - baseline[i]) > 12))
