@@ -215,8 +215,8 @@ internal static class SelfTestPrintScreenHelper
     {
         INPUT[] inputs =
         [
-            new INPUT { type = 1, ki = new KEYBDINPUT { wVk = key } },
-            new INPUT { type = 1, ki = new KEYBDINPUT { wVk = key, dwFlags = 2 } },
+            new INPUT { type = Native.Win32.INPUT_KEYBOARD, ki = new KEYBDINPUT { wVk = key } },
+            new INPUT { type = Native.Win32.INPUT_KEYBOARD, ki = new KEYBDINPUT { wVk = key, dwFlags = Native.Win32.KEYEVENTF_KEYUP } },
         ];
         SendInput((uint)inputs.Length, inputs, Marshal.SizeOf<INPUT>());
     }
