@@ -237,7 +237,7 @@ static class SelfTestRecordingSafety
          await controller.StartAsync(new RECT(0, 0, 64, 64));
          void Click(string key)
          {
-            SendTrayMessage(tray.Handle, 0x8001, 0, 123);
+            SendTrayMessage(tray.Handle, TrayHost.CallbackMessage, 0, WM_CONTEXTMENU);
             var menu=PresentationSource.CurrentSources.Cast<PresentationSource>().Where(s=>s.RootVisual is not null)
                .SelectMany(s=>Visuals(s.RootVisual!)).OfType<ContextMenu>()
                .Single(m=>m.IsOpen);
