@@ -189,7 +189,7 @@ internal static class SelfTestReleaseSafety
                     "The synthetic shortcut could not be registered.");
                 int shortcuts = 0;
                 tray.CaptureRequested += (_, _, _) => shortcuts++;
-                SendMessage(tray.Handle, 0x0312, 1, IntPtr.Zero);
+                SendMessage(tray.Handle, Native.Win32.WM_HOTKEY, 1, IntPtr.Zero);
                 Check(shortcuts == 1, "The synthetic shortcut must reach the live tray host.");
 
                 MainWindow openWindow = new(tray)
@@ -211,7 +211,7 @@ internal static class SelfTestReleaseSafety
                 Button listener = rows.Children.OfType<Button>()
                     .Single(button => Equals(button.Tag, ShortcutAction.LastMode));
                 listener.RaiseEvent(new RoutedEventArgs(ButtonBase.ClickEvent));
-                SendMessage(tray.Handle, 0x0312, 1, IntPtr.Zero);
+                SendMessage(tray.Handle, Native.Win32.WM_HOTKEY, 1, IntPtr.Zero);
                 Check(shortcuts == 1, "Listening must suspend the shortcut.");
 
                 TaskCompletionSource closed = new();
@@ -219,7 +219,7 @@ internal static class SelfTestReleaseSafety
                 openWindow.Opacity = 0;
                 openWindow.Close();
                 await closed.Task.WaitAsync(TimeSpan.FromSeconds(3));
-                SendMessage(tray.Handle, 0x0312, 1, IntPtr.Zero);
+                SendMessage(tray.Handle, Native.Win32.WM_HOTKEY, 1, IntPtr.Zero);
                 Check(shortcuts == 2,
                     "Closing the listening window must restore global shortcuts.");
                 report.Add("window_close_restores_shortcuts=True");
