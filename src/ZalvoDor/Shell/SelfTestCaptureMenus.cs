@@ -76,8 +76,8 @@ internal static class SelfTestCaptureMenus
             selector = new(desktop, false, true, null, true);
             var accelerated = selector.RunAsync();
             Press(Application.Current.Windows.OfType<CaptureBar>().Single(), Key.F2);
-            var shortcut = selector.CurrentSelection;
-            if (shortcut is null)
+            var anchor = selector.CurrentSelection;
+            if (anchor is null)
                 throw new InvalidOperationException("F2 from the capture bar did not establish an anchor.");
             for (var i = 0; i < 50; i++)
             {
