@@ -114,15 +114,15 @@ internal static class SelfTestEditorKeyboard
             {
                 throw new InvalidOperationException("Enter did not place and select a redaction box.");
             }
-            var zoomed = created.Box;
+            var placed = created.Box;
             Key(window, editor, InputKey.Right);
             Key(window, editor, InputKey.Down);
             if (((ShapeAnnotation)editor.Selected!).Box.TopLeft !=
-                    zoomed.TopLeft + new Vector(1, 1))
+                    placed.TopLeft + new Vector(1, 1))
             {
                 throw new InvalidOperationException("Arrow keys did not move the redaction.");
             }
-            results.Add($"redaction placed at {zoomed} and moved by keyboard PASS");
+            results.Add($"redaction placed at {placed} and moved by keyboard PASS");
 
             Key(window, editor, InputKey.T);
             Key(window, editor, InputKey.Enter);
