@@ -215,8 +215,8 @@ internal static class SelfTestEditorKeyboard
                 throw new InvalidOperationException("Keyboard resize did not size the mark.");
             }
 
-            var text2 = (ISelectionItemProvider)markPeers[1].GetPattern(PatternInterface.SelectionItem);
-            text2.Select();
+            var textSelection = (ISelectionItemProvider)markPeers[1].GetPattern(PatternInterface.SelectionItem);
+            textSelection.Select();
             if (editor.Selected is not TextAnnotation)
             {
                 throw new InvalidOperationException("Automation could not select the text mark.");
