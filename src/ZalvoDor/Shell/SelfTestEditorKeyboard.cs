@@ -534,8 +534,8 @@ internal static class SelfTestEditorKeyboard
                 foreach (var pendingCrop in new[] { false, true })
                 {
                     App.Instance.Document?.MarkSaved();
-                    var review3 = new EditorDocument(secondSource);
-                    if (!App.Instance.SetDocument(review3))
+                    var reviewDocument = new EditorDocument(secondSource);
+                    if (!App.Instance.SetDocument(reviewDocument))
                     {
                         throw new InvalidOperationException("The review fixture did not open.");
                     }
@@ -547,13 +547,13 @@ internal static class SelfTestEditorKeyboard
                     {
                         Key(window, editor, InputKey.Enter);
                     }
-                    var before = review3.State;
-                    window.BeginReview(review3, DateTime.Now, CaptureMode.Region);
+                    var before = reviewDocument.State;
+                    window.BeginReview(reviewDocument, DateTime.Now, CaptureMode.Region);
                     Key(window, editor, InputKey.Enter, ModifierKeys.Control);
                     if (!(!window.InReview
-                            && ReferenceEquals(review3.State, before)
-                            && !review3.Dirty
-                            && review3.FilePath is { } acceptedPath
+                            && ReferenceEquals(reviewDocument.State, before)
+                            && !reviewDocument.Dirty
+                            && reviewDocument.FilePath is { } acceptedPath
                             && File.Exists(acceptedPath)
                             && capture.Last?.PixelWidth == 40
                             && capture.Last.PixelHeight == 30))
@@ -562,7 +562,7 @@ internal static class SelfTestEditorKeyboard
                             "Ctrl+Enter did not accept review without cropping " +
                             $"(pending crop: {pendingCrop}).");
                     }
-                    var loaded = ImageOutput.Load(review3.FilePath!);
+                    var loaded = ImageOutput.Load(reviewDocument.FilePath!);
                     if (loaded.PixelWidth != 40 || loaded.PixelHeight != 30)
                     {
                         throw new InvalidOperationException(
