@@ -163,17 +163,17 @@ internal static class SelfTestReleaseSafety
                     .Where(source => source.RootVisual is not null)
                     .SelectMany(source => Visuals(source.RootVisual!))
                     .OfType<ContextMenu>().Single(candidate => candidate.IsOpen);
-                MenuItem library = menu.Items.OfType<MenuItem>().Single(item =>
+                MenuItem moveTo = menu.Items.OfType<MenuItem>().Single(item =>
                     Equals(item.Header, LocaleManager.Loc("Str_Lib_MoveTo")));
-                MenuItem target1 = library.Items.OfType<MenuItem>().Single(item =>
+                MenuItem targetItem = moveTo.Items.OfType<MenuItem>().Single(item =>
                     Equals(item.Header, moveTarget));
-                target1.RaiseEvent(new RoutedEventArgs(MenuItem.ClickEvent));
+                targetItem.RaiseEvent(new RoutedEventArgs(MenuItem.ClickEvent));
                 Check(error?.Contains("Synthetic move failure") == true
                     && CaptureLibrary.Items().Single(item => item.Id == captured.Id).CollectionId == null,
                     "A failed album action reports the error and preserves the capture.");
                 command.CommandText = "DROP TRIGGER fail_move;";
                 command.ExecuteNonQuery();
-                target1.RaiseEvent(new RoutedEventArgs(MenuItem.ClickEvent));
+                targetItem.RaiseEvent(new RoutedEventArgs(MenuItem.ClickEvent));
                 Check(CaptureLibrary.Items().Single(item => item.Id == captured.Id).CollectionId
                     == target, "The same album action succeeds after the database failure is removed.");
                 menu.IsOpen = false;
