@@ -272,10 +272,10 @@ internal static class SelfTestReleaseSafety
                         .RaiseEvent(new RoutedEventArgs(ButtonBase.ClickEvent));
                 };
                 exitTimer.Start();
-                bool canceled;
-                try { canceled = await App.Instance.CanExitAsync(); }
+                bool exitPermitted;
+                try { exitPermitted = await App.Instance.CanExitAsync(); }
                 finally { exitTimer.Stop(); }
-                Check(exitPrompt && !canceled && CaptureLibrary.PendingCount == 1,
+                Check(exitPrompt && !exitPermitted && CaptureLibrary.PendingCount == 1,
                     "Canceling exit must retain the pending capture and running application.");
 
                 command.CommandText = "DROP TRIGGER fail_capture;";
