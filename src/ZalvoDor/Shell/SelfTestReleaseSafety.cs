@@ -374,10 +374,10 @@ internal static class SelfTestReleaseSafety
         Check(await Task.Run(() => App.Instance.TryCompleteRelaunch(approval, () => true)),
             "An unchanged document must allow the approved install relaunch.");
 
-        EditorCanvas ownedText = (EditorCanvas)App.Instance.EditorWindow!.FindName("Editor");
-        ownedText.SetTool(ToolKind.Text);
-        ownedText.PlaceMark();
-        ownedText.Children.OfType<TextBox>().Single().Text = "Keep install-time text";
+        EditorCanvas editorCanvas = (EditorCanvas)App.Instance.EditorWindow!.FindName("Editor");
+        editorCanvas.SetTool(ToolKind.Text);
+        editorCanvas.PlaceMark();
+        editorCanvas.Children.OfType<TextBox>().Single().Text = "Keep install-time text";
         relaunched = false;
         Check(!await Task.Run(() => App.Instance.TryCompleteRelaunch(approval, () =>
         {
