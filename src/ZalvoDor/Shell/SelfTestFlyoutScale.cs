@@ -56,7 +56,7 @@ internal static class SelfTestFlyoutScale
                                              Margin = new Thickness(5, 7, 9, 11) };
                     Popup? popup = null;
                     ContextMenu? menu = null;
-                    FrameworkElement face2;
+                    FrameworkElement shownFace;
                     if (menuMode)
                     {
                         menu = new ContextMenu();
@@ -65,7 +65,7 @@ internal static class SelfTestFlyoutScale
                         menu.IsOpen = true;
                         Anim.FadeIn(menu);
                         await Task.Delay(150);
-                        face2 = (FrameworkElement)menu.Template.FindName("MenuRoot", menu);
+                        shownFace = (FrameworkElement)menu.Template.FindName("MenuRoot", menu);
                     }
                     else
                     {
@@ -73,9 +73,9 @@ internal static class SelfTestFlyoutScale
                         FlyoutPlacement.AttachInsidePane(popup, button, right);
                         popup.IsOpen = true;
                         await Task.Delay(150);
-                        face2 = face;
+                        shownFace = face;
                     }
-                    var actual = face2.PointToScreen(new Point(right ? face2.ActualWidth : 0, 0));
+                    var actual = shownFace.PointToScreen(new Point(right ? shownFace.ActualWidth : 0, 0));
                     var expected = pane.PointToScreen(new Point(right ? pane.ActualWidth - 8 : 8, 8));
                     var error = (actual - expected).Length;
                     report.Add($"scale={scale} menu={menuMode} right={right} error_px={error:0.##}");
