@@ -77,16 +77,16 @@ internal static class SelfTestLibraryMenu
             var idle = Idle();
             if (await Task.WhenAny(idle, Task.Delay(5000)) != idle) report.Add("ui_thread_stalled_after_library_click=TRUE");
             report.Add($"idle_after_click_ms={waiting.ElapsedMilliseconds}");
-            var studio = shell.TestAlbumsDialog;
-            report.Add($"albums_window_open={studio?.IsVisible == true}");
-            bool controlsBelongToAlbums = studio != null && Window.GetWindow(controls) == studio;
+            var albums = shell.TestAlbumsDialog;
+            report.Add($"albums_window_open={albums?.IsVisible == true}");
+            bool controlsBelongToAlbums = albums != null && Window.GetWindow(controls) == albums;
             report.Add($"album_controls_in_window={controlsBelongToAlbums}");
-            bool close = studio != null && Descendants(studio)
+            bool close = albums != null && Descendants(albums)
                 .OfType<Button>()
                 .Any(button => AutomationProperties.GetName(button) == LocaleManager.Loc("Str_Sys_Close")
                     || object.Equals(button.ToolTip, LocaleManager.Loc("Str_Sys_Close")));
             report.Add($"close_button={close}");
-            var unnamed = studio == null ? Array.Empty<string>() : Descendants(studio)
+            var unnamed = albums == null ? Array.Empty<string>() : Descendants(albums)
                 .OfType<Button>()
                 .Where(button => string.IsNullOrEmpty(AutomationProperties.GetName(button))
                     && button.ToolTip is not string && !(button.Content is string glyph && glyph.Length > 1))
@@ -94,15 +94,15 @@ internal static class SelfTestLibraryMenu
                 .ToArray();
             report.Add($"unnamed_buttons={unnamed.Length}");
             if (unnamed.Length > 0) errors.Add("Unnamed buttons in the album manager: " + string.Join(", ", unnamed));
-            report.Add("title=" + studio?.Title);
-            if (studio?.Content is FrameworkElement studioFace)
+            report.Add("title=" + albums?.Title);
+            if (albums?.Content is FrameworkElement albumsFace)
             {
                 await Task.Delay(500);
-                var bitmap = new RenderTargetBitmap((int)Math.Ceiling(studioFace.ActualWidth), (int)Math.Ceiling(studioFace.ActualHeight), 96, 96, PixelFormats.Pbgra32);
-                bitmap.Render(studioFace);
+                var bitmap = new RenderTargetBitmap((int)Math.Ceiling(albumsFace.ActualWidth), (int)Math.Ceiling(albumsFace.ActualHeight), 96, 96, PixelFormats.Pbgra32);
+                bitmap.Render(albumsFace);
                 ImageOutput.SavePng(bitmap, Path.Combine(folder, "albums-window.png"));
             }
-            studio?.Close();
+            albums?.Close();
             await Idle();
 
             typeof(MainWindow).GetMethod("ShowAboutOverlay", BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(shell, null);
