@@ -63,12 +63,12 @@ internal static class SelfTestLibraryMenu
             await Idle();
 
             var library = (Button)shell.FindName("LibrarySettingsButton")!;
-            string received = Path.Combine(folder, "library-menu-report.txt");
+            string reportPath = Path.Combine(folder, "library-menu-report.txt");
             string[] prefix = report.ToArray();
             var nowReport = new string[prefix.Length + 1];
             Array.Copy(prefix, nowReport, prefix.Length);
             nowReport[^1] = "clicking_library=STARTED";
-            File.WriteAllLines(received, nowReport);
+            File.WriteAllLines(reportPath, nowReport);
             var timing = Stopwatch.StartNew();
             ((IInvokeProvider)new ButtonAutomationPeer(library).GetPattern(PatternInterface.Invoke)).Invoke();
             timing.Stop();
