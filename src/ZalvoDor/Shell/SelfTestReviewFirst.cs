@@ -51,7 +51,7 @@ internal static class SelfTestReviewFirst
 
             var output = Path.Combine(folder, "output");
             Directory.CreateDirectory(output);
-            int SaturatedCount() => Directory.GetFiles(output).Length;
+            int SavedCount() => Directory.GetFiles(output).Length;
             CaptureSettings.OutputFolder = output;
             CaptureSettings.SaveToFolder = true;
             CaptureSettings.CopyToClipboard = false;
@@ -73,7 +73,7 @@ internal static class SelfTestReviewFirst
             await WaitFor(() => App.Instance.EditorWindow?.InReview ?? false);
             MainWindow editor = App.Instance.EditorWindow
                 ?? throw new InvalidOperationException("The editor did not open for review.");
-            Expect(editor.InReview && SaturatedCount() == 0,
+            Expect(editor.InReview && SavedCount() == 0,
                 "A capture held for review was saved before it was accepted.");
             Expect(capture.Last is null,
                 "The tray's Save last and Print last could reach a capture held for review.");
@@ -89,7 +89,7 @@ internal static class SelfTestReviewFirst
             document.Add(new ShapeAnnotation(ShapeKind.Redact, new Point(0, 0), new Point(1, 1),
                 System.Windows.Media.Colors.Black, 1, false));
             Expect(editor.AcceptReview() && !editor.InReview, "Copy and save did not accept the review.");
-            Expect(SaturatedCount() == 1, "Accepting did not save exactly one file.");
+            Expect(SavedCount() == 1, "Accepting did not save exactly one file.");
 
             // The saved file holds the redacted pixel.
             var frame = BitmapFrame.Create(new Uri(Directory.GetFiles(output)[0]), BitmapCreateOptions.None, BitmapCacheOption.OnLoad);
@@ -118,7 +118,7 @@ internal static class SelfTestReviewFirst
             await capture.RepeatRegion(false);
             await WaitFor(() => editor.InReview);
             editor.TestDiscardReview();
-            Expect(!editor.InReview && App.Instance.Document is null && SaturatedCount() == 1,
+            Expect(!editor.InReview && App.Instance.Document is null && SavedCount() == 1,
                 "Discarding a review sent something.");
 
             // 4 -- Replacing the document under review sends nothing.
@@ -128,14 +128,14 @@ internal static class SelfTestReviewFirst
                 new byte[16], 8);
             App.Instance.SetDocument(new EditorDocument(manual));
             await Task.Delay(100);
-            Expect(!editor.InReview && SaturatedCount() == 1, "Replacing a picture under review sent it.");
+            Expect(!editor.InReview && SavedCount() == 1, "Replacing a picture under review sent it.");
             report.Add("discard and replacement send nothing PASS");
 
             // 5 -- With review off the capture is saved at once.
             CaptureSettings.ReviewFirst = false;
             await capture.RepeatRegion(false);
-            await WaitFor(() => SaturatedCount() == 2);
-            Expect(SaturatedCount() == 2 && !editor.InReview,
+            await WaitFor(() => SavedCount() == 2);
+            Expect(SavedCount() == 2 && !editor.InReview,
                 "With review off the capture was not saved at once.");
             Expect(GetClipboardSequenceNumber() == clipboard, "The clipboard changed during the test.");
             report.Add("review off publishes at once; clipboard untouched PASS");
