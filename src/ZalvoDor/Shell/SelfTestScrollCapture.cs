@@ -158,7 +158,7 @@ internal static class SelfTestScrollCapture
                 }
                 Exception? failure = null;
                 try { await result; }
-                catch (Exception error2) { failure = error2; }
+                catch (Exception ex) { failure = ex; }
                 var grabs = grabber.Grabs;
                 await Task.Delay(250);
                 if (!ReferenceEquals(failure, error) || grabber.Disposals != 1 || grabber.Grabs != grabs ||
