@@ -291,22 +291,22 @@ internal static class SelfTestScrollCapture
                 if (row >= 0 && (rows.Count == 0 || rows[^1] != row)) rows.Add(row);
             }
             // Count where black bands start: the header must be there exactly once.
-            var gaps = new List<int>();
+            var headerBands = new List<int>();
             for (var y = 0; y < image.PixelHeight; y++)
             {
                 var offs = (y * image.PixelWidth + column) * 4;
                 if (pixels[offs] == 0 && pixels[offs + 1] == 0 && pixels[offs + 2] == 0
                     && (y == 0 || pixels[offs - (image.PixelWidth * 4)] != 0))
                 {
-                    gaps.Add(y);
+                    headerBands.Add(y);
                 }
             }
-            report.Add($"stitched {image.PixelWidth} x {image.PixelHeight}; rows seen {rows.Count}; header bands {gaps.Count}");
+            report.Add($"stitched {image.PixelWidth} x {image.PixelHeight}; rows seen {rows.Count}; header bands {headerBands.Count}");
             if (!rows.SequenceEqual(Enumerable.Range(0, Rows)))
             {
                 throw new InvalidOperationException("Rows are missing, repeated or out of order: " + string.Join(",", rows.Take(40)));
             }
-            if (gaps.Count != 1)
+            if (headerBands.Count != 1)
             {
                 throw new InvalidOperationException("The sticky header was not kept exactly once.");
             }
