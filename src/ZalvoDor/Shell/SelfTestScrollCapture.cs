@@ -199,7 +199,7 @@ internal static class SelfTestScrollCapture
     }
 
     private static Color RowColor(int i)
-        => Color.FromRgb((byte)(40 + (i * 37) % 200), (byte)(HeaderHeight + (i * 91) % 210), (byte)(20 + (i * 53) % 220));
+        => Color.FromRgb((byte)(40 + (i * 37) % 200), (byte)(30 + (i * 91) % 210), (byte)(20 + (i * 53) % 220));
 
     private static async Task RunAsync(string folder)
     {
