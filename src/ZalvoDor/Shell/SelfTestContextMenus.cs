@@ -136,11 +136,11 @@ internal static class SelfTestContextMenus
                 && !sidebar.Contains(Text("Str_Rail_Reverse")) && !sidebar.Contains(Text("Str_Btn_Library")),
                 "The sidebar menu must not hold carousel, content or title-bar options.");
 
-            var rail = VisibleHeaders(strip);
-            evidence.Add("carousel=" + string.Join(" | ", rail));
+            var carousel = VisibleHeaders(strip);
+            evidence.Add("carousel=" + string.Join(" | ", carousel));
             Check(
-                rail.Contains(Text("Str_Dock_Top")) && rail.Contains(Text("Str_Dock_Bottom"))
-                && !rail.Contains(Text("Str_Dock_Left")) && !rail.Contains(Text("Str_Lib_ViewGrid")),
+                carousel.Contains(Text("Str_Dock_Top")) && carousel.Contains(Text("Str_Dock_Bottom"))
+                && !carousel.Contains(Text("Str_Dock_Left")) && !carousel.Contains(Text("Str_Lib_ViewGrid")),
                 "The carousel menu must hold the carousel's positions only.");
 
             var content = VisibleHeaders(library);
