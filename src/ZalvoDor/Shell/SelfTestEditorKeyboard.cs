@@ -114,15 +114,15 @@ internal static class SelfTestEditorKeyboard
             {
                 throw new InvalidOperationException("Enter did not place and select a redaction box.");
             }
-            var zoomed = created.Box;
+            var placed = created.Box;
             Key(window, editor, InputKey.Right);
             Key(window, editor, InputKey.Down);
             if (((ShapeAnnotation)editor.Selected!).Box.TopLeft !=
-                    zoomed.TopLeft + new Vector(1, 1))
+                    placed.TopLeft + new Vector(1, 1))
             {
                 throw new InvalidOperationException("Arrow keys did not move the redaction.");
             }
-            results.Add($"redaction placed at {zoomed} and moved by keyboard PASS");
+            results.Add($"redaction placed at {placed} and moved by keyboard PASS");
 
             Key(window, editor, InputKey.T);
             Key(window, editor, InputKey.Enter);
@@ -215,8 +215,8 @@ internal static class SelfTestEditorKeyboard
                 throw new InvalidOperationException("Keyboard resize did not size the mark.");
             }
 
-            var text2 = (ISelectionItemProvider)markPeers[1].GetPattern(PatternInterface.SelectionItem);
-            text2.Select();
+            var textSelection = (ISelectionItemProvider)markPeers[1].GetPattern(PatternInterface.SelectionItem);
+            textSelection.Select();
             if (editor.Selected is not TextAnnotation)
             {
                 throw new InvalidOperationException("Automation could not select the text mark.");
@@ -534,8 +534,8 @@ internal static class SelfTestEditorKeyboard
                 foreach (var pendingCrop in new[] { false, true })
                 {
                     App.Instance.Document?.MarkSaved();
-                    var review3 = new EditorDocument(secondSource);
-                    if (!App.Instance.SetDocument(review3))
+                    var reviewDocument = new EditorDocument(secondSource);
+                    if (!App.Instance.SetDocument(reviewDocument))
                     {
                         throw new InvalidOperationException("The review fixture did not open.");
                     }
@@ -547,13 +547,13 @@ internal static class SelfTestEditorKeyboard
                     {
                         Key(window, editor, InputKey.Enter);
                     }
-                    var before = review3.State;
-                    window.BeginReview(review3, DateTime.Now, CaptureMode.Region);
+                    var before = reviewDocument.State;
+                    window.BeginReview(reviewDocument, DateTime.Now, CaptureMode.Region);
                     Key(window, editor, InputKey.Enter, ModifierKeys.Control);
                     if (!(!window.InReview
-                            && ReferenceEquals(review3.State, before)
-                            && !review3.Dirty
-                            && review3.FilePath is { } acceptedPath
+                            && ReferenceEquals(reviewDocument.State, before)
+                            && !reviewDocument.Dirty
+                            && reviewDocument.FilePath is { } acceptedPath
                             && File.Exists(acceptedPath)
                             && capture.Last?.PixelWidth == 40
                             && capture.Last.PixelHeight == 30))
@@ -562,7 +562,7 @@ internal static class SelfTestEditorKeyboard
                             "Ctrl+Enter did not accept review without cropping " +
                             $"(pending crop: {pendingCrop}).");
                     }
-                    var loaded = ImageOutput.Load(review3.FilePath!);
+                    var loaded = ImageOutput.Load(reviewDocument.FilePath!);
                     if (loaded.PixelWidth != 40 || loaded.PixelHeight != 30)
                     {
                         throw new InvalidOperationException(

@@ -163,17 +163,17 @@ internal static class SelfTestReleaseSafety
                     .Where(source => source.RootVisual is not null)
                     .SelectMany(source => Visuals(source.RootVisual!))
                     .OfType<ContextMenu>().Single(candidate => candidate.IsOpen);
-                MenuItem library = menu.Items.OfType<MenuItem>().Single(item =>
+                MenuItem moveTo = menu.Items.OfType<MenuItem>().Single(item =>
                     Equals(item.Header, LocaleManager.Loc("Str_Lib_MoveTo")));
-                MenuItem target1 = library.Items.OfType<MenuItem>().Single(item =>
+                MenuItem targetItem = moveTo.Items.OfType<MenuItem>().Single(item =>
                     Equals(item.Header, moveTarget));
-                target1.RaiseEvent(new RoutedEventArgs(MenuItem.ClickEvent));
+                targetItem.RaiseEvent(new RoutedEventArgs(MenuItem.ClickEvent));
                 Check(error?.Contains("Synthetic move failure") == true
                     && CaptureLibrary.Items().Single(item => item.Id == captured.Id).CollectionId == null,
                     "A failed album action reports the error and preserves the capture.");
                 command.CommandText = "DROP TRIGGER fail_move;";
                 command.ExecuteNonQuery();
-                target1.RaiseEvent(new RoutedEventArgs(MenuItem.ClickEvent));
+                targetItem.RaiseEvent(new RoutedEventArgs(MenuItem.ClickEvent));
                 Check(CaptureLibrary.Items().Single(item => item.Id == captured.Id).CollectionId
                     == target, "The same album action succeeds after the database failure is removed.");
                 menu.IsOpen = false;
@@ -189,7 +189,7 @@ internal static class SelfTestReleaseSafety
                     "The synthetic shortcut could not be registered.");
                 int shortcuts = 0;
                 tray.CaptureRequested += (_, _, _) => shortcuts++;
-                SendMessage(tray.Handle, 0x0312, 1, IntPtr.Zero);
+                SendMessage(tray.Handle, Native.Win32.WM_HOTKEY, 1, IntPtr.Zero);
                 Check(shortcuts == 1, "The synthetic shortcut must reach the live tray host.");
 
                 MainWindow openWindow = new(tray)
@@ -211,7 +211,7 @@ internal static class SelfTestReleaseSafety
                 Button listener = rows.Children.OfType<Button>()
                     .Single(button => Equals(button.Tag, ShortcutAction.LastMode));
                 listener.RaiseEvent(new RoutedEventArgs(ButtonBase.ClickEvent));
-                SendMessage(tray.Handle, 0x0312, 1, IntPtr.Zero);
+                SendMessage(tray.Handle, Native.Win32.WM_HOTKEY, 1, IntPtr.Zero);
                 Check(shortcuts == 1, "Listening must suspend the shortcut.");
 
                 TaskCompletionSource closed = new();
@@ -219,7 +219,7 @@ internal static class SelfTestReleaseSafety
                 openWindow.Opacity = 0;
                 openWindow.Close();
                 await closed.Task.WaitAsync(TimeSpan.FromSeconds(3));
-                SendMessage(tray.Handle, 0x0312, 1, IntPtr.Zero);
+                SendMessage(tray.Handle, Native.Win32.WM_HOTKEY, 1, IntPtr.Zero);
                 Check(shortcuts == 2,
                     "Closing the listening window must restore global shortcuts.");
                 report.Add("window_close_restores_shortcuts=True");
@@ -272,10 +272,10 @@ internal static class SelfTestReleaseSafety
                         .RaiseEvent(new RoutedEventArgs(ButtonBase.ClickEvent));
                 };
                 exitTimer.Start();
-                bool canceled;
-                try { canceled = await App.Instance.CanExitAsync(); }
+                bool exitPermitted;
+                try { exitPermitted = await App.Instance.CanExitAsync(); }
                 finally { exitTimer.Stop(); }
-                Check(exitPrompt && !canceled && CaptureLibrary.PendingCount == 1,
+                Check(exitPrompt && !exitPermitted && CaptureLibrary.PendingCount == 1,
                     "Canceling exit must retain the pending capture and running application.");
 
                 command.CommandText = "DROP TRIGGER fail_capture;";
@@ -374,10 +374,10 @@ internal static class SelfTestReleaseSafety
         Check(await Task.Run(() => App.Instance.TryCompleteRelaunch(approval, () => true)),
             "An unchanged document must allow the approved install relaunch.");
 
-        EditorCanvas ownedText = (EditorCanvas)App.Instance.EditorWindow!.FindName("Editor");
-        ownedText.SetTool(ToolKind.Text);
-        ownedText.PlaceMark();
-        ownedText.Children.OfType<TextBox>().Single().Text = "Keep install-time text";
+        EditorCanvas editorCanvas = (EditorCanvas)App.Instance.EditorWindow!.FindName("Editor");
+        editorCanvas.SetTool(ToolKind.Text);
+        editorCanvas.PlaceMark();
+        editorCanvas.Children.OfType<TextBox>().Single().Text = "Keep install-time text";
         relaunched = false;
         Check(!await Task.Run(() => App.Instance.TryCompleteRelaunch(approval, () =>
         {
