@@ -41,8 +41,8 @@ internal readonly record struct Shortcut(uint Modifiers, uint Key, string Text)
     {
         var word = name.Replace(" ", "").ToLowerInvariant();
         if (word is "printscreen" or "prtscn" or "prtsc" or "snapshot") return VK_SNAPSHOT;
-        if (word.Length == 1 && (char)word[0] is >= 'a' and <= 'z') return char.ToUpperInvariant(word[0]);
-        if (word.Length == 1 && (char)word[0] is >= '0' and <= '9') return word[0];
+        if (word.Length == 1 && word[0] is >= 'a' and <= 'z') return char.ToUpperInvariant(word[0]);
+        if (word.Length == 1 && word[0] is >= '0' and <= '9') return word[0];
         if (word.Length is 2 or 3 && word[0] == 'f' && int.TryParse(word.AsSpan(1), out var number) && number is >= 1 and <= 24)
             return (uint)(VK_F1 + number - 1);
         return 0;
