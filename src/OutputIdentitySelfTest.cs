@@ -225,7 +225,7 @@ internal static class SelfTestOutputIdentity
             Click(window, "MoreBtn");
             var more = (ContextMenu)window.FindName("MoreMenu");
             var undoOverflow = more.Items.OfType<MenuItem>()
-                .Single(m => (string?)m.InputGestureText == "Ctrl+Z");
+                .Single(m => m.InputGestureText == "Ctrl+Z");
             var replayed = 0;
             var undo = (Button)window.FindName("UndoBtn");
             RoutedEventHandler trackReplay = (_, _) => replayed++;
