@@ -120,12 +120,12 @@ internal static class SelfTestOutputIdentity
 
                     if (view == "grid")
                     {
-                        var visibleOutput = Path.Combine(folder, "hidden-editor-output.png");
-                        AcceptSaveDialog(visibleOutput, () => Click(window, "SaveAsBtn"));
-                        if (File.Exists(visibleOutput))
+                        var toolbarOutput = Path.Combine(folder, "hidden-editor-output.png");
+                        AcceptSaveDialog(toolbarOutput, () => Click(window, "SaveAsBtn"));
+                        if (File.Exists(toolbarOutput))
                         {
                             var hidden = new byte[4];
-                            new FormatConvertedBitmap(ImageOutput.Load(visibleOutput), PixelFormats.Bgra32, null, 0)
+                            new FormatConvertedBitmap(ImageOutput.Load(toolbarOutput), PixelFormats.Bgra32, null, 0)
                                 .CopyPixels(new Int32Rect(1, 1, 1, 1), hidden, 4, 0);
                             report.Add($"toolbar output with blue B focused: R={hidden[2]} G={hidden[1]} B={hidden[0]}");
                             throw new InvalidOperationException("Editor Save As remained active over the album and exported hidden image A.");
