@@ -68,8 +68,8 @@ internal static class SelfTestImageMenus
       report.Add("Fixed rail ends: "+side+", minimized="+minimized+" PASS");
      }
     }
-    ((ContextMenu)icons.ContextMenu).RaiseEvent(new RoutedEventArgs(ContextMenu.OpenedEvent));
-    if(((ContextMenu)icons.ContextMenu).Items.OfType<MenuItem>().Any(item=>Equals(item.Header,LocaleManager.Loc("Str_Rail_Flip"))))
+    icons.ContextMenu.RaiseEvent(new RoutedEventArgs(ContextMenu.OpenedEvent));
+    if(icons.ContextMenu.Items.OfType<MenuItem>().Any(item=>Equals(item.Header,LocaleManager.Loc("Str_Rail_Flip"))))
      throw new InvalidOperationException("The rail-flip command is still present.");
     App.Instance.SetDocument(null);await Task.Delay(100);
     if(window.TestStripDock.Side!=DockSide.Right)
