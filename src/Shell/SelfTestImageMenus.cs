@@ -344,8 +344,8 @@ internal static class SelfTestImageMenus
    var fill=slider.Background as SolidColorBrush;
    if(fill==null||fill.Color!=Color.FromRgb(234,82,76))
     throw new InvalidOperationException("The Dark Red carousel slider must use the deeper red accent.");
-   var dropShadow=new RenderTargetBitmap((int)Math.Ceiling(window.ActualWidth),(int)Math.Ceiling(window.ActualHeight),96,96,PixelFormats.Pbgra32);
-   dropShadow.Render((Visual)window.Content);ImageOutput.SavePng(dropShadow,Path.Combine(folder,"compact-editor-red.png"));
+   var redEditorShot=new RenderTargetBitmap((int)Math.Ceiling(window.ActualWidth),(int)Math.Ceiling(window.ActualHeight),96,96,PixelFormats.Pbgra32);
+   redEditorShot.Render((Visual)window.Content);ImageOutput.SavePng(redEditorShot,Path.Combine(folder,"compact-editor-red.png"));
    report.Add("Dark Red active tool: deeper red accent PASS");
    File.WriteAllLines(reportPath,report);
    if(show)
