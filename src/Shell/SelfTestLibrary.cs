@@ -108,7 +108,7 @@ internal static class SelfTestLibrary
             var bigFlow = (CoverFlow)library.FindName("BigFlow");
             if (navigation.Source != source || bigFlow.Items.Count != 1 || bigFlow.Items[0].Window != "second")
                 throw new InvalidOperationException("Selecting a linked folder must filter the main photo view.");
-            var visual = (FrameworkElement)((ContentControl)window).Content;
+            var visual = (FrameworkElement)window.Content;
             var screenshot = new RenderTargetBitmap((int)visual.ActualWidth, (int)visual.ActualHeight, 96, 96, System.Windows.Media.PixelFormats.Pbgra32);
             screenshot.Render(visual);
             ImageOutput.SavePng(screenshot, Path.Combine(folder, "linked-folder.png"));
@@ -1046,7 +1046,7 @@ internal static class SelfTestLibrary
             {
                 await Task.Delay(900);
                 w.UpdateLayout();
-                var content = (FrameworkElement)((ContentControl)w).Content;
+                var content = (FrameworkElement)w.Content;
                 var dpi = VisualTreeHelper.GetDpi(w);
                 var bitmap = new RenderTargetBitmap(
                     (int)Math.Ceiling(content.ActualWidth * dpi.DpiScaleX),
@@ -1111,18 +1111,18 @@ internal static class SelfTestLibrary
             view.TestSet("shelves", "collection");
             var rowsList = view.FindName("RowsList") as System.Windows.Controls.ItemsControl
                 ?? throw new InvalidOperationException("Library rows are unavailable.");
-            var folderRows = ((System.Collections.IEnumerable)rowsList.ItemsSource).Cast<LibraryRow>().ToList();
+            var folderRows = rowsList.ItemsSource.Cast<LibraryRow>().ToList();
             var grouped = folderRows.Count == 1 && folderRows[0].Key == "folder" &&
                 folderRows[0].Title == FolderCaptures.Name && folderRows[0].Items.Count == 6;
             log.AppendLine($"folder_grouped={grouped}");
             if (!grouped) throw new InvalidOperationException("Folder captures were grouped under Unfiled.");
             await Shot("library-folder-source");
             view.TestSet("grid", "collection", "2026-10-12");
-            folderRows = ((System.Collections.IEnumerable)rowsList.ItemsSource).Cast<LibraryRow>().ToList();
+            folderRows = rowsList.ItemsSource.Cast<LibraryRow>().ToList();
             if (folderRows.Count < 2 || folderRows[0].Key != "folder" || folderRows.Sum(row => row.Items.Count) != 1)
                 throw new InvalidOperationException("Folder search lost its Screenshots group.");
             view.TestSet("shelves", "date");
-            folderRows = ((System.Collections.IEnumerable)rowsList.ItemsSource).Cast<LibraryRow>().ToList();
+            folderRows = rowsList.ItemsSource.Cast<LibraryRow>().ToList();
             if (folderRows.Sum(row => row.Items.Count) != 6)
                 throw new InvalidOperationException("Folder date grouping lost captures.");
             w.TestNavigationStrip.SetSource("all");
