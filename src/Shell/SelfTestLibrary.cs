@@ -996,13 +996,13 @@ internal static class SelfTestLibrary
             if (!exact) throw new InvalidOperationException("A stored capture came back changed.");
             if (plainSqlite || titleVisible) throw new InvalidOperationException("The library file is not encrypted.");
 
-            var hits = CaptureLibrary.Items("invoice").Count;
-            var hits2 = CaptureLibrary.Items("figma").Count;
-            var hits3 = CaptureLibrary.Items("spacing").Count;
-            var hits4 = CaptureLibrary.Items("receipts").Count;
-            var hits5 = CaptureLibrary.Items("pipel").Count;
-            log.AppendLine($"search invoice={hits} figma={hits2} spacing={hits3} receipts={hits4} pipel={hits5}");
-            if (hits != 6 || hits2 != 6 || hits3 != 1 || hits4 != 4 || hits5 != 6) throw new InvalidOperationException("Search found the wrong captures.");
+            var invoiceHits = CaptureLibrary.Items("invoice").Count;
+            var figmaHits = CaptureLibrary.Items("figma").Count;
+            var spacingHits = CaptureLibrary.Items("spacing").Count;
+            var receiptsHits = CaptureLibrary.Items("receipts").Count;
+            var pipelHits = CaptureLibrary.Items("pipel").Count;
+            log.AppendLine($"search invoice={invoiceHits} figma={figmaHits} spacing={spacingHits} receipts={receiptsHits} pipel={pipelHits}");
+            if (invoiceHits != 6 || figmaHits != 6 || spacingHits != 1 || receiptsHits != 4 || pipelHits != 6) throw new InvalidOperationException("Search found the wrong captures.");
 
             var ocr = 0;
             for (var i = 0; i < 120 && ocr == 0; i++)
