@@ -9,12 +9,12 @@ internal static class Detector
     public static (Finder TopLeft, Finder TopRight, Finder BottomLeft) Order(Finder a, Finder b, Finder c)
     {
         double ab = Dist(a, b), bc = Dist(b, c), ac = Dist(a, c);
-        Finder hypA, right, bottom;
-        if (bc >= ab && bc >= ac) { hypA = a; right = b; bottom = c; }
-        else if (ac >= ab && ac >= bc) { hypA = b; right = a; bottom = c; }
-        else { hypA = c; right = a; bottom = b; }
-        double crossZ = (right.X - hypA.X) * (bottom.Y - hypA.Y) - (right.Y - hypA.Y) * (bottom.X - hypA.X);
-        return crossZ > 0 ? (hypA, right, bottom) : (hypA, bottom, right);
+        Finder corner, right, bottom;
+        if (bc >= ab && bc >= ac) { corner = a; right = b; bottom = c; }
+        else if (ac >= ab && ac >= bc) { corner = b; right = a; bottom = c; }
+        else { corner = c; right = a; bottom = b; }
+        double crossZ = (right.X - corner.X) * (bottom.Y - corner.Y) - (right.Y - corner.Y) * (bottom.X - corner.X);
+        return crossZ > 0 ? (corner, right, bottom) : (corner, bottom, right);
     }
 
     public static bool Plausible(Finder tl, Finder tr, Finder bl)
