@@ -34,8 +34,8 @@ internal static class Detector
     {
         int a = (int)Math.Round(Dist(tl, tr) / module);
         int b = (int)Math.Round(Dist(tl, bl) / module);
-        int ze = (a + b) / 2 + 7;
-        return (ze & 3) switch { 0 => ze + 1, 2 => ze - 1, 3 => ze + 2, _ => ze };
+        int dimension = (a + b) / 2 + 7;
+        return (dimension & 3) switch { 0 => dimension + 1, 2 => dimension - 1, 3 => dimension + 2, _ => dimension };
     }
 
     public static double ModuleSize(BitImage image, Finder tl, Finder tr, Finder bl)
