@@ -46,13 +46,13 @@ internal static class Detector
             double dx = (toward.X - from.X) / dist, dy = (toward.Y - from.Y) / dist;
             static double WalkFrom(int sign, BitImage image, Finder from, double dx, double dy)
             {
-                bool runCore = true; int hops = 0;
+                bool dark = true; int hops = 0;
                 for (double t = 0; t < from.ModuleSize * 8; t += 0.25)
                 {
                     bool here = image.At(from.X + sign * dx * t, from.Y + sign * dy * t);
-                    if (here != runCore)
+                    if (here != dark)
                     {
-                        runCore = here;
+                        dark = here;
                         if (++hops == 3) return t;
                     }
                 }
