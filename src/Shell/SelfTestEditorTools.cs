@@ -92,24 +92,24 @@ internal static class SelfTestEditorTools
 
             // Numbered steps count up. Deleting a step does not hand its number to the
             // next one; undo brings the deleted step back.
-            var steppedAt = new EditorDocument(source);
+            var stepDoc = new EditorDocument(source);
             var numbers = new List<int>();
             for (int i = 0; i < 3; i++)
-                numbers.Add(((StepAnnotation)Draw(ToolKind.Step, steppedAt)).Number);
+                numbers.Add(((StepAnnotation)Draw(ToolKind.Step, stepDoc)).Number);
             if (!numbers.SequenceEqual(new[] { 1, 2, 3 }))
                 throw new InvalidOperationException("Steps did not number 1, 2, 3: " + string.Join(",", numbers));
-            steppedAt.Remove(steppedAt.State.Items[1]);
-            int next = ((StepAnnotation)Draw(ToolKind.Step, steppedAt)).Number;
+            stepDoc.Remove(stepDoc.State.Items[1]);
+            int next = ((StepAnnotation)Draw(ToolKind.Step, stepDoc)).Number;
             if (next != 4)
                 throw new InvalidOperationException("After deleting step 2 the next step was " + next + ", expected 4.");
-            steppedAt.Undo();
-            steppedAt.Undo();
-            if (!steppedAt.State.Items.OfType<StepAnnotation>().Select(s => s.Number)
+            stepDoc.Undo();
+            stepDoc.Undo();
+            if (!stepDoc.State.Items.OfType<StepAnnotation>().Select(s => s.Number)
                 .SequenceEqual(new[] { 1, 2, 3 }))
                 throw new InvalidOperationException("Undo did not restore steps 1, 2, 3.");
 
-            var step = (StepAnnotation)steppedAt.State.Items[0];
-            var stepPixel = Export(steppedAt, out int stepWidth);
+            var step = (StepAnnotation)stepDoc.State.Items[0];
+            var stepPixel = Export(stepDoc, out int stepWidth);
             var inBadge = new Point(step.Center.X + step.Width * 0.38, step.Center.Y); // inside the badge, right of its center
             if (!InkAt(stepPixel, stepWidth, inBadge))
                 throw new InvalidOperationException("The step badge did not export.");
@@ -129,7 +129,7 @@ internal static class SelfTestEditorTools
             report.Add("callout: bubble, text and tail PASS");
 
             // The names a screen reader hears, on a layer that was drawn and on a fresh one.
-            canvas.Document = steppedAt;
+            canvas.Document = stepDoc;
             var names = new List<string>(UIElementAutomationPeer.CreatePeerForElement(canvas).GetChildren()
                 ?.Select(c => c.GetName()) ?? Enumerable.Empty<string>());
             canvas.Document = callouts;
