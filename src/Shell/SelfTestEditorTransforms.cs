@@ -134,7 +134,7 @@ internal static class SelfTestEditorTransforms
                 byte tone = covered ? secret : (byte)128;
                 pixels[index] = pixels[index + 1] = pixels[index + 2] = tone;
                 pixels[index + 3] = transparent
-                    ? (covered ? (byte)(secret == 0 ? Side : 220) : (byte)96)
+                    ? (covered ? (byte)(secret == 0 ? 40 : 220) : (byte)96)
                     : (byte)255;
             }
         var source = BitmapSource.Create(Side, Side, 96, 96, PixelFormats.Bgra32, null, pixels, Side * 4);
