@@ -149,21 +149,21 @@ internal static class SelfTestEditorTransforms
         document.Add(new ShapeAnnotation(ShapeKind.Redact, new System.Windows.Point(15, 15), new System.Windows.Point(25, 25), System.Windows.Media.Colors.Black, 1, false));
         var top = RedactionPicture(255);
         document.Add(new ImageAnnotation(top, new Rect(18, 18, 4, 4)));
-        document.Scale(W * 2, H * 3);
+        document.Scale(120, 120);
         Expect(document.State.Items.Count == 3 &&
             document.State.Items[0] is ImageAnnotation &&
             document.State.Items[1] is ShapeAnnotation &&
             document.State.Items[2] is ImageAnnotation,
             "Resize changed the layer order or object types.");
         var upperImage = document.State.Items[2] as ImageAnnotation;
-        Expect(Same(upperImage!.Image, top) && At(Export(document), W, W) == System.Windows.Media.Colors.White,
+        Expect(Same(upperImage!.Image, top) && At(Export(document), 60, 60) == System.Windows.Media.Colors.White,
             "A redaction damaged a picture above it.");
         var movedUpper = upperImage.Offset(new System.Windows.Vector(30, 0));
         document.Replace(upperImage, movedUpper);
-        Expect(ReferenceEquals(document.State.Items[2], movedUpper) && At(Export(document), W, W) == System.Windows.Media.Colors.Black,
+        Expect(ReferenceEquals(document.State.Items[2], movedUpper) && At(Export(document), 60, 60) == System.Windows.Media.Colors.Black,
             "The resized image object could not be moved independently.");
         document.Undo();
-        Expect(At(Export(document), W, W) == System.Windows.Media.Colors.White, "Undo did not restore the moved image object.");
+        Expect(At(Export(document), 60, 60) == System.Windows.Media.Colors.White, "Undo did not restore the moved image object.");
         report.Add("image layer order, independent movement, upper-layer pixels and undo PASS");
     }
 
