@@ -9,12 +9,12 @@ internal static class Detector
     public static (Finder TopLeft, Finder TopRight, Finder BottomLeft) Order(Finder a, Finder b, Finder c)
     {
         double ab = Dist(a, b), bc = Dist(b, c), ac = Dist(a, c);
-        Finder hypA, right, bottom;
-        if (bc >= ab && bc >= ac) { hypA = a; right = b; bottom = c; }
-        else if (ac >= ab && ac >= bc) { hypA = b; right = a; bottom = c; }
-        else { hypA = c; right = a; bottom = b; }
-        double crossZ = (right.X - hypA.X) * (bottom.Y - hypA.Y) - (right.Y - hypA.Y) * (bottom.X - hypA.X);
-        return crossZ > 0 ? (hypA, right, bottom) : (hypA, bottom, right);
+        Finder corner, right, bottom;
+        if (bc >= ab && bc >= ac) { corner = a; right = b; bottom = c; }
+        else if (ac >= ab && ac >= bc) { corner = b; right = a; bottom = c; }
+        else { corner = c; right = a; bottom = b; }
+        double crossZ = (right.X - corner.X) * (bottom.Y - corner.Y) - (right.Y - corner.Y) * (bottom.X - corner.X);
+        return crossZ > 0 ? (corner, right, bottom) : (corner, bottom, right);
     }
 
     public static bool Plausible(Finder tl, Finder tr, Finder bl)
@@ -34,8 +34,8 @@ internal static class Detector
     {
         int a = (int)Math.Round(Dist(tl, tr) / module);
         int b = (int)Math.Round(Dist(tl, bl) / module);
-        int ze = (a + b) / 2 + 7;
-        return (ze & 3) switch { 0 => ze + 1, 2 => ze - 1, 3 => ze + 2, _ => ze };
+        int dimension = (a + b) / 2 + 7;
+        return (dimension & 3) switch { 0 => dimension + 1, 2 => dimension - 1, 3 => dimension + 2, _ => dimension };
     }
 
     public static double ModuleSize(BitImage image, Finder tl, Finder tr, Finder bl)
@@ -46,13 +46,13 @@ internal static class Detector
             double dx = (toward.X - from.X) / dist, dy = (toward.Y - from.Y) / dist;
             static double WalkFrom(int sign, BitImage image, Finder from, double dx, double dy)
             {
-                bool runCore = true; int hops = 0;
+                bool dark = true; int hops = 0;
                 for (double t = 0; t < from.ModuleSize * 8; t += 0.25)
                 {
                     bool here = image.At(from.X + sign * dx * t, from.Y + sign * dy * t);
-                    if (here != runCore)
+                    if (here != dark)
                     {
-                        runCore = here;
+                        dark = here;
                         if (++hops == 3) return t;
                     }
                 }

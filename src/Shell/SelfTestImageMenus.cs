@@ -68,8 +68,8 @@ internal static class SelfTestImageMenus
       report.Add("Fixed rail ends: "+side+", minimized="+minimized+" PASS");
      }
     }
-    ((ContextMenu)icons.ContextMenu).RaiseEvent(new RoutedEventArgs(ContextMenu.OpenedEvent));
-    if(((ContextMenu)icons.ContextMenu).Items.OfType<MenuItem>().Any(item=>Equals(item.Header,LocaleManager.Loc("Str_Rail_Flip"))))
+    icons.ContextMenu.RaiseEvent(new RoutedEventArgs(ContextMenu.OpenedEvent));
+    if(icons.ContextMenu.Items.OfType<MenuItem>().Any(item=>Equals(item.Header,LocaleManager.Loc("Str_Rail_Flip"))))
      throw new InvalidOperationException("The rail-flip command is still present.");
     App.Instance.SetDocument(null);await Task.Delay(100);
     if(window.TestStripDock.Side!=DockSide.Right)
@@ -344,8 +344,8 @@ internal static class SelfTestImageMenus
    var fill=slider.Background as SolidColorBrush;
    if(fill==null||fill.Color!=Color.FromRgb(234,82,76))
     throw new InvalidOperationException("The Dark Red carousel slider must use the deeper red accent.");
-   var dropShadow=new RenderTargetBitmap((int)Math.Ceiling(window.ActualWidth),(int)Math.Ceiling(window.ActualHeight),96,96,PixelFormats.Pbgra32);
-   dropShadow.Render((Visual)window.Content);ImageOutput.SavePng(dropShadow,Path.Combine(folder,"compact-editor-red.png"));
+   var redEditorShot=new RenderTargetBitmap((int)Math.Ceiling(window.ActualWidth),(int)Math.Ceiling(window.ActualHeight),96,96,PixelFormats.Pbgra32);
+   redEditorShot.Render((Visual)window.Content);ImageOutput.SavePng(redEditorShot,Path.Combine(folder,"compact-editor-red.png"));
    report.Add("Dark Red active tool: deeper red accent PASS");
    File.WriteAllLines(reportPath,report);
    if(show)
