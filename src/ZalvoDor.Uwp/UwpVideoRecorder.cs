@@ -50,7 +50,7 @@ internal static partial class SelfTestMp4Probe
         *((void**)*(void**)com + index);
     private static void Check(int hr) => Marshal.ThrowExceptionForHR(hr);
 
-    public static (byte R, byte G, byte B) PixelAt(byte[] pixels, int width, int height, double fx, double fy)
+    public static (byte B, byte G, byte R) PixelAt(byte[] pixels, int width, int height, double fx, double fy)
     {
         int x = Math.Clamp((int)(fx * width), 0, width - 1);
         int y = Math.Clamp((int)(fy * height), 0, height - 1);
@@ -102,7 +102,7 @@ internal static class SelfTestMp4Timing
                 throw new InvalidOperationException("The MP4 lost the final held frame duration.");
             }
             var tail = SelfTestMp4Probe.PixelAt(pixels, width, height, .5, .5);
-            if (tail.R < 180 || tail.B > 80)
+            if (tail.B < 180 || tail.R > 80)
             {
                 throw new InvalidOperationException("The MP4 tail does not retain the last blue frame.");
             }

@@ -333,11 +333,11 @@ static class SelfTestUi
         long mp4Size = new FileInfo(mp4Path).Length;
         var t = SelfTestMp4Probe.Read(mp4Path, TimeSpan.FromMilliseconds(500));
         var pixel = SelfTestMp4Probe.PixelAt(t.Rgb, t.Width, t.Height, 1.0 / 16.0, 1.0 / 12.0);
-        bool upright = pixel.B > 150 && pixel.R < 100;
+        bool upright = pixel.R > 150 && pixel.B < 100;
         log.AppendLine($"mp4_audio_tracks={t.AudioTracks}");
         if (t.AudioTracks != 1) throw new InvalidOperationException("MP4 has no sound track.");
         log.AppendLine($"mp4_bytes={mp4Size} duration={t.Duration.TotalSeconds:F1}s " +
-                       $"top_pixel_bgr={pixel.R},{pixel.G},{pixel.B} upright={upright}");
+                       $"top_pixel_bgr={pixel.B},{pixel.G},{pixel.R} upright={upright}");
         if (mp4Size < 1000) throw new InvalidOperationException("MP4 is empty.");
         if (!upright) throw new InvalidOperationException("MP4 frames are upside down.");
 
@@ -458,7 +458,7 @@ static class SelfTestUi
             {
                 int o = (y * 320 + x) * 4;
                 bool top = y < 120;
-                px[o] = top ? (byte)0 : (byte)255;           // Blue above, red below.
+                px[o] = top ? (byte)0 : (byte)255;           // Red above, blue below.
                 px[o + 1] = 0;
                 px[o + 2] = top ? (byte)255 : (byte)0;
                 px[o + 3] = 255;
