@@ -110,7 +110,6 @@ internal static class SelfTestLibraryMenu
             var overlay = (FrameworkElement)shell.FindName("AboutOverlay")!;
             if (overlay.IsVisible)
             {
-                int overlayChildren = VisualTreeHelper.GetChildrenCount(overlay);
                 var bitmap = new RenderTargetBitmap((int)overlay.ActualWidth, (int)overlay.ActualHeight, 96, 96, PixelFormats.Pbgra32);
                 bitmap.Render(overlay);
                 ImageOutput.SavePng(bitmap, Path.Combine(folder, "about.png"));
