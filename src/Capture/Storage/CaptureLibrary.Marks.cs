@@ -39,17 +39,21 @@ internal static partial class CaptureLibrary
         bool saved;
         try
         {
-            saved = plain
-                ? store.SaveMarks(id, null, null, null, ImageOutput.EncodePng(Scaled(Frozen(original), ThumbEdge)))
-                : store.SaveMarks(id, MarksFormat.Write(state.Items), SamePixels(state.Image, original) ? null : ImageOutput.EncodePng(Frozen(state.Image)),
-                    ImageOutput.EncodePng(outputFrozen), ImageOutput.EncodePng(Scaled(outputFrozen, ThumbEdge)));
+            // Written and counted under the readers' gate, so a reading of the old output is never stored after this write.
+            lock (RecognitionGate)
+            {
+                saved = plain
+                    ? store.SaveMarks(id, null, null, null, ImageOutput.EncodePng(Scaled(Frozen(original), ThumbEdge)))
+                    : store.SaveMarks(id, MarksFormat.Write(state.Items), SamePixels(state.Image, original) ? null : ImageOutput.EncodePng(Frozen(state.Image)),
+                        ImageOutput.EncodePng(outputFrozen), ImageOutput.EncodePng(Scaled(outputFrozen, ThumbEdge)));
+                if (saved) Edited(id);
+            }
         }
         catch (Exception error) when (error is SqliteException or ObjectDisposedException or InvalidOperationException)
         {
             return false;
         }
         if (!saved) return false;
-        Edited(id);
         ThumbnailCache.Remove(session, id);
         Committed(store);
         KickOcr();

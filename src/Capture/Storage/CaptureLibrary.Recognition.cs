@@ -94,8 +94,11 @@ internal static partial class CaptureLibrary
         {
             if (store.OutputPng(id) is not { } png) return;
             var results = QrRecognizer(Decode(png));
-            if (Store(out var now) != store || now != session || EditsOf(id) != edits) return;
-            store.StoreQr(id, results);
+            lock (RecognitionGate)
+            {
+                if (Store(out var now) != store || now != session || EditsOf(id) != edits) return;
+                store.StoreQr(id, results);
+            }
             Committed(store);
         }
         // A capture whose codes can't be read stays unscanned; the reader is outside code and may fail any way.
@@ -134,8 +137,11 @@ internal static partial class CaptureLibrary
             {
                 if (store!.OutputPng(id) is not { } png) continue;
                 var text = await _ocrEngine!(png);
-                if (text == null || Store(out var now) != store || now != session || EditsOf(id) != edits) continue;
-                store.StoreOcr(id, text);
+                lock (RecognitionGate)
+                {
+                    if (text == null || Store(out var now) != store || now != session || EditsOf(id) != edits) continue;
+                    store.StoreOcr(id, text);
+                }
                 Committed(store);
             }
             // Not stored: the capture is read again in a later session. The engine is outside code and may fail any way.
